@@ -1,0 +1,31 @@
+using System;
+using System.Drawing;
+using System.IO;
+using Shared.Debug;
+
+namespace Stratus.WindowsClient.Utility
+{
+    static class Graphics
+    {
+        /// <summary>
+        /// Decodes a base64 image of any format the decoder accepts and returns it re-encoded as
+        /// base64 BMP. Invalid base64 throws FormatException.
+        /// </summary>
+        public static  string ConvertToBitmap(string jpeg)
+        {
+            Bitmap bitmap;            
+            using (var stream = new MemoryStream(Convert.FromBase64String(jpeg)))
+            {
+                var image = Image.FromStream(stream);
+                // The image is copied into a new Bitmap while the stream is still open, because
+                // Image.FromStream needs its source stream to stay readable.
+                bitmap = new Bitmap(image);
+            }
+
+            var bitmapStream = new MemoryStream();
+            bitmap.Save(bitmapStream, System.Drawing.Imaging.ImageFormat.Bmp);
+            var data = bitmapStream.ToArray();
+            return Convert.ToBase64String(data);
+        }
+    }
+}

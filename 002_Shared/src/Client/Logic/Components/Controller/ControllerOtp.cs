@@ -1,0 +1,26 @@
+using Shared.Client.Resources;
+
+namespace Shared.Client.Logic.Components.Controller
+{
+    public static class ControllerOtp
+    {
+        /// <summary>
+        /// Non-global failures show an internal error; push and FIDO2 failures show an
+        /// additional-authentication message; all others show an invalid-code message.
+        /// </summary>
+        public static string GetOtpErrorMessage(bool isPush, bool isFIDO2, bool isGlobal)
+        {
+            var message = DisplayMessages.InvalidOtp;
+            if (!isGlobal)
+            {
+                message = DisplayMessages.InternalError;
+            }
+            else if (isPush || isFIDO2)
+            {
+                message = DisplayMessages.AdditionalAuthenticationFailed;
+            }
+
+            return message;
+        }
+    }
+}

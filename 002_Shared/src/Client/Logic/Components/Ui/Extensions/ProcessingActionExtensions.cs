@@ -1,0 +1,54 @@
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Shared.Client.Logic.Components.Ui.Extensions
+{
+    public static class ProcessingActionExtensions
+    {
+        public static Task<bool> CreateCompletionTaskAsync(this IProcessingAction processingAction,
+                                                           int timeout = 0)
+        {
+            var locker = new object();
+            var taskCompletionSource = new TaskCompletionSource<bool>();
+            var cancellationToken = new CancellationTokenSource(timeout);
+
+            processingAction.OnProcessingDone += processingDone;
+            cancellationToken.Token.Register(canceled);
+
+            return taskCompletionSource.Task;
+
+            void processingDone()
+            {
+                lock (locker)
+                {
+                    if (taskCompletionSource.Task.IsCompleted)
+                        return;
+
+                    if (processingAction.Processing)
+                        return;
+
+                    cancellationToken.Dispose();
+                    removeCallback();
+
+                    taskCompletionSource.TrySetResult(true);
+                }
+            }
+
+            void removeCallback()
+            {
+                processingAction.OnProcessingDone -= processingDone;
+            }
+
+            void canceled()
+            {
+                lock (locker)
+                {
+                    taskCompletionSource.TrySetResult(false);
+                    cancellationToken.Dispose();
+                    removeCallback();
+                }
+            }
+
+        }
+    }
+}

@@ -1,0 +1,5 @@
+using Shared.Client.Logic.Provider.Interfaces;
+
+namespace Shared.Client.Logic.Components.VpnDriver.Interfaces
+{
+}

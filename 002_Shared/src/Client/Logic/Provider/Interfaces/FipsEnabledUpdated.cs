@@ -1,0 +1,7 @@
+namespace Shared.Client.Logic.Provider.Interfaces
+{
+    /// <summary>
+    /// No payload, unlike FipsEnabledConfigUpdated which carries the flag.
+    /// </summary>
+    public delegate void FipsEnabledUpdated();
+}

@@ -1,0 +1,10 @@
+namespace Shared.Http.Server.Interfaces
+{
+    /// <summary>
+    /// Turns one parsed request into one response, synchronously.
+    /// </summary>
+    public interface IHttpExecutor
+    {
+        HttpResponse Execute(HttpRequest request);
+    }
+}

@@ -1,0 +1,9 @@
+namespace Shared.Service.Interfaces
+{
+    public interface IServiceConfigHandler
+    {
+        bool Suspended { get; }
+
+        void Reload();
+    }
+}

@@ -1,0 +1,9 @@
+using Shared.Base.Stream.Interfaces;
+
+namespace Shared.Service.Interfaces
+{
+    public interface ITextCommunicationFactory
+    {
+        ITextMessageCommunication Create();
+    }
+}
