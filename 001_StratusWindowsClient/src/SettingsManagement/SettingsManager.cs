@@ -12,7 +12,6 @@ using Windows.Shared.Resources;
 using Windows.Shared.SettingsManagement;
 using Shared.Client.App.Interfaces;
 using Windows.Shared.GlobalControllerSettings;
-using Windows.Shared.RegistryHive.ControllerSettings;
 
 namespace Stratus.WindowsClient.SettingsManagement
 {

@@ -9,7 +9,6 @@ using Windows.Shared.SettingsManagement;
 using Shared.Client.App.Interfaces;
 using System.Diagnostics;
 using Windows.Shared.GlobalControllerSettings;
-using Windows.Shared.RegistryHive.ControllerSettings;
 using Windows.Shared.UserSessionInfo;
 
 namespace Stratus.WindowsClient.SettingsManagement

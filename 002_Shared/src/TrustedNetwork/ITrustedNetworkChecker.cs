@@ -12,6 +12,8 @@ namespace Shared.TrustedNetwork
     {
         /// <summary>
         /// returns if any interface DnsSuffix matches the argument.
+        /// Returns true when the given suffix is found on the current network; the second flag only
+        /// controls logging.
         /// </summary>
         /// <param name="dnsSuffix">The DNS suffix to locate.</param>
         bool IsDnsSuffixSet(string dnsSuffix, bool logWhatYouFind);
