@@ -10,7 +10,7 @@ namespace Shared.Cryptography
         /// <summary>
         /// Consider use <see cref="CertificateManager.ReadCert"/> instead.
         /// </summary>
-        public static X509Certificate2 GetAppCertificate(string path)
+        public static X509Certificate2 GetAppCertificate(this string path)
         {
             try
             {
@@ -46,7 +46,7 @@ namespace Shared.Cryptography
             return BitConverter.ToString(hashValue);
         }
 
-        public static string GetSha2ThumbprintLower(string base64EncodedDer)
+        public static string GetSha2ThumbprintLower(this string base64EncodedDer)
         {
             var thumbprint = new X509Certificate2(Convert.FromBase64String(base64EncodedDer));
             var str = thumbprint.GetSha2Thumbprint();

@@ -79,7 +79,7 @@ namespace Shared.Client.App
         {
             // Debug or Info logging gets the more verbose shim level; Warn and above get the low
             // level.
-            var shimLogLevel = Log.Level < LogLevel.Warn ? ShimLogLevel.Medium : ShimLogLevel.Low;
+            var shimLogLevel = Log.Level < LogLevel.Warn ? ShimLogLevel.Level2 : ShimLogLevel.Level1;
             set_log_callback(LogCallback, shimLogLevel);
         }
 

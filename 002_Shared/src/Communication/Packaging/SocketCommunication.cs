@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Shared.Base.Stream.Interfaces;
 using Shared.Debug;
 
-namespace Shared.Openssl
+namespace Shared.Communication.Packaging
 {
     /// <summary>
     /// Plain TCP counterpart of OpenSslSocket; any send or receive failure disposes the socket and

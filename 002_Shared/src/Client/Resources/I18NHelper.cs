@@ -1,0 +1,80 @@
+using System.Collections.Generic;
+
+namespace Shared.Client.Resources
+{
+    /// <summary>
+    /// Texts by key per language. English is the only language shipped and the fallback for every other.
+    /// </summary>
+    public static class I18NHelper
+    {
+        private const string DefaultLanguage = "en";
+
+        private static readonly Dictionary<string, string> English = new Dictionary<string, string>
+        {
+            ["AdditionalAuthenticationFailed"] = "Additional authentication failed.",
+            ["ApiIncompatibleError"] = "This client version is not compatible with the controller. Please update the client.",
+            ["CertificateFailed"] = "Sign-in with the certificate failed.",
+            ["CertificateLibraryError"] = "The certificate store could not be read.",
+            ["CertificateNotSupported"] = "The selected certificate is not supported.",
+            ["CertificateSignError"] = "The certificate could not sign the request.",
+            ["ControllerConnectionError"] = "Could not connect to the controller.",
+            ["CouldNotEstablishConnection"] = "Could not establish a connection.",
+            ["DefaultOnBoardingOtpMessage"] = "Enter the one-time password.",
+            ["DefaultOnBoardingOtpPushMessage"] = "Approve the sign-in request on your device.",
+            ["DisplayNameNoSpecialChar"] = "The display name must not contain special characters.",
+            ["FIDO2IncorrectKeyError"] = "This security key is not registered for your account.",
+            ["FIDO2InternalError"] = "The security key could not be used.",
+            ["FIDO2InvalidPinError"] = "The security key PIN is incorrect.",
+            ["FIDO2PinBlocked"] = "The security key PIN is blocked.",
+            ["FIDO2UserCancelled"] = "The security key request was cancelled.",
+            ["InternalError"] = "An internal error occurred.",
+            ["InvalidCertificateError"] = "The controller certificate is not valid.",
+            ["InvalidCertificatePinError"] = "The certificate PIN is incorrect.",
+            ["InvalidControllerUrl"] = "The controller URL is not valid.",
+            ["InvalidIdentityProvider"] = "The identity provider is not valid.",
+            ["InvalidOtp"] = "The one-time password is incorrect.",
+            ["InvalidPassword"] = "The user name or password is incorrect.",
+            ["LicenseError"] = "The controller license does not allow this sign-in.",
+            ["LoginFailed"] = "Sign-in failed.",
+            ["LoginValidationFailed"] = "The setup URL could not be validated.",
+            ["NoEntitlementToken"] = "No entitlements were received.",
+            ["NotAController"] = "The server is not a controller.",
+            ["OidcFailed"] = "Sign-in with the identity provider failed.",
+            ["OnBoardingFailedError"] = "Enrolment of the second factor failed.",
+            ["OnBoardingLoginFailed"] = "Sign-in during enrolment failed.",
+            ["PleaseContactYourAdministrator"] = "Please contact your administrator.",
+            ["ProcessFailedToStart"] = "The program could not be started.",
+            ["RadiusReEnter"] = "Enter the next code.",
+            ["SamlFailed"] = "Sign-in with the identity provider failed.",
+            ["UnsupportedUrl"] = "This URL is not supported.",
+            ["Exception.ConnectionFail"] = "The connection failed.",
+            ["Exception.InvalidCert"] = "The certificate is not valid.",
+            ["Warning.SignOutAfterIdle"] = "You were signed out after a period of inactivity.",
+        };
+
+        private static readonly Dictionary<string, Dictionary<string, string>> Languages =
+            new Dictionary<string, Dictionary<string, string>> { [DefaultLanguage] = English };
+
+        private static volatile string _language = DefaultLanguage;
+
+        /// <summary>
+        /// Takes the language part of a locale such as "de-CH" or "de_CH".
+        /// </summary>
+        public static void SetLanguageFromLocale(string locale)
+        {
+            _language = string.IsNullOrEmpty(locale) ? DefaultLanguage : locale.Split('-', '_')[0].ToLowerInvariant();
+        }
+
+        /// <summary>
+        /// The text of the key in the current language, else in English, else the key itself.
+        /// </summary>
+        public static string Localize(string key)
+        {
+            if (Languages.TryGetValue(_language, out var texts) && texts.TryGetValue(key, out var text))
+            {
+                return text;
+            }
+            return English.TryGetValue(key, out text) ? text : key;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Shared.Client.Resources
+{
+    public class OidcAuthenticationDisplayMessages : AuthenticationDisplayMessages
+    {
+        public override string AuthenticationFailed => DisplayMessages.OidcFailed;
+    }
+}

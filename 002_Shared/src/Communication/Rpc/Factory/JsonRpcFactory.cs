@@ -1,0 +1,24 @@
+using Shared.Base.Stream;
+using Shared.Base.Stream.Interfaces;
+using Shared.Debug;
+using StreamJsonRpc;
+
+namespace Shared.Communication.Rpc.Factory
+{
+    public static class JsonRpcFactory
+    {
+        /// <summary>
+        /// JSON-RPC over newline-delimited messages: each outgoing message ends in "\n". A null target
+        /// makes a client that serves no methods. The caller subscribes to its events, then starts listening.
+        /// </summary>
+        public static JsonRpc CreateJsonRpc(ITextMessageCommunication communication, string debugName, object target)
+        {
+            var stream = communication.AsStream(debugName);
+            var messageHandler = new NewLineDelimitedMessageHandler(stream, stream, new JsonMessageFormatter());
+
+            var jsonRpc = target == null ? new JsonRpc(messageHandler) : new JsonRpc(messageHandler, target);
+            jsonRpc.TraceSource = LogTraceSourceCreator.CreateDefaultTraceSource(debugName);
+            return jsonRpc;
+        }
+    }
+}
