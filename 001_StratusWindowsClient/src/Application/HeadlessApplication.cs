@@ -94,10 +94,10 @@ namespace Stratus.WindowsClient.Application
             if (alwaysOn)
             {
                 Log.Info("Running in Always-On mode.");
-                configuration.PlatformTools = new AlwaysOnHeadlessPlatformTools();
+                configuration.PlatformTools = new SettingsManagement.AlwaysOnHeadlessPlatformTools();
                 versionUpdateLogic = new WindowsAlwaysOnVersionUpdateLogic();
             }
-            var logicFactory = LogicFactory.SingleProfile(configuration, tokenProvider, sessionDetailsHandler, clientCommunication, versionUpdateLogic, ClientType.System, alwaysOn);
+            var logicFactory = LogicFactory.SingleProfile(configuration, tokenProvider, sessionDetailsHandler, clientCommunication, versionUpdateLogic, ClientType.Headless, alwaysOn);
 
             var config = new WindowsLogicConfiguration
             {
@@ -116,7 +116,6 @@ namespace Stratus.WindowsClient.Application
         /// </summary>
         public bool CheckUpdateAvailable(IVersionUpdateLogic windowsConfig) => false;
 
-        [System.Runtime.Versioning.SupportedOSPlatform("windows")]
         public int Start(WindowsLogicConfiguration windowsConfig)
         {
             // Only administrators may connect to the service pipe.

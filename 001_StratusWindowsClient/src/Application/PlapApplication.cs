@@ -115,7 +115,7 @@ namespace Stratus.WindowsClient.Application
 
             var versionUpdateLogic = new WindowsPlapVersionUpdateLogic();
             // The last argument is false, so always-on mode is never enabled in this mode.
-            var logicFactory = LogicFactory.SingleProfile(configuration, tokenProvider, sessionDetailsHandler, clientCommunication, versionUpdateLogic, ClientType.Plap, false);
+            var logicFactory = LogicFactory.SingleProfile(configuration, tokenProvider, sessionDetailsHandler, clientCommunication, versionUpdateLogic, ClientType.Sso, false);
 
             // No SessionDetailsHandler is set here, unlike the headless configuration.
             var config = new WindowsLogicConfiguration

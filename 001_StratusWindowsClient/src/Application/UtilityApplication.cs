@@ -100,26 +100,22 @@ namespace Stratus.WindowsClient.Application {
                 // The username is read before the link is run, because SshUri.Run takes it as an
                 // argument.
                 string username = Console.ReadLine();
-                SshUri.Run(uri, username);
+                return SshUri.Run(uri, username) ? 0 : -1;
             }
             catch (Exception e) {
                 Console.WriteLine("Failed to run SSH: " + e.Message);
                 return -1;
             }
-
-            return 0;
         }
 
         private static int StartSmb(string uri) {
             try {
-                SmbUri.Run(uri);
+                return SmbUri.Run(uri) ? 0 : -1;
             }
             catch (Exception e) {
                 Console.WriteLine("Failed to create the process: " + e.Message);
                 return -1;
             }
-
-            return 0;
         }
 
         private static int StartRdp(string uri) {

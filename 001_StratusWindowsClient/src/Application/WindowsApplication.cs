@@ -16,42 +16,31 @@ using Shared.Client.DeviceClaims;
 using Shared.Client.DeviceClaims.Implementations;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.AutoUpdate;
-using Shared.Client.Logic.Components.PlapApi;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Factory;
 using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Service;
-using Shared.Client.Tls;
-using Shared.Migration;
-using Shared.NetworkComponents.PortChecker;
 using Shared.Service.Interfaces;
 using Shared.Utility;
-using Shared.Utility.Data;
-using Shared.Utility.ProcessHandler;
 using Stratus.WindowsClient.Application.Interfaces;
 using Stratus.WindowsClient.Application.Utility;
 using Stratus.WindowsClient.External;
 using Stratus.WindowsClient.Migration;
 using Stratus.WindowsClient.Options;
-using Stratus.WindowsClient.Ping;
 using Stratus.WindowsClient.Plap.Login;
 using Stratus.WindowsClient.Proxy;
 using Stratus.WindowsClient.Script;
 using Stratus.WindowsClient.SettingsManagement;
 using Stratus.WindowsClient.SettingsManagement.Certificate;
-using Stratus.WindowsClient.Tray;
 using Stratus.WindowsClient.Updater;
 using Stratus.WindowsClient.Utility;
 using Stratus.WindowsClient.WindowsShared.Exceptions;
 using Shared.Cryptography;
-using Shared.Client.Logic.Components.Session.Shell;
 using Stratus.WindowsClient.SystemInformation;
 using Stratus.WindowsClient.SystemInformation.DeviceId;
 using Stratus.WindowsClient.SystemInformation.DeviceId.Interfaces;
-using Stratus.WindowsClient.SystemInformation.DeviceId.Logic;
-using Stratus.WindowsClient.SystemInformation.Provider;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -67,7 +56,6 @@ using Shared.DeviceNetwork;
 using Shared.Debug;
 using Shared.Debug.Interfaces;
 using Shared.FIDO2;
-using Stratus.WindowsClient.Service.Platform;
 
 namespace Stratus.WindowsClient.Application
 {
@@ -201,7 +189,7 @@ namespace Stratus.WindowsClient.Application
 
             // The multi-user flag is passed on so external authentication can behave differently
             // on shared machines.
-            LogicFactory logicFactory = LogicFactory.WindowsFull(configuration, iDriverCommunication, versionUpdateLogic, new ProviderHandlerFactory(manager, new WindowsExternalAuthenticationHandler(configuration.SystemInformationProvider.IsMultiUser())));
+            LogicFactory logicFactory = LogicFactory.WindowsFull(configuration, iDriverCommunication, versionUpdateLogic, new ProviderHandlerFactory(manager, new WindowsExternalAuthenticationHandler(configuration.SystemInformationProvider.IsMultiUser())), ClientType.Full);
 
             return new WindowsLogicConfiguration {
                 DeviceIdRetriever = deviceIdRetriever,

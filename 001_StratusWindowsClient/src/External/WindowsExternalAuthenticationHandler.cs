@@ -12,6 +12,7 @@ using Shared.Debug;
 using Shared.Http.Server;
 using Windows.Shared.SettingsManagement;
 using Windows.Shared.Resources;
+using Stratus.WindowsClient.Utility;
 
 namespace Stratus.WindowsClient.External
 {
@@ -49,7 +50,7 @@ namespace Stratus.WindowsClient.External
             {
                 // Falls back to the default x86 Edge install path when the registry gives no
                 // location.
-                var execPath = RegistryQueries.RegistryEdgeLocation.Value ??
+                var execPath = RegistryManager.ReadRegValue(RegistryQueries.RegistryEdgeLocation) ??
                            Path.Combine(
                      Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
                      @"Microsoft\Edge\Application\msedge.exe");
@@ -57,6 +58,7 @@ namespace Stratus.WindowsClient.External
                 var processStartInfo = new ProcessStartInfo() { FileName = execPath };
                 processStartInfo.ArgumentList.Add(url);
                 processStartInfo.ArgumentList.Add("--start-minimized");
+                processStartInfo.PasteArgumentList();
                 processStartInfo.WorkingDirectory = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
                 // Shell execute resolves the executable and launches it as a separate process not
                 // bound to the service's console.

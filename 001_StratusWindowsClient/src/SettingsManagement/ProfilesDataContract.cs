@@ -1,15 +1,16 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Stratus.WindowsClient.SettingsManagement.DpApi;
 
 namespace Stratus.WindowsClient.SettingsManagement
 {
     [DataContract]
-    public class ProfilesDataContract
+    public class ProfilesDataContract : IDpApiDictionary
     {
         /// <summary>
         /// Keys are serialized under the JSON name "profiles", so the property can be renamed
         /// without changing the stored format.
         /// </summary>
-        [DataMember(Name = "profiles")] public Dictionary<string, string> Profiles { get; set; }
+        [DataMember(Name = "profiles")] public IDictionary<string, string> Dictionary { get; set; }
     }
 }

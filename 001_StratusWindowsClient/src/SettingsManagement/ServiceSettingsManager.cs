@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using Shared.Client;
 using Shared.Client.App.Interfaces;
-using Shared.Client.Context;
 using Shared.Client.Tokens;
 using Shared.Debug;
 using Windows.Shared.Resources;

@@ -4,10 +4,8 @@ using System.Linq;
 using Torlavio.Stratus.WindowsClient.Properties;
 using Microsoft.Win32;
 using Shared.Client;
-using Shared.Client.App.Model;
 using Shared.Cryptography;
 using Shared.Debug;
-using Shared.Files;
 using Windows.Shared.Resources;
 using Windows.Shared.SettingsManagement;
 using Shared.Client.App.Interfaces;
@@ -15,6 +13,8 @@ using Windows.Shared.GlobalControllerSettings;
 
 namespace Stratus.WindowsClient.SettingsManagement
 {
+    using Application = Torlavio.Stratus.WindowsClient.Properties.Application;
+
     public class SettingsManager : ISettingsManager
     {
         // Preferences
@@ -86,7 +86,7 @@ namespace Stratus.WindowsClient.SettingsManagement
         public LogLevel LogLevel {
             get {
                 SetApplicationKey();
-                var level = LogLevel.INFO;
+                var level = LogLevel.Info;
                 try {
                     Enum.TryParse(Application.Default.LogLevel, true, out level);
                 }
@@ -103,7 +103,7 @@ namespace Stratus.WindowsClient.SettingsManagement
                     return;
                 }
 
-                Application.Default.LogLevel = LogLevel.OFF.ToString();
+                Application.Default.LogLevel = LogLevel.Fatal.ToString();
                 SaveApplicationSetting();
             }
         }

@@ -1,9 +1,7 @@
 using Torlavio.Stratus.WindowsClient.Properties;
 using Microsoft.Win32;
-using Shared.Client.App.Model;
 using Shared.Cryptography;
 using Shared.Debug;
-using Shared.Files;
 using Windows.Shared.Resources;
 using Windows.Shared.SettingsManagement;
 using Shared.Client.App.Interfaces;
@@ -26,7 +24,7 @@ namespace Stratus.WindowsClient.SettingsManagement
         {
             get
             {
-                uint sessionId = Session.GetActiveConsoleSessionId();
+                uint sessionId = _isNormalDesktopApp ? Session.GetActiveConsoleSessionId() : 0;
                 bool shouldBeRunning = !_isNormalDesktopApp || (long)sessionId == _processSessionId || !Session.IsSessionActive(sessionId);
                 if (shouldBeRunning != _current)
                 {

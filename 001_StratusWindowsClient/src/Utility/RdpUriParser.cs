@@ -72,15 +72,15 @@ namespace Stratus.WindowsClient.Utility
                         value = argument.Substring(argument.IndexOf(IntegerParameter) + IntegerParameter.Length, argument.Length - (argument.IndexOf(IntegerParameter) + IntegerParameter.Length));
                         // A non-numeric value throws FormatException and aborts the whole parse.
                         var v = int.Parse(value);
-                        // The value is emitted when it differs from MinValue or when Always is
-                        // set. For example, "screen mode id=i:1" is dropped and 2 gives "/f2".
+                        // The switch is emitted when the value differs from MinValue or when Always
+                        // is set. For example, "screen mode id=i:1" is dropped and 2 gives "/f".
                         // MaxValue is not checked.
                         ok = Parameters[param[0]].MinValue != v || Parameters[param[0]].Always;
                     }
-                    // append mstsc argument
+                    // append mstsc argument; a switch without ':' takes no value
                     if (ok)
                     {
-                        list.Add(Parameters[param[0]].Value + value);
+                        list.Add(Parameters[param[0]].Value + (Parameters[param[0]].Value.EndsWith(":") ? value : ""));
                     }
                 }
             }
@@ -88,7 +88,8 @@ namespace Stratus.WindowsClient.Utility
         }
 
         /// <summary>
-        /// Value is the mstsc switch prefix, and the parsed value is appended directly after it.
+        /// Value is the mstsc switch. The parsed value is appended directly after a switch that ends
+        /// with ':', such as "/w:"; a plain switch such as "/f" stands alone.
         /// </summary>
         private class MstscParameter
         {

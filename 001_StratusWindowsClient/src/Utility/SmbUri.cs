@@ -69,6 +69,7 @@ namespace Stratus.WindowsClient.Utility
                 netUse.ArgumentList.Add("/USER:" + user);
             }
             netUse.ArgumentList.Add("/PERSISTENT:NO");
+            netUse.PasteArgumentList();
             // The mapping has to finish before explorer opens the path, so that the share is
             // already authenticated.
             using (var netProcess = Process.Start(netUse))
@@ -78,6 +79,7 @@ namespace Stratus.WindowsClient.Utility
 
             var explorer = new ProcessStartInfo("explorer.exe") { UseShellExecute = false };
             explorer.ArgumentList.Add(path);
+            explorer.PasteArgumentList();
             Process.Start(explorer);
             return true;
         }

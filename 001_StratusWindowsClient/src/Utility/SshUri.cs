@@ -106,6 +106,7 @@ namespace Stratus.WindowsClient.Utility
             {
                 startInfo.ArgumentList.Add(loginAs + "@" + arguments);
             }
+            startInfo.PasteArgumentList();
         }
     }
 }

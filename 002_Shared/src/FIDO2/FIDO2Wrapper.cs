@@ -33,6 +33,7 @@ namespace Shared.FIDO2
     public enum Fido2ErrorCode
     {
         NoError = 0,
+        FidoOk = NoError,
         FidoErrTx = -1,
         FidoErrRx = -2,
         FidoErrInternal = -9,

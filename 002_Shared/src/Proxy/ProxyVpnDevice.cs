@@ -568,7 +568,7 @@ namespace Shared.Proxy
 
             bool waiting = true;
             // This blocks until at least one site has registered. If every site fails with an
-            // unrecoverable error, the loop never ends.
+            // unrecoverable error, it waits until a logout stops the connects.
             do // until any site has been successfully connected
             {
                 lock (_vpnProxySites)
@@ -576,7 +576,12 @@ namespace Shared.Proxy
                     waiting = _vpnProxySites.Count == 0;
                 }
                 Thread.Sleep(500);
-            } while (waiting);
+            } while (waiting && _keepConnecting);
+
+            if (waiting)
+            {
+                return;
+            }
 
             bool specialDomains = false;
             List<string> defaultDnsServer = new List<string>();

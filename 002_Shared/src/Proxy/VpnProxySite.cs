@@ -5,7 +5,6 @@ using System.Text;
 using System.Linq;
 using Shared.Ssl;
 using Shared.Debug;
-using Shared.Enums;
 using Shared.Vpn;
 using Shared.Utility;
 using Shared.Utility.Url;
@@ -703,7 +702,7 @@ namespace Shared.Proxy
                 {
                     // A fragment must be longer than the message, compression and fragment headers
                     // combined. Anything shorter also discards any partial reassembly.
-                    if (datalen <= CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE)
+                    if (len <= CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE)
                     {
                         Log.Debug(_debugName.CreateCallerLog("Too short fragment"));
                         fragmentPacketPos = 0;
@@ -714,7 +713,7 @@ namespace Shared.Proxy
                     // Bytes 6..9 hold the count of bytes still to follow, big-endian.
                     UInt32 fragLength = GetUInt32(packet, CTRL_MSG_HDR_SIZE + 2);
 
-                    UInt32 dataLength = (UInt32)(datalen - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE);
+                    UInt32 dataLength = (UInt32)(len - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE);
 
                     if (fragmentPacketPos == 0)
                     {
@@ -993,7 +992,7 @@ namespace Shared.Proxy
                     fragbuf[2] = (byte)((fragLength + 6) / 256);
                     fragbuf[3] = (byte)((fragLength + 6) % 256);
                     fragbuf[4] = VpnSubTypeJsonRpc;
-                    fragbuf[5] = ZlibCompression;
+                    fragbuf[5] = msgbuf[4];
 
                     int restLength = inlen - offset - fragLength;
                     // This is the number of payload bytes still to follow this fragment,

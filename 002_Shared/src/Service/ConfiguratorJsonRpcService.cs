@@ -119,7 +119,12 @@ namespace Shared.Service
             return GetStatusImpl(deserializedContract);
         }
 
+        /// <summary>
+        /// StreamJsonRpc calls public methods only, so the protected Logout is reached through this.
+        /// </summary>
         [JsonRpcMethod("logout")]
+        public void LogoutRequest() => Logout();
+
         protected abstract void Logout();
 
         // Compatibility methods for API v1

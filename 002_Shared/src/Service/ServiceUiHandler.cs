@@ -8,8 +8,7 @@ using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
-using Shared.Client.Logic.Profile;
-using Shared.Client.Logic.Provider.Profile;
+using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Tokens;
 using Shared.Debug;
 using Shared.Service.Configurator;
@@ -260,7 +259,7 @@ namespace Shared.Service
             }
 
             // Submits again, without a restart, once the wait ends or is cancelled by a reload.
-            loginAction.SubmitWithLinks(restart: false);
+            loginAction.SubmitWithLinks(false);
         }
 
         private static List<string> GetErrors(ILoginAction loginAction)

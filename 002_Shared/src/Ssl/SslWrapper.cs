@@ -82,8 +82,9 @@ namespace Shared.Ssl
 		public static extern Int32 shim_read(IntPtr b, Byte[] buf, Int32 len, Int32 timeout);
 
 		// SslWrapper.shim_write
+		// The tunnel writes pass no timeout: 0 waits until the packet is written.
 		[DllImport(DLLNAME, EntryPoint = "shim_write")]
-		public static extern Int32 shim_write(IntPtr b, Byte[] buf, Int32 len, Int32 timeout);
+		public static extern Int32 shim_write(IntPtr b, Byte[] buf, Int32 len, Int32 timeout = 0);
 
         // SslWrapper.shim_pkcs12_create
         [DllImport(DLLNAME)]

@@ -1,4 +1,3 @@
-using Stratus.WindowsClient.Logs;
 using Stratus.WindowsClient.Options;
 using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Debug;

@@ -26,7 +26,7 @@ namespace Stratus.WindowsClient.Plap.Configuration
             AppConfiguration config,
             int scriptTimeout,
             ITokenProvider tokenProvider)
-            : base(statusProvider, config.SystemInformationProvider, config.DemandClaimProvider, config.DeviceScriptHandler, scriptTimeout, ClientType.Plap)
+            : base(statusProvider, config.SystemInformationProvider, config.DemandClaimProvider, config.DeviceScriptHandler, scriptTimeout, ClientType.Sso)
         {
             _tokenProvider = tokenProvider;
             _settingsManager = config.SettingsManager;

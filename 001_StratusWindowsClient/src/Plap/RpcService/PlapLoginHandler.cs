@@ -274,7 +274,7 @@ namespace Stratus.WindowsClient.Plap.RpcService
         {
             switch (status)
             {
-                case ConnectionStatus.Disconnected:
+                case ConnectionStatus.NoneConnected:
                     return "Connected to 0 gateways.";
                 case ConnectionStatus.PartiallyConnected:
                     return "Connected to some gateways but not all.";

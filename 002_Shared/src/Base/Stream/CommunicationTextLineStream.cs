@@ -57,61 +57,40 @@ namespace Shared.Base.Stream
 
         public override int Read(byte[] buffer, int offset, int count)
         {
-            string message;
-            var encoding = new UTF8Encoding();
             // A new message is read only after the leftover bytes from the last one have been used
             // up.
             if (_readBuffer.Length == 0)
             {
-                message = _textCommunication.ReadMessage() + "\n";
+                ReceiveMessage(_textCommunication.ReadMessage());
             }
-            else
-            {
-                // Bytes left over from the previous message are decoded again here. A split
-                // multi-byte character would not decode correctly.
-                message = encoding.GetString(_readBuffer);
-            }
-            return TransformMessage(buffer, count, message, encoding);
+            return TransformMessage(buffer, offset, count);
         }
 
         public override async Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
         {
-            var encoding = new UTF8Encoding();
-            string message;
             if (_readBuffer.Length == 0)
             {
-                message = await _textCommunication.ReadMessageAsync() +"\n";
+                ReceiveMessage(await _textCommunication.ReadMessageAsync());
             }
-            else
-            {
-                message = encoding.GetString(_readBuffer);
-            }
-            return TransformMessage(buffer, count, message, encoding);
+            return TransformMessage(buffer, offset, count);
         }
 
-        private int TransformMessage(byte[] buffer, int count, string message, UTF8Encoding encoding)
+        private void ReceiveMessage(string message)
         {
             Log.Trace($"{_debugName} received '{message}'");
-            var bufferLength = buffer.Length;
-            // The cheap worst-case estimate is tried first, and an exact byte count is computed
-            // only if that estimate does not fit.
-            if (encoding.GetMaxByteCount(message.Length) <= bufferLength || encoding.GetByteCount(message) <= bufferLength)
-            {
-                _readBuffer = new byte[0];
-                // The offset is ignored. Bytes always start at index 0, and a whole message is
-                // copied as long as it fits the buffer length, whatever count is.
-                return encoding.GetBytes(message, 0, message.Length, buffer, 0);
-            }
+            _readBuffer = Encoding.UTF8.GetBytes(message + "\n");
+        }
 
-            var fullMessageBuffer = encoding.GetBytes(message);
-            // The first count bytes are copied and the rest are kept for the next read.
-            Array.Copy(fullMessageBuffer, buffer, count);
-            var remaining = fullMessageBuffer.Length - count;
-            var remainingBuffer = new byte[remaining];
-            Array.Copy(fullMessageBuffer, count, remainingBuffer, 0, remaining);
+        private int TransformMessage(byte[] buffer, int offset, int count)
+        {
+            // The first count bytes go to the caller's buffer at its offset; the rest are kept as
+            // bytes for the next read, so a character split between two reads stays whole.
+            var length = Math.Min(count, _readBuffer.Length);
+            Array.Copy(_readBuffer, 0, buffer, offset, length);
+            var remainingBuffer = new byte[_readBuffer.Length - length];
+            Array.Copy(_readBuffer, length, remainingBuffer, 0, remainingBuffer.Length);
             _readBuffer = remainingBuffer;
-            Array.Copy(fullMessageBuffer, buffer, count);
-            return count;
+            return length;
         }
 
         /// <summary>

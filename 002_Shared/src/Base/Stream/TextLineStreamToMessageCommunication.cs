@@ -12,6 +12,9 @@ namespace Shared.Base.Stream
     {
         private readonly ICommunication _communication;
         private string _textBuffer = string.Empty;
+        // Keeps the first bytes of a character that is split between two chunks until the rest
+        // arrives.
+        private readonly Decoder _decoder = Encoding.UTF8.GetDecoder();
 
         public TextLineStreamToMessageCommunication(ICommunication communication)
         {
@@ -36,10 +39,7 @@ namespace Shared.Base.Stream
             // Reads until a newline arrives; a chunk may hold several messages or part of one.
             while (_textBuffer.IndexOf('\n') == -1)
             {
-                var buffer = _communication.Read();
-                // Each chunk is decoded on its own, so a character split between chunks is
-                // corrupted.
-                _textBuffer += Encoding.UTF8.GetString(buffer, 0, buffer.Length);
+                _textBuffer += Decode(_communication.Read());
             }
             return CommandFromBuffer();
         }
@@ -48,10 +48,16 @@ namespace Shared.Base.Stream
         {
             while (_textBuffer.IndexOf('\n') == -1)
             {
-                var buffer = await _communication.ReadAsync();
-                _textBuffer += Encoding.UTF8.GetString(buffer, 0, buffer.Length);
+                _textBuffer += Decode(await _communication.ReadAsync());
             }
             return CommandFromBuffer();
+        }
+
+        private string Decode(byte[] buffer)
+        {
+            var chars = new char[_decoder.GetCharCount(buffer, 0, buffer.Length)];
+            _decoder.GetChars(buffer, 0, buffer.Length, chars, 0);
+            return new string(chars);
         }
 
         private string CommandFromBuffer()

@@ -1,9 +1,7 @@
 using System;
 using Shared.Client.Logic.Components.Session;
-using Shared.Client.Logic.Components.Session.Contracts;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Debug;
-using Shared.Exceptions;
 using Shared.Extensions;
 using Shared.Utility.Thread;
 

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Runtime.Serialization;
-using Shared.Client.Utils;
 
 namespace Shared.Client.DeviceClaims
 {

@@ -6,7 +6,6 @@ using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Provider.Contracts;
-using Shared.Client.Logic.Provider.Profile;
 using Shared.Client.Tokens;
 using Shared.Client.Url;
 using Shared.Debug;

@@ -284,12 +284,12 @@ namespace Windows.Shared.SettingsManagement
             // Throws on an empty path. A leading separator means there is no root, so the result
             // is empty and the hive parser falls back to LocalMachine.
             var firstChar = query.First();
-            if (firstChar == Path.DirectorySeparatorChar)
+            if (firstChar == '\\')
             {
                 return "";
             }
 
-            var index = query.IndexOf(Path.DirectorySeparatorChar);
+            var index = query.IndexOf('\\');
             if (index == -1)
             {
                 return "";
@@ -309,14 +309,14 @@ namespace Windows.Shared.SettingsManagement
             // is the root. Leading separators are trimmed, so "HKCU\\A\Name" gives key "A".
             var data = query[..query.LastIndexOf("\\", StringComparison.InvariantCulture)];
 
-            var index = data.IndexOf(Path.DirectorySeparatorChar);
+            var index = data.IndexOf('\\');
             if (index == -1)
             {
                 return "";
             }
 
             data = data[index..];
-            while (data.StartsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal))
+            while (data.StartsWith("\\", StringComparison.Ordinal))
             {
                 data = data.Remove(0, 1);
             }
@@ -326,7 +326,7 @@ namespace Windows.Shared.SettingsManagement
 
         private static string FindValue(string query)
         {
-            return Path.GetFileName(query);
+            return query.Substring(query.LastIndexOf('\\') + 1);
         }
     }
 }

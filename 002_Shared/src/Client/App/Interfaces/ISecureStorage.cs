@@ -77,6 +77,11 @@ namespace Shared.Client.App.Interfaces
         /// </summary>
         bool HasCertificatePinDialogue => false;
 
+        /// <summary>
+        /// Certificates the user can sign in with. By default there are none.
+        /// </summary>
+        List<SecureCertificate> FetchAuthenticationCertificates() => new List<SecureCertificate>();
+
         List<string> FetchProfileIds();
 
         void StoreProfile(string id, string data);

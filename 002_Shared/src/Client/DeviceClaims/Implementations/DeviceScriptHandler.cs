@@ -3,7 +3,6 @@ using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Debug;
-using Shared.Exceptions;
 using Shared.Utility;
 using System;
 using System.Collections.Generic;

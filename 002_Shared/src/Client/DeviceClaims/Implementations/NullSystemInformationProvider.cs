@@ -3,7 +3,6 @@ using Shared.Base.Exceptions;
 using Shared.Base.Types;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Debug;
-using Shared.Exceptions;
 
 namespace Shared.Client.DeviceClaims.Implementations
 {

@@ -4,7 +4,6 @@ using Shared.Base.Types;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Debug;
-using Shared.Exceptions;
 using Shared.Utility.Version;
 
 namespace Shared.Client.DeviceClaims.Implementations

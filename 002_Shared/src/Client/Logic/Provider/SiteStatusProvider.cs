@@ -195,13 +195,13 @@ namespace Shared.Client.Logic.Provider
                                 string reason = !string.IsNullOrEmpty(newSite.Error) ? $"Error '{newSite.Error}'." : "";
 
                                 // went from VPN back to legacy auth - disconnect
-                                if (existingSite.SiteState != SiteState.Down && newSite.SiteState == SiteState.Down)
+                                if (existingSite.SiteState != SiteState.Disconnected && newSite.SiteState == SiteState.Disconnected)
                                 {
                                     Log.Info(key.CreateCallerLog($"VPN failure with status '{newSite.SiteState}'. {reason}"));
                                     OnVpndDisconnected?.Invoke(key);
                                 }
                                 //connected to VPN from legacy. API might still be processing
-                                else if (existingSite.SiteState == SiteState.Down && newSite.SiteState != SiteState.Down)
+                                else if (existingSite.SiteState == SiteState.Disconnected && newSite.SiteState != SiteState.Disconnected)
                                 {
                                     Log.Info(key.CreateCallerLog("VPN connected. " + reason));
                                     OnVpndConnected?.Invoke(key);
@@ -235,7 +235,7 @@ namespace Shared.Client.Logic.Provider
                     }
                     // Checked after the renewal step, so this flag replaces a VPN renewal set just
                     // above in the same update.
-                    if (SitesProp.Statuses.Any(status => status.Value.ErrorCode == (int)VpnDriverError.CertificateIsUnknown))
+                    if (SitesProp.Statuses.Any(status => status.Value.ErrorCode == (int)VpnDriverError.BadServerCertificate))
                     {
                         Log.Info($"VPN driver rejected the gateway certificate. Will check for the next CA certificate.");
                         _certificateProvider.CertificationForceUpdate = CertificationForceUpdate.NextCaCert;
@@ -261,7 +261,7 @@ namespace Shared.Client.Logic.Provider
         private void ParseSiteError(int errorCode)
         {
             Log.Trace($"errorCode '{errorCode}'");
-            if (errorCode == (int)VpnDriverError.IntegrityGuardChecksumsMismatch)
+            if (errorCode == (int)VpnDriverError.IntegrityCheckFailed)
             {
                 Log.Info("Integrity check failed. Client will reconnect.");
             }

@@ -11,10 +11,6 @@ using Shared.Utility.Version;
 
 namespace Shared.Client.Logic.Components.AutoUpdate
 {
-    public delegate void FileDownloadCompleted(string filePath);
-
-    public delegate void FileDownloadErrored(Exception exception);
-
     public class FileDownloader
     {
         private readonly string _downloadDestinationPath;

@@ -312,7 +312,7 @@ namespace Shared.Client.Logic.Components.Controller
             {
                 try
                 {
-                    EntitlementTokenResponse tokenResponse = _controllerApi.UpdateEntitlementTokens();
+                    AuthorizationData tokenResponse = _controllerApi.UpdateEntitlementTokens();
                     // An empty entitlement list is treated as having no access at all, and the
                     // device logs out.
                     if (tokenResponse.Tokens.Count == 0)

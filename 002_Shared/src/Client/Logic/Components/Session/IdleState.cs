@@ -105,8 +105,8 @@ namespace Shared.Client.Logic.Components.Session
                 _connectingTimeout.TimeoutBehavior = Base.Types.Timeout.Behavior.Inactive;
                 // No connected sites after the timeout gives Error; some connected gives Warning.
                 updatedConnectionStatus = connectedSitesStatus == SessionLogic.ConnectedSitesStatus.None
-                    ? ConnectionStatus.Error
-                    : ConnectionStatus.Warning;
+                    ? ConnectionStatus.NoneConnected
+                    : ConnectionStatus.PartiallyConnected;
             }
 
             if (updatedConnectionStatus != _prevConnectedSitesStatus)

@@ -34,6 +34,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.NetworkInformation;
+using Site = Shared.Client.Vpn.Site;
 
 namespace Shared.Client.Logic.Components.Session
 {
@@ -107,14 +108,14 @@ namespace Shared.Client.Logic.Components.Session
                 _clientSettings = value;
                 if (_clientSettings != null)
                 {
-                    // NotConfigured leaves the locally stored preference untouched, so only an
-                    // explicit controller policy overrides it.
-                    if (_clientSettings.SamlAutoSignIn != Toggle.NotConfigured)
+                    // Show (not set by the controller) leaves the locally stored preference
+                    // untouched, so only an explicit controller policy overrides it.
+                    if (_clientSettings.SamlAutoSignIn != Toggle.Show)
                     {
                         _statusProvider.SetAutoSaml(_clientSettings.SamlAutoSignIn == Toggle.Enabled);
                     }
 
-                    if (_clientSettings.AutoStart != Toggle.NotConfigured)
+                    if (_clientSettings.AutoStart != Toggle.Show)
                     {
                         _statusProvider.SetAutoStart(_clientSettings.AutoStart == Toggle.Enabled);
                     }
@@ -400,7 +401,7 @@ namespace Shared.Client.Logic.Components.Session
             ClientSettings = clientSettings;
             _settingsManager.UiControllerSettings = UiControllerSettingsContract.FromControllerSettings(clientSettings);
 
-            // Only an explicit Disabled removes saved credentials; NotConfigured or missing
+            // Only an explicit Disabled removes saved credentials; Show or missing
             // settings keep them.
             if (clientSettings?.KeepMeSignedIn == Toggle.Disabled)
             {
@@ -469,7 +470,7 @@ namespace Shared.Client.Logic.Components.Session
             ProcessVpnDriver(currentTime);
             // Sites are synchronized every cycle; the flag only tells SitesLogic whether the set
             // itself changed.
-            bool sitesChanged = _siteStatusProvider.GetSitesOnChange(out Sites sites);
+            bool sitesChanged = _siteStatusProvider.GetSitesOnChange(out Sites.Types.Sites sites);
             _sitesLogic.SynchronizeSites(sites, sitesChanged, currentTime);
             _clientAppLogic.Process();
             UpdateAvailableSites();
@@ -532,7 +533,7 @@ namespace Shared.Client.Logic.Components.Session
                 ClearLoginSettings();
                 _platformTools.ClearCookies();
                 _statusProvider.AppSettings.Setup.ClearRememberMe();
-                if (Profile.IdentityProvider is CertificateProvider certificateProvider)
+                if (Profile.IdentityProvider is IdentityProviders.CertificateProvider certificateProvider)
                 {
                     certificateProvider.SecureCertificate.RemoveCertificatePin();
                 }

@@ -63,7 +63,7 @@ namespace Shared.Client.Logic.Components.Sites
             IsConnected = siteStatus.SiteState == SiteState.Up && (_gatewayLogic?.IsConnected ?? false);
             switch (siteStatus.SiteState)
             {
-                case SiteState.Offline:
+                case SiteState.Disconnected:
                     _gatewayLogic?.Dispose();
                     _gatewayLogic = null;
                     return;

@@ -13,6 +13,7 @@ using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Vpn;
 using Shared.Extensions;
 using Shared.Debug;
+using Site = Shared.Client.Vpn.Site;
 
 namespace Shared.Client.Logic.Components.Sites
 {
@@ -143,7 +144,7 @@ namespace Shared.Client.Logic.Components.Sites
             StartAndWaitForTasks(siteUpdateTasks);
         }
 
-        private static void StartAndWaitForTasks(List<Task> tasks, int timeout = Timeout.Infinite)
+        private static void StartAndWaitForTasks(List<Task> tasks, int timeout = System.Threading.Timeout.Infinite)
         {
             foreach (var task in tasks)
                 task.Start(TaskScheduler.Default);

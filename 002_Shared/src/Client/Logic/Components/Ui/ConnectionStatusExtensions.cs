@@ -20,7 +20,7 @@ namespace Shared.Client.Logic.Components.Ui
 
         public static bool IsDisconnected(this ConnectionStatus connectionStatus)
         {
-            return connectionStatus == ConnectionStatus.Disconnect || connectionStatus == ConnectionStatus.Disconnecting;
+            return connectionStatus == ConnectionStatus.Idle || connectionStatus == ConnectionStatus.Disconnecting;
         }
     }
 }

@@ -12,7 +12,7 @@ namespace Shared.Client.Logic.Components.Ui
         /// <summary>
         /// Raised on any state change, with no arguments.
         /// </summary>
-        event Action OnStateUpdated;
+        event System.Action OnStateUpdated;
         event OnUserInputDelegate OnUserInput;
         event OnCancelDelegate OnCancel;
 

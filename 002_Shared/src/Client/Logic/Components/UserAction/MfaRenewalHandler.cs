@@ -42,7 +42,7 @@ namespace Shared.Client.Logic.Components.UserAction
                 }
                 // Set only on the prompt path; the cached path never needs it.
                 _needNewCredentials = consumable.NeedNewCredentials;
-                OtpAction userAction = new OtpAction("mfa-renewal", consumable.Message, new RemedyProperties())
+                OtpAction userAction = new OtpAction("mfa-renewal", consumable.Message, new RemedyProperties(null, Guid.Empty), null)
                 {
                     ShowFullscreen = true,
                     Prioritized = true

@@ -250,7 +250,7 @@ namespace Shared.Client.Logic.Components.UserAction
                 {
                     try
                     {
-                        OtpRequestInformation info = new(action.RemedyProperties, "push", null, action.Timeout, mfaPush: true, fido2Result: false, sendPassword: action.SendPassword);
+                        OtpRequestInformation info = new(action.RemedyProperties, "push", null, action.Timeout, push: true, fido2: false, sendPassword: action.SendPassword);
                         ValidateOtp(info, action, ref pushTask.Canceled);
                     }
                     finally
@@ -399,7 +399,7 @@ namespace Shared.Client.Logic.Components.UserAction
 
         private void HandleOtpResult(OtpAction action)
         {
-            OtpRequestInformation info = new(action.RemedyProperties, action.Otp, action.RadiusState, action.Timeout, false, fido2Result: false, sendPassword: false);
+            OtpRequestInformation info = new(action.RemedyProperties, action.Otp, action.RadiusState, action.Timeout, false, fido2: false, sendPassword: false);
 
             try
             {

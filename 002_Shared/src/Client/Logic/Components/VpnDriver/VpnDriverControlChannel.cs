@@ -90,9 +90,9 @@ namespace Shared.Client.Logic.Components.VpnDriver
         {
             try
             {
-                ValueTask<string> readTask = _incomingMessages.Reader.ReadAsync(_cancellationTokenSource.Token);
-
-                return readTask.Result;
+                // GetResult on the task waits for the message; the ValueTask's own Result would
+                // throw while the read is still pending.
+                return _incomingMessages.Reader.ReadAsync(_cancellationTokenSource.Token).AsTask().GetAwaiter().GetResult();
             }
             catch (OperationCanceledException)
             {

@@ -21,7 +21,7 @@ public class ProviderHandlerFactory
         _externalAuthenticationHandler = externalAuthenticationHandler;
     }
 
-    public ProviderHandler CreateProviderHandler(IdentityProvider provider, AppSettings appSettings, bool isRemedy)
+    public ProviderHandler CreateProviderHandler(IdentityProvider provider, AppSettings appSettings, bool isRemedy = false)
     {
         // Each provider type calls back into its matching Create method here, so a new provider
         // type needs a new factory method rather than a type switch.

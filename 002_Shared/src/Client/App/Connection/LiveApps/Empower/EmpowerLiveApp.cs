@@ -5,6 +5,7 @@ using Shared.Base.Stream.Interfaces;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Communication.Rpc.Factory;
 using Shared.Debug;
 using StreamJsonRpc;
 
@@ -16,7 +17,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
     /// </summary>
     public class EmpowerLiveApp : IDisposable
     {
-        private readonly JsonRpc _jsonRpc;
+        private readonly StreamJsonRpc.JsonRpc _jsonRpc;
         private readonly EmpowerIncomingContractLogic _incomingContractLogic;
         private readonly EmpowerOutgoingContractLogic _outgoingContractLogic;
         private readonly StatusProvider _statusProvider;
@@ -24,7 +25,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
         public bool IsMainConnection { get; }
         public object JsonRpcService { get; }
 
-        public event Action OnDisconnect;
+        public event System.Action OnDisconnect;
 
         public EmpowerLiveApp(
             ITextMessageCommunication communication, StatusProvider statusProvider, bool isMainConnection, bool isWeb)
@@ -38,14 +39,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
             // service, told whether they are main.
             JsonRpcService = new EmpowerRpcService(statusProvider, _incomingContractLogic, isMainConnection, isWeb);
 
-            var empowerRpcStream = communication.AsStream("EmpowerRpc");
-            var empowerRpcMessageHandler = new NewLineDelimitedMessageHandler(
-                empowerRpcStream, empowerRpcStream, new JsonMessageFormatter());
-
-            _jsonRpc = new JsonRpc(empowerRpcMessageHandler, JsonRpcService)
-            {
-                TraceSource = LogTraceSourceCreator.CreateDefaultTraceSource("Empower")
-            };
+            _jsonRpc = JsonRpcFactory.CreateJsonRpc(communication, "EmpowerRpc", JsonRpcService);
 
             // Subscribed before Start, so a disconnect during listening is always reported.
             _jsonRpc.Disconnected += JsonRpcOnDisconnected;

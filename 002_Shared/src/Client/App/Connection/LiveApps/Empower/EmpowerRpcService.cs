@@ -611,7 +611,8 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
             string os,
             string deviceId,
             BrowserInformation browser,
-            string host
+            string host,
+            string version = null
             )
         {
             // Browser and host are left out of this log line, although they are still passed in
@@ -624,7 +625,8 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
                 Os = os,
                 DeviceId = deviceId,
                 Browser = browser,
-                Host = host
+                Host = host,
+                Version = version
             }));
         }
         /// <summary>
@@ -656,9 +658,9 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
             }
 
             Log.Warn("Web Client attempted an API that is not allowed.");
-            // The exception is thrown on the RPC server side, so StreamJsonRpc reports it to the
-            // remote caller as an error response with code -10 rather than as a result object.
-            throw new RemoteInvocationException("Not allowed", -10, (Exception)null);
+            // LocalRpcException is the exception StreamJsonRpc reports to the remote caller as an
+            // error response with its own code, here -10, rather than as a result object.
+            throw new LocalRpcException("Not allowed") { ErrorCode = -10 };
         }
 
         private void OnlyAllowMainConnection()
@@ -675,7 +677,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
             Log.Warn("API requires main connection");
             // This uses the same -10 code as the web refusal, so a caller cannot tell the two
             // refusals apart by code, only by message.
-            throw new RemoteInvocationException("API can only be called from main connection", -10, (Exception)null);
+            throw new LocalRpcException("API can only be called from main connection") { ErrorCode = -10 };
         }
     }
 }

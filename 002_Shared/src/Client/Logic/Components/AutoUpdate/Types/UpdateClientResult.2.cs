@@ -1,4 +1,3 @@
-using Shared.Client.Logic.Components.ActionHandling;
 using Shared.Client.Logic.Components.Ui.Types;
 
 namespace Shared.Client.Logic.Components.AutoUpdate.Types

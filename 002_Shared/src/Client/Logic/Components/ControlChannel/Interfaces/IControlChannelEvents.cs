@@ -7,7 +7,8 @@ namespace Shared.Client.Logic.Components.ControlChannel.Interfaces
     {
         General,
         ApiIncompatible,
-        InternalServerError
+        InternalServerError,
+        DeviceUnknown
     }
 
     /// <summary>

@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Controller.Interfaces;
-using Shared.Client.Logic.Components.UserAction.ProviderActions.Otp;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
@@ -14,7 +13,6 @@ using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
-using Shared.Data;
 using Shared.Debug;
 
 namespace Shared.Client.Logic.Components.Login.Handler

@@ -1,4 +1,3 @@
-using Shared.Client.Logic.Components.UserAction.ProviderActions.Otp;
 using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
@@ -6,7 +5,6 @@ using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Tokens;
-using Shared.Data;
 using Shared.Debug;
 using Shared.Utility.Json;
 using Shared.Client.App;

@@ -2,7 +2,6 @@ using System;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Exceptions;
 using Shared.Client.Logic.Components.Login.Tasks;
-using Shared.Client.Logic.Components.ProvisioningMessage;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;

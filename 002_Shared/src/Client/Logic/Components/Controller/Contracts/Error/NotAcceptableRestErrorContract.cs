@@ -1,5 +1,5 @@
 using System.Runtime.Serialization;
-using Shared.Utility;
+using Json = Shared.Utility.Json;
 
 namespace Shared.Client.Logic.Components.Controller.Contracts.Error
 {

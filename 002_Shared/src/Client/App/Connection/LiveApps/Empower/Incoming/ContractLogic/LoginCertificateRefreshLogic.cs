@@ -15,10 +15,9 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic
 
         protected override void SetLoginActionData(CertificateLoginAction action, LoginCertificateContract contract)
         {
-            // The flag must be set before the submit so the action treats the submit as a refresh.
+            // The base class submits once this flag is set, so the action treats the submit as a
+            // refresh.
             action.Refresh = true;
-            // Submits here directly, so no contract data is applied to the action.
-            action.Submit();
         }
     }
 }

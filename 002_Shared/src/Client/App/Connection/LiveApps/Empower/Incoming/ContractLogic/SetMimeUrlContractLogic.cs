@@ -25,7 +25,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic
             {
                 // Profile creation is started first, so the view is submitted while it runs and
                 // the result is awaited afterwards.
-                var profileTask = statusProvider.SetupLogic.CreateProfile(contract.Url, contract.AutoLogin).GetAwaiter();
+                var profileTask = statusProvider.SetupLogic.CreateProfile(contract.Url, contract.AutoLogin);
                 (viewAction as ILoginAction)?.SubmitWithLinks(true, false);
                 // Blocks until the profile exists; errors thrown while creating it surface here
                 // and are caught below.

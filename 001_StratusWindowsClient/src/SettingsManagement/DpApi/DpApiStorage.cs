@@ -2,15 +2,15 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using Optional;
-using Shared.Utility;
+using Json = Shared.Utility.Json;
 
-namespace Stratus.WindowsClient.SettingsManagement.ProfileStorage
+namespace Stratus.WindowsClient.SettingsManagement.DpApi
 {
     /// <summary>
-    /// Keeps the profile list as DPAPI-encrypted JSON in one file. Only the same Windows user can
+    /// Keeps a string map as DPAPI-encrypted JSON in one file. Only the same Windows user can
     /// decrypt it.
     /// </summary>
-    public class ProfileManager
+    public class DpApiStorage<T> where T : IDpApiDictionary, new()
     {
         private readonly string _dataPath;
         /// <summary>
@@ -19,14 +19,14 @@ namespace Stratus.WindowsClient.SettingsManagement.ProfileStorage
         /// </summary>
         private const string StorageEntropy = "STORAGE_ENTROPY_PLACEHOLDER";
 
-        public ProfileManager(string filePath)
+        public DpApiStorage(string filePath)
         {
             _dataPath = filePath;
         }
 
         /// <summary>
         /// Creates an empty file when none exists. ReadProtectedData treats a zero-length file as
-        /// having no profiles.
+        /// holding no entries.
         /// </summary>
         private void CreatePathIfNotExists()
         {
@@ -55,14 +55,14 @@ namespace Stratus.WindowsClient.SettingsManagement.ProfileStorage
             return File.Exists(_dataPath);
         }
 
-        public bool StoreProtectedData(ProfilesDataContract profilesDataContract)
+        public bool StoreProtectedData(T dataContract)
         {
             // This method does not create the file. CanWrite must have created it first, otherwise
             // it returns false and nothing is stored.
             if (!File.Exists(_dataPath))
                 return false;
 
-            var data = Json.Serializer.ToJson(profilesDataContract);
+            var data = Json.Serializer.ToJson(dataContract);
             var clearTextBytes = Encoding.UTF8.GetBytes(data);
             var entropyBytes = Encoding.UTF8.GetBytes(StorageEntropy);
 
@@ -78,17 +78,17 @@ namespace Stratus.WindowsClient.SettingsManagement.ProfileStorage
             }
         }
 
-        public Option<ProfilesDataContract> ReadProtectedData()
+        public Option<T> ReadProtectedData()
         {
             if (!File.Exists(_dataPath))
-                return Option.None<ProfilesDataContract>();
+                return Option.None<T>();
 
             using (var inFile = File.Open(_dataPath, FileMode.Open))
             {
                 // Check if we have data
                 if (inFile.Length == 0L)
                 {
-                    return Option.None<ProfilesDataContract>();
+                    return Option.None<T>();
                 }
 
                 using (var ms = new MemoryStream())
@@ -114,9 +114,9 @@ namespace Stratus.WindowsClient.SettingsManagement.ProfileStorage
                     // Transform byte[] to string
                     var data = Encoding.UTF8.GetString(clearBytes);
 
-                    var profilesDataContract = Json.Serializer.ToObject<ProfilesDataContract>(data);
+                    var dataContract = Json.Serializer.ToObject<T>(data);
 
-                    return Option.Some(profilesDataContract);
+                    return Option.Some(dataContract);
                 }
             }
         }

@@ -1,0 +1,9 @@
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts
+{
+    /// <summary>
+    /// A request without data.
+    /// </summary>
+    public class EmptyContract
+    {
+    }
+}
