@@ -65,9 +65,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View
             var error = Text(viewAction?.GetErrorMessage());
             var contract = new LoginViewContract
             {
-                LogoutMessage = Text((viewAction as IAction)?.LogoutErrorMessage),
-                Authenticating = (viewAction as ILoginAction)?.Authenticating ?? false,
-                ErrorMessage = error
+                LogoutMessage = Text((viewAction as IAction)?.LogoutErrorMessage)
             };
 
             if (viewAction is AuthenticationLoginAction authentication)
@@ -97,13 +95,11 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View
                     contract.Provider = external.Provider;
                     contract.ExternalProcessing = external.LoginInProgress;
                     contract.ExternalErrorMessage = error;
-                    contract.ErrorMessage = null;
                     break;
                 case SamlLoginAction saml:
                     contract.Type = "saml";
                     contract.ExternalProcessing = saml.LoginInProgress;
                     contract.ExternalErrorMessage = error;
-                    contract.ErrorMessage = null;
                     break;
                 case OnBoardingOtpAction otp:
                     contract.Type = otp.FIDO2 ? (otp.FIDO2PinRequired ? "mfaFido2Pin" : "mfaFido2") : otp.Push ? "mfaPush" : "mfaCode";
@@ -126,8 +122,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View
                 OtpBarcode = otp.Barcode,
                 OtpSecret = otp.Secret,
                 OtpAuthUrl = otp.OtpAuthUrl,
-                InputType = otp.InputType,
-                ExtraErrorMessage = Text(otp.ExtraErrorMessage)
+                InputType = otp.InputType
             };
         }
 

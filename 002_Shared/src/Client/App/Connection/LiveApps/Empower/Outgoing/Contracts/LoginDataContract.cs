@@ -53,19 +53,6 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts
 
         [DataMember(Name = "provider", EmitDefaultValue = false)]
         public string Provider;
-
-        /// <summary>
-        /// The error of a login that is not external; an external login's error goes to
-        /// externalErrorMessage.
-        /// </summary>
-        [DataMember(Name = "errorMessage", EmitDefaultValue = false)]
-        public string ErrorMessage;
-
-        /// <summary>
-        /// True while the submitted login is processed.
-        /// </summary>
-        [DataMember(Name = "authenticating", EmitDefaultValue = false)]
-        public bool Authenticating;
     }
     
     /// <summary>
@@ -135,8 +122,5 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts
 
         [DataMember(Name = "inputType", EmitDefaultValue = false)]
         public string InputType;
-
-        [DataMember(Name = "extraErrorMessage", EmitDefaultValue = false)]
-        public string ExtraErrorMessage;
     }
 }
