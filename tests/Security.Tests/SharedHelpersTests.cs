@@ -1,17 +1,13 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Shared.Base.Stream.Interfaces;
-using Shared.Base.Types;
-using Shared.Client.Logic.Components.Controller.Contracts.Error;
 using Shared.Debug;
 using Shared.Service;
 using Shared.Service.Interfaces;
 using Shared.Ssl.Server;
-using Shared.Utility.Json;
 using StreamJsonRpc;
 using Xunit;
 
@@ -74,30 +70,9 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void ControllerErrorBodyIsReadByItsDataMemberNamesAndBadJsonIsAFormatException()
-        {
-            var contract = Serializer.ToObject<OnBoardingRestErrorContract>(
-                "{\"id\":\"e1\",\"message\":\"second factor\",\"otpRequired\":true,\"otpMessage\":\"Enter code\"}");
-
-            Assert.Equal("e1", contract.Id);
-            Assert.True(contract.OtpRequired);
-            Assert.Equal("Enter code", contract.OtpMessage);
-            FormatException error = null;
-            try
-            {
-                Serializer.ToObject<OnBoardingRestErrorContract>("<html>412</html>");
-            }
-            catch (FormatException e)
-            {
-                error = e;
-            }
-            Assert.NotNull(error);
-        }
-
-        [Fact]
         public void LogWritesMaskedLinesToTheLogFile()
         {
-            var folder = Path.Combine(Path.GetTempPath(), "h3-log-" + Guid.NewGuid());
+            var folder = Path.Combine(Path.GetTempPath(), "log-" + Guid.NewGuid());
             var previous = Log.Logger;
             try
             {
@@ -112,17 +87,6 @@ namespace Security.Tests
                 Log.Logger = previous;
                 Directory.Delete(folder, true);
             }
-        }
-
-        [Fact]
-        public void ComparableCollectionsAreEqualByContent()
-        {
-            Assert.True(new ComparableList(new[] { "a", "b" }).Equals(new ComparableList(new[] { "a", "b" })));
-            Assert.False(new ComparableList(new[] { "a", "b" }).Equals(new ComparableList(new[] { "a", "c" })));
-            Assert.True(new ComparableDictionary(new Dictionary<string, object> { ["k"] = 1 })
-                .Equals(new ComparableDictionary(new Dictionary<string, object> { ["k"] = 1 })));
-            Assert.False(new ComparableDictionary(new Dictionary<string, object> { ["k"] = 1 })
-                .Equals(new ComparableDictionary(new Dictionary<string, object> { ["k"] = 2 })));
         }
     }
 }

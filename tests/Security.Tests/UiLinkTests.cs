@@ -51,19 +51,6 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void ReadyBringsTheModelBack()
-        {
-            var ui = _listener.Connect();
-
-            ui.Call("ready");
-
-            var model = ui.Next(message => (string)message["method"] == "setModel")["params"];
-            Assert.Equal("setup", (string)model["view"]);
-            Assert.False((bool)model["viewData"]["setup"]["isCreated"]);
-            Assert.Equal("Lite", (string)model["appSettings"]["clientType"]);
-        }
-
-        [Fact]
         public void ValidateUrlWithABadUrlAnswersTheError()
         {
             var error = _listener.Connect().Call("validateUrl", "https://host:no-port")["error"];
@@ -103,18 +90,6 @@ namespace Security.Tests
             Assert.Null(main.Call("setDisplayName", "Laptop")["error"]);
         }
 
-        [Fact]
-        public void LosingTheMainConnectionEndsTheRun()
-        {
-            var main = _listener.Connect();
-            _listener.Connect();
-            main.Call("ready");
-
-            main.Dispose();
-
-            Assert.True(_run.Wait(TimeSpan.FromSeconds(10)));
-        }
-
         private class Listener : IServiceListenerFactory, IServiceListener
         {
             private readonly LiveAppHandler _handler;
@@ -145,7 +120,7 @@ namespace Security.Tests
             public void Dispose(bool killConnections) => _clients.ForEach(client => client.Dispose());
         }
 
-        private class UiClient : IDisposable
+        internal class UiClient : IDisposable
         {
             private readonly Stream _stream;
             private readonly StreamReader _reader;
@@ -223,7 +198,7 @@ namespace Security.Tests
             public void Dispose() => _stream.Dispose();
         }
 
-        private class Settings : ISettingsManager
+        internal class Settings : ISettingsManager
         {
             public TimeoutSettings TimeoutSettings { get; } = TimeoutSettings.DefaultTimeouts;
             public Uri ControllerUrl { get; set; }
@@ -237,7 +212,7 @@ namespace Security.Tests
             public void Wipe() { }
         }
 
-        private class Storage : ISecureStorage
+        internal class Storage : ISecureStorage
         {
             private readonly Dictionary<string, string> _values = new Dictionary<string, string>();
             public event Action OnReload;

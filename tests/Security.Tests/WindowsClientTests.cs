@@ -1,9 +1,15 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Win32;
+using Shared.Client.App;
+using Shared.Client.App.Configuration;
+using Shared.Client.Logic.Components.AutoUpdate;
+using Shared.Client.Logic.Factory;
 using Shared.Client.Tokens;
 using Shared.Proxy;
 using Shared.Debug;
@@ -11,6 +17,7 @@ using Stratus.WindowsClient.Options;
 using Stratus.WindowsClient.Proxy;
 using Stratus.WindowsClient.SettingsManagement;
 using Stratus.WindowsClient.Utility;
+using Windows.Shared.Pipe;
 using Windows.Shared.SettingsManagement;
 using WindowsShared.CommandLine;
 using Xunit;
@@ -23,6 +30,31 @@ namespace Security.Tests
         {
             return WindowsCommandLineParser.Parse<ProxyOptions, UtilityOptions>(args, TextWriter.Null)
                 .MapResultWithFirstIfNoVerb((ProxyOptions options) => options.LogToConsole ? 2 : 1, (UtilityOptions options) => options.Rdp != null ? 3 : 4, _ => -1);
+        }
+
+        [Fact]
+        public void UiPipeAnswersReadyWithTheModelAndLosingTheMainConnectionEndsTheRun()
+        {
+            // As ProxyApplication.RunLogic joins them: the UI pipe listener, App and the proxy logic.
+            var factory = LogicFactory.Proxy(new AppConfiguration(new UiLinkTests.Settings(), new UiLinkTests.Storage()), null, new NullVersionUpdateLogic());
+            var pipeName = "evsatix.ui.test" + Guid.NewGuid().ToString("N");
+            using (var app = new App(factory, new PipeServiceListenerFactory(pipeName, true, factory.EmpowerLiveAppFactory)))
+            {
+                var run = Task.Run(app.RunUntilExit);
+                var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut);
+                pipe.Connect(10000);
+                var ui = new UiLinkTests.UiClient(pipe);
+
+                ui.Call("ready");
+
+                var model = ui.Next(message => (string)message["method"] == "setModel")["params"];
+                Assert.Equal("setup", (string)model["view"]);
+                Assert.False((bool)model["viewData"]["setup"]["isCreated"]);
+                Assert.Equal("Lite", (string)model["appSettings"]["clientType"]);
+
+                ui.Dispose();
+                Assert.True(run.Wait(TimeSpan.FromSeconds(10)));
+            }
         }
 
         [Fact]
