@@ -11,7 +11,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
-using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Contracts;
@@ -26,7 +25,9 @@ using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
 using Shared.Client.Url;
+using Shared.Communication.Rpc.Fetcher.Factory;
 using Shared.Http.Exceptions;
+using Shared.Ssl.Exceptions;
 using Shared.Utility;
 using Xunit;
 using CaProvider = Shared.Client.Logic.Provider.CertificateProvider;
@@ -96,7 +97,7 @@ namespace Security.Tests
             + "Sk8IUA9nN4tKXTVRFydRo1px0k8tUDElMCMGCSqGSIb3DQEJFTEWBBTaOIl/fitzbwLsxbXMdSIjlibl8zAxMCEwCQYFKw4DAhoF"
             + "AAQULEB/xqYCgek6uy3lnOvI/mVgmLgECIn02If/+idhAgIIAA==";
 
-        private static readonly string CaFingerprint =
+        internal static readonly string CaFingerprint =
             string.Concat(SHA256.Create().ComputeHash(Convert.FromBase64String(CaDer)).Select(b => b.ToString("x2")));
 
         private static readonly string Providers = "{\"data\":[{\"name\":\"local\",\"type\":\"localdatabase\"}]}";
@@ -124,40 +125,11 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void InitializeControllerTakesTheFetchedCaWhenTheFingerprintMatches()
-        {
-            using (var controller = new TestController(StandardAnswers()))
-            {
-                var loginApi = CreateLoginApi(new MemoryStorage(), out _);
-
-                loginApi.InitializeController(controller.Url, CaFingerprint, "local", out var provider, out var newCertificate);
-
-                Assert.Equal(CaDer, newCertificate);
-                Assert.Equal("local", Assert.IsType<CredentialProvider>(provider).Name);
-                Assert.True(loginApi.IsControllerInitialized());
-            }
-        }
-
-        [Fact]
-        public void InitializeControllerRefusesACaWhoseFingerprintDiffers()
-        {
-            using (var controller = new TestController(StandardAnswers()))
-            {
-                var loginApi = CreateLoginApi(new MemoryStorage(), out _);
-
-                var e = Assert.Throws<ErrorMessageException>(() =>
-                    loginApi.InitializeController(controller.Url, new string('0', 64), "local", out _, out _));
-
-                Assert.Equal(DisplayMessages.InvalidCertificateError, e.Message);
-            }
-        }
-
-        [Fact]
         public void ServerCertificateNotIssuedByTheStoredCaIsRefused()
         {
             using (var controller = new TestController(StandardAnswers()))
             {
-                var storage = new MemoryStorage();
+                var storage = new UiLinkTests.Storage();
                 storage.StoreCaCertificate("127.0.0.1", OtherCaDer);
                 var loginApi = CreateLoginApi(storage, out _);
 
@@ -166,6 +138,17 @@ namespace Security.Tests
 
                 Assert.Equal(DisplayMessages.InvalidCertificateError, e.Message);
                 Assert.False(loginApi.IsControllerInitialized());
+            }
+        }
+
+        [Fact]
+        public void EveryRequestChecksTheServerCertificateAgainstTheCa()
+        {
+            using (var controller = new TestController(StandardAnswers()))
+            {
+                var fetcher = new MultiFetcherEndpoint(10).GetFetcher(controller.Url, null, OtherCaDer, null);
+
+                Assert.Throws<CertificateInvalidException>(() => fetcher.Fetch<CertificateContract, object>(ControllerFetcher.CaCertificatePath, null, new object[0]));
             }
         }
 
@@ -182,7 +165,7 @@ namespace Security.Tests
                                                       "\"entitlementToken\":\"" + entitlementToken + "\"}]}");
             using (var controller = new TestController(answers))
             {
-                var storage = new MemoryStorage();
+                var storage = new UiLinkTests.Storage();
                 // A VPN certificate already stored, so the login needs no key generation.
                 storage.StoreClientCertificate(ControllerCertificate.CreateCertificateStorageName(controller.Url, "CN=ann"), "stored");
                 var loginApi = CreateLoginApi(storage, out var tokens);
@@ -207,7 +190,7 @@ namespace Security.Tests
             var answers = StandardAnswers();
             using (var controller = new TestController(answers))
             {
-                var loginApi = CreateLoginApi(new MemoryStorage(), out _);
+                var loginApi = CreateLoginApi(new UiLinkTests.Storage(), out _);
                 loginApi.InitializeController(controller.Url, CaFingerprint, "local", out _, out _);
                 var loginData = new LoginData { IdentityProvider = new CredentialProvider("local", false, new Credentials("ann", "secret")) };
 
@@ -253,7 +236,7 @@ namespace Security.Tests
             }
         }
 
-        private static Dictionary<string, (int, string)> StandardAnswers()
+        internal static Dictionary<string, (int, string)> StandardAnswers()
         {
             return new Dictionary<string, (int, string)>
             {
@@ -278,7 +261,7 @@ namespace Security.Tests
             return Base64UrlEncoder.Encode(header) + "." + Base64UrlEncoder.Encode(bytes) + ".c2lnbmF0dXJl";
         }
 
-        private static ControllerLoginApi CreateLoginApi(MemoryStorage storage, out TokenProvider tokens)
+        private static ControllerLoginApi CreateLoginApi(UiLinkTests.Storage storage, out TokenProvider tokens)
         {
             tokens = new TokenProvider();
             var certificates = new CaProvider(storage, tokens);
@@ -291,7 +274,7 @@ namespace Security.Tests
         /// HTTPS on 127.0.0.1 with the test server certificate; answers "METHOD /path" from the
         /// table (404 otherwise) and records each request.
         /// </summary>
-        private sealed class TestController : IDisposable
+        internal sealed class TestController : IDisposable
         {
             private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
             private readonly Dictionary<string, (int, string)> _answers;
@@ -386,34 +369,6 @@ namespace Security.Tests
             public void StartDeviceClaimsUpdate(List<OnDemandClaimContract> onDemandClaims, List<DeviceScriptChecksumContract> deviceScriptChecksums,
                 Func<IEnumerable<string>, List<DeviceScriptFileContract>> downloadFunction) { }
             public void CleanUp() { }
-        }
-
-        private sealed class MemoryStorage : ISecureStorage
-        {
-            private readonly Dictionary<string, string> _values = new Dictionary<string, string>();
-            public event Action OnReload;
-            public void StoreCredentials(Credentials credentials, string profileId) { }
-            public Credentials FetchCredentials(string profileId) => null;
-            public void RemoveCredentials(string profileId) { }
-            public string FetchOidcRefreshToken(string id) => null;
-            public void StoreOidcRefreshToken(string id, string data) { }
-            public void RemoveOidcRefreshToken(string id) { }
-            public void StoreOnBoardingCookie(string key, string value) => _values["cookie " + key] = value;
-            public string FetchOnBoardingCookie(string key) => Get("cookie " + key);
-            public void StoreCaCertificate(string hostname, string certificate) => _values["ca " + hostname] = certificate;
-            public string FetchCaCertificate(string hostname) => Get("ca " + hostname);
-            public void StoreNextCaCertificate(string hostname, string certificate) => _values["next " + hostname] = certificate;
-            public string FetchNextCaCertificate(string hostname) => Get("next " + hostname);
-            public void MigrateNextCaCertificate(string hostname, string previousPrefix, string nextPrefix) { }
-            public void StoreClientCertificate(string name, string pkcs12) => _values["vpn " + name] = pkcs12;
-            public string FetchClientCertificate(string name) => Get("vpn " + name);
-            public void RemoveClientCertificate(string name) => _values.Remove("vpn " + name);
-            public List<string> FetchProfileIds() => new List<string>();
-            public void StoreProfile(string id, string data) { }
-            public string LoadProfile(string id) => null;
-            public void RemoveProfile(string id) { }
-            public void Wipe() => _values.Clear();
-            private string Get(string key) => _values.TryGetValue(key, out var value) ? value : null;
         }
     }
 }

@@ -241,5 +241,47 @@ namespace Security.Tests
             public void RemoveProfile(string id) => _values.Remove("profile " + id);
             public void Wipe() => _values.Clear();
         }
+
+        [Fact]
+        public void SetMimeUrlStoresTheProfileOfAControllerWhoseCaMatchesTheUrl()
+        {
+            using (StartController(null, out var setupUrl))
+            {
+                var ui = _listener.Connect();
+                ui.Call("ready");
+                Assert.True((bool)ui.Call("validateUrl", setupUrl)["result"]);
+
+                var profile = ui.Call("setMimeUrl", setupUrl, false)["result"];
+
+                Assert.Equal("127.0.0.1-local", (string)profile["name"]);
+                ui.Next(message => (string)message["method"] == "setModel" && (string)message["params"]["appSettings"]["selectedProfile"] == (string)profile["id"]);
+                Assert.Equal("127.0.0.1-local", (string)ui.Call("validateUrl", setupUrl)["result"]["name"]);
+            }
+        }
+
+        [Fact]
+        public void SetMimeUrlWithAnotherCaFingerprintAnswersTheErrorAndStoresNothing()
+        {
+            using (StartController(new string('0', 64), out var setupUrl))
+            {
+                var ui = _listener.Connect();
+                ui.Call("ready");
+
+                var error = ui.Call("setMimeUrl", setupUrl, false)["error"];
+
+                Assert.Equal(EmpowerJsonRpcReturnCodes.CustomMessageErrorCode, (int)error["code"]);
+                Assert.Equal(DisplayMessages.InvalidCertificateError, (string)error["message"]);
+                Assert.True((bool)ui.Call("validateUrl", setupUrl)["result"]);
+            }
+        }
+
+        // ControllerTests' TLS test controller (its test PKI) and a setup URL for it with identity provider "local".
+        private static IDisposable StartController(string caFingerprint, out string setupUrl)
+        {
+            var controller = new ControllerTests.TestController(ControllerTests.StandardAnswers());
+            var config = Shared.Utility.Base64UrlEncoder.Encode("{\"caFingerprint\":\"" + (caFingerprint ?? ControllerTests.CaFingerprint) + "\",\"identityProviderName\":\"local\"}");
+            setupUrl = "evsatix://" + controller.Url.Url.Authority + "/" + config;
+            return controller;
+        }
     }
 }

@@ -13,7 +13,7 @@ namespace Shared.Debug
 
         public CompositeLogger(params ILogTarget[] targets)
         {
-            _targets = (targets ?? new ILogTarget[0]).Where(target => target != null).ToArray();
+            _targets = targets.Where(target => target != null).ToArray();
         }
 
         public void Log(DateTime time, LogLevel level, string output)

@@ -9,7 +9,6 @@ namespace Shared.Debug
     public class ConsoleLog : ILogTarget
     {
         private readonly bool _printTime;
-        private readonly object _lock = new object();
 
         public ConsoleLog(bool printTime)
         {
@@ -18,10 +17,7 @@ namespace Shared.Debug
 
         public void Log(DateTime time, LogLevel level, string output)
         {
-            lock (_lock)
-            {
-                Console.WriteLine(_printTime ? $"{time:yyyy-MM-dd HH:mm:ss.fff} {output}" : output);
-            }
+            Console.WriteLine(_printTime ? $"{time:yyyy-MM-dd HH:mm:ss.fff} {output}" : output);
         }
     }
 }

@@ -18,10 +18,6 @@ namespace Shared.Extensions
         /// </summary>
         public static bool ContentEquals(this IEnumerable<string> items, IEnumerable<string> other)
         {
-            if (items == null || other == null)
-            {
-                return items == null && other == null;
-            }
             return items.SequenceEqual(other);
         }
 
@@ -30,10 +26,6 @@ namespace Shared.Extensions
         /// </summary>
         public static bool ContentEquals(this Dictionary<string, object> items, Dictionary<string, object> other)
         {
-            if (items == null || other == null)
-            {
-                return items == null && other == null;
-            }
             return items.Count == other.Count &&
                    items.All(pair => other.TryGetValue(pair.Key, out var value) && Equals(pair.Value, value));
         }

@@ -8,7 +8,6 @@ using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
-using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Tokens;
 using Shared.Debug;
 using Shared.Service.Configurator;

@@ -44,9 +44,9 @@ namespace Shared.Vpn
 			Name = name;
 			Ip4 = ip4;
 			Ip6 = ip6;
-			Routes = routes ?? new List<string>();
-			Gateways = gateways ?? new List<VpnGateway>();
-			ExcludedRoutes = excludedRoutes ?? new List<string>();
+			Routes = routes;
+			Gateways = gateways;
+			ExcludedRoutes = excludedRoutes;
 			SpaConfigWithMode = spaConfigWithMode;
 			EntitlementBasedRouting = entitlementBasedRouting;
 		}

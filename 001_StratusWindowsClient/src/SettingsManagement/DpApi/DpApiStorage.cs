@@ -2,6 +2,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using Optional;
+using Shared.Utility;
 using Json = Shared.Utility.Json;
 
 namespace Stratus.WindowsClient.SettingsManagement.DpApi

@@ -36,7 +36,7 @@ namespace WindowsShared.CommandLine
     /// </summary>
     public class WindowsParser<T>
     {
-        private static readonly string[] BuiltInVerbs = { "help", "version", "--help", "--version" };
+        private static readonly string[] BuiltInVerbs = { "--help", "--version" };
 
         private readonly Func<IEnumerable<string>, ParserResult<T>> _parse;
         private readonly List<string> _args;

@@ -3,12 +3,10 @@ using System.Collections.Generic;
 namespace Shared.Client.Resources
 {
     /// <summary>
-    /// Texts by key per language. English is the only language shipped and the fallback for every other.
+    /// The texts by key. English is the only language shipped.
     /// </summary>
     public static class I18NHelper
     {
-        private const string DefaultLanguage = "en";
-
         private static readonly Dictionary<string, string> English = new Dictionary<string, string>
         {
             ["AdditionalAuthenticationFailed"] = "Additional authentication failed.",
@@ -44,7 +42,7 @@ namespace Shared.Client.Resources
             ["OnBoardingLoginFailed"] = "Sign-in during enrolment failed.",
             ["PleaseContactYourAdministrator"] = "Please contact your administrator.",
             ["ProcessFailedToStart"] = "The program could not be started.",
-            ["RadiusReEnter"] = "Enter the next code.",
+            ["RadiusReEnter"] = "Please enter the code again.",
             ["SamlFailed"] = "Sign-in with the identity provider failed.",
             ["UnsupportedUrl"] = "This URL is not supported.",
             ["Exception.ConnectionFail"] = "The connection failed.",
@@ -52,29 +50,19 @@ namespace Shared.Client.Resources
             ["Warning.SignOutAfterIdle"] = "You were signed out after a period of inactivity.",
         };
 
-        private static readonly Dictionary<string, Dictionary<string, string>> Languages =
-            new Dictionary<string, Dictionary<string, string>> { [DefaultLanguage] = English };
-
-        private static volatile string _language = DefaultLanguage;
-
         /// <summary>
-        /// Takes the language part of a locale such as "de-CH" or "de_CH".
+        /// Only English ships, so every locale reads the English texts.
         /// </summary>
         public static void SetLanguageFromLocale(string locale)
         {
-            _language = string.IsNullOrEmpty(locale) ? DefaultLanguage : locale.Split('-', '_')[0].ToLowerInvariant();
         }
 
         /// <summary>
-        /// The text of the key in the current language, else in English, else the key itself.
+        /// The text of the key, else the key itself.
         /// </summary>
         public static string Localize(string key)
         {
-            if (Languages.TryGetValue(_language, out var texts) && texts.TryGetValue(key, out var text))
-            {
-                return text;
-            }
-            return English.TryGetValue(key, out text) ? text : key;
+            return English.TryGetValue(key, out var text) ? text : key;
         }
     }
 }

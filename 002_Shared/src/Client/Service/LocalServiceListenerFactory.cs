@@ -1,4 +1,5 @@
 using Shared.Base.Stream;
+using Shared.Base.Stream.Interfaces;
 using Shared.Client.App.Connection;
 using Shared.Client.Logic.Factory;
 using Shared.Ssl.Server;
@@ -24,33 +25,41 @@ namespace Shared.Client.Service
 
         public IServiceListener CreateServiceListener()
         {
-            return new LocalServiceListener(_port, new LiveAppHandler(_empowerLiveAppFactory, _quitOnConnectionLost));
+            // The socket listener keeps accepting; losing the main UI is handled by the live app
+            // handler.
+            return new LocalServiceListener(new TcpSocketListener(_port, "LocalServiceListener", false),
+                new LiveAppHandler(_empowerLiveAppFactory, _quitOnConnectionLost));
+        }
+    }
+
+    /// <summary>
+    /// Hands each connection a local server accepts to the live app handler, one text line per
+    /// message.
+    /// </summary>
+    public class LocalServiceListener : IServiceListener
+    {
+        private readonly ICommunicationServer _server;
+        private readonly LiveAppHandler _liveAppHandler;
+
+        public LocalServiceListener(ICommunicationServer server, LiveAppHandler liveAppHandler)
+        {
+            _server = server;
+            _liveAppHandler = liveAppHandler;
+            _server.OnConnectionOpen += communication =>
+                _liveAppHandler.CreateLiveApp(new TextLineStreamToMessageCommunication(communication));
         }
 
-        private class LocalServiceListener : IServiceListener
+        public void Start() => _server.Start();
+
+        /// <summary>
+        /// Stops accepting; the connections that are open stay.
+        /// </summary>
+        public void Dispose() => Dispose(false);
+
+        public void Dispose(bool killConnections)
         {
-            private readonly TcpSocketListener _socketListener;
-            private readonly LiveAppHandler _liveAppHandler;
-
-            public LocalServiceListener(int port, LiveAppHandler liveAppHandler)
-            {
-                _liveAppHandler = liveAppHandler;
-                // The socket listener keeps accepting; losing the main UI is handled by the live app
-                // handler.
-                _socketListener = new TcpSocketListener(port, "LocalServiceListener", false);
-                _socketListener.OnConnectionOpen += communication =>
-                    _liveAppHandler.CreateLiveApp(new TextLineStreamToMessageCommunication(communication));
-            }
-
-            public void Start() => _socketListener.Start();
-
-            public void Dispose() => Dispose(false);
-
-            public void Dispose(bool killConnections)
-            {
-                _socketListener.Dispose();
-                _liveAppHandler.Dispose(killConnections);
-            }
+            _server.Dispose();
+            _liveAppHandler.Dispose(killConnections);
         }
     }
 }

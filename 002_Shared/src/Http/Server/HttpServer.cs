@@ -16,7 +16,7 @@ namespace Shared.Http.Server
     /// A small HTTP/1.1 server on the loopback interface: one request per connection, each handed
     /// to the executor. Port 0 lets the system choose the port, which Port then tells.
     /// </summary>
-    public class HttpServer : IDisposable
+    public class HttpServer
     {
         private const int ReadTimeout = 10000;
         private static readonly byte[] HeaderEnd = { 13, 10, 13, 10 };
@@ -57,8 +57,6 @@ namespace Shared.Http.Server
             _running = false;
             _listener.Stop();
         }
-
-        public void Dispose() => Stop();
 
         private void AcceptConnections()
         {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.IO.Pipes;
-using System.Threading;
 using System.Threading.Tasks;
 using Shared.Base.Stream.Interfaces;
 using Shared.Debug;
@@ -17,7 +17,9 @@ namespace Windows.Shared.Pipe
         private readonly string _pipeName;
         private readonly List<PipeAccessRule> _rules;
         private readonly string _debugName;
-        private readonly CancellationTokenSource _cancellation = new CancellationTokenSource();
+        private readonly object _lock = new object();
+        private NamedPipeServerStream _waitingStream;
+        private bool _running;
 
         public event ConnectionOpenDelegate OnConnectionOpen;
 
@@ -30,42 +32,78 @@ namespace Windows.Shared.Pipe
 
         public void Start()
         {
-            Log.Info($"{_debugName}: listening on pipe '{_pipeName}'");
-            Task.Run(AcceptLoop);
+            _running = true;
+            Log.Info($"Pipe [{_debugName}]: listening on '{_pipeName}'.");
+            Task.Run(AcceptConnections);
         }
 
+        /// <summary>
+        /// Stops accepting; the connections that are open stay. Disposing the waiting stream ends the
+        /// wait, which a cancellation token does not do on every runtime.
+        /// </summary>
         public void Dispose()
         {
-            Log.Debug($"{_debugName}: stop listening");
-            _cancellation.Cancel();
+            lock (_lock)
+            {
+                _running = false;
+                _waitingStream?.Dispose();
+                _waitingStream = null;
+            }
         }
 
-        private async Task AcceptLoop()
+        private void AcceptConnections()
         {
-            while (!_cancellation.IsCancellationRequested)
+            while (_running)
             {
                 NamedPipeServerStream stream = null;
                 try
                 {
-                    stream = CreateStream();
-                    await stream.WaitForConnectionAsync(_cancellation.Token);
-                    Log.Debug($"{_debugName}: client connected");
-                    OnConnectionOpen?.Invoke(new PipeCommunication(new PipeServerCommunication(stream), _debugName));
+                    stream = CreateServerStream();
+                    lock (_lock)
+                    {
+                        if (!_running)
+                        {
+                            stream.Dispose();
+                            return;
+                        }
+
+                        _waitingStream = stream;
+                    }
+
+                    stream.WaitForConnection();
                 }
-                catch (OperationCanceledException)
+                catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is UnauthorizedAccessException)
                 {
                     stream?.Dispose();
+                    if (_running)
+                    {
+                        Log.Warn($"Pipe [{_debugName}] failed to accept a connection: '{e.Message}'.");
+                        Task.Delay(1000).Wait();
+                    }
+
+                    continue;
+                }
+
+                lock (_lock)
+                {
+                    _waitingStream = null;
+                }
+
+                Log.Debug($"Pipe [{_debugName}]: client connected.");
+                var communication = new PipeCommunication(new PipeServerCommunication(stream), _debugName);
+                try
+                {
+                    OnConnectionOpen?.Invoke(communication);
                 }
                 catch (Exception e)
                 {
-                    stream?.Dispose();
-                    Log.Warn($"{_debugName}: accepting on pipe '{_pipeName}' failed: '{e.Message}'");
-                    await Task.Delay(1000);
+                    Log.Error($"Pipe [{_debugName}] dropped a connection: '{e}'");
+                    communication.Dispose();
                 }
             }
         }
 
-        private NamedPipeServerStream CreateStream()
+        private NamedPipeServerStream CreateServerStream()
         {
             if (_rules == null || _rules.Count == 0)
             {

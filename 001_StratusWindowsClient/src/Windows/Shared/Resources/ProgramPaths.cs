@@ -14,7 +14,10 @@ namespace Windows.Shared.Resources
         private static string LocalDataPath =>
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Company);
 
-        public static string TempEvsaTixPath => Path.Combine(Path.GetTempPath(), Company);
+        /// <summary>
+        /// The installer download folder; the trailing separator makes FileDownloader create it.
+        /// </summary>
+        public static string TempEvsaTixPath => Path.Combine(Path.GetTempPath(), Company) + Path.DirectorySeparatorChar;
 
         /// <summary>
         /// The command line the autostart entry runs: the quoted path of this program.

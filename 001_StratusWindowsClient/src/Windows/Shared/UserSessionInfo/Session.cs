@@ -14,7 +14,7 @@ namespace Windows.Shared.UserSessionInfo
         [DllImport("kernel32.dll")]
         private static extern uint WTSGetActiveConsoleSessionId();
 
-        [DllImport("wtsapi32.dll", SetLastError = true)]
+        [DllImport("wtsapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern bool WTSQuerySessionInformation(IntPtr server, uint sessionId, int infoClass, out IntPtr buffer, out uint bytesReturned);
 
         [DllImport("wtsapi32.dll")]
@@ -25,16 +25,22 @@ namespace Windows.Shared.UserSessionInfo
         /// </summary>
         public static uint GetActiveConsoleSessionId() => WTSGetActiveConsoleSessionId();
 
-        public static bool IsSessionActive(uint sessionId)
+        public static bool IsSessionActive(uint sessionId) => Query(sessionId, WtsConnectState, Marshal.ReadInt32, -1) == WtsActive;
+
+        /// <summary>
+        /// One item of the session's information, read from the buffer the system returns; none when
+        /// the query fails.
+        /// </summary>
+        internal static T Query<T>(uint sessionId, int infoClass, Func<IntPtr, T> read, T none)
         {
-            if (!WTSQuerySessionInformation(IntPtr.Zero, sessionId, WtsConnectState, out var buffer, out _))
+            if (!WTSQuerySessionInformation(IntPtr.Zero, sessionId, infoClass, out var buffer, out _))
             {
-                return false;
+                return none;
             }
 
             try
             {
-                return Marshal.ReadInt32(buffer) == WtsActive;
+                return read(buffer);
             }
             finally
             {

@@ -1,4 +1,3 @@
-using System;
 using System.Runtime.InteropServices;
 
 namespace Windows.Shared.UserSessionInfo
@@ -33,31 +32,8 @@ namespace Windows.Shared.UserSessionInfo
         /// </summary>
         public static WindowsUser FromSession(int sessionId)
         {
-            var name = QuerySession(sessionId, WtsUserName);
-            return string.IsNullOrEmpty(name) ? null : new WindowsUser(name, QuerySession(sessionId, WtsDomainName));
+            var name = Session.Query((uint)sessionId, WtsUserName, Marshal.PtrToStringUni, null);
+            return string.IsNullOrEmpty(name) ? null : new WindowsUser(name, Session.Query((uint)sessionId, WtsDomainName, Marshal.PtrToStringUni, null));
         }
-
-        private static string QuerySession(int sessionId, int infoClass)
-        {
-            if (!WTSQuerySessionInformation(IntPtr.Zero, sessionId, infoClass, out var buffer, out _))
-            {
-                return null;
-            }
-
-            try
-            {
-                return Marshal.PtrToStringUni(buffer);
-            }
-            finally
-            {
-                WTSFreeMemory(buffer);
-            }
-        }
-
-        [DllImport("wtsapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern bool WTSQuerySessionInformation(IntPtr server, int sessionId, int infoClass, out IntPtr buffer, out int bytesReturned);
-
-        [DllImport("wtsapi32.dll")]
-        private static extern void WTSFreeMemory(IntPtr memory);
     }
 }

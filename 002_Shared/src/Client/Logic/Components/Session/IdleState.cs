@@ -103,7 +103,8 @@ namespace Shared.Client.Logic.Components.Session
                 // Turned off after it fires, so Warning or Error is decided once and not checked
                 // again each cycle.
                 _connectingTimeout.TimeoutBehavior = Base.Types.Timeout.Behavior.Inactive;
-                // No connected sites after the timeout gives Error; some connected gives Warning.
+                // No connected sites after the timeout gives NoneConnected; some connected gives
+                // PartiallyConnected.
                 updatedConnectionStatus = connectedSitesStatus == SessionLogic.ConnectedSitesStatus.None
                     ? ConnectionStatus.NoneConnected
                     : ConnectionStatus.PartiallyConnected;

@@ -90,9 +90,11 @@ namespace Shared.Client.Logic.Components.VpnDriver
         {
             try
             {
-                // GetResult on the task waits for the message; the ValueTask's own Result would
-                // throw while the read is still pending.
-                return _incomingMessages.Reader.ReadAsync(_cancellationTokenSource.Token).AsTask().GetAwaiter().GetResult();
+                var readTask = _incomingMessages.Reader.ReadAsync(_cancellationTokenSource.Token).AsTask();
+
+                // The task's GetResult waits for the message; the ValueTask's Result would throw while
+                // the read is still pending.
+                return readTask.GetAwaiter().GetResult();
             }
             catch (OperationCanceledException)
             {

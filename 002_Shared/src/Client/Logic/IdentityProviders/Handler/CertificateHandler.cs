@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.UserAction.Types;
-using Shared.Client.Logic.Exceptions;
 using Shared.Client.Tokens;
 using Shared.Extensions;
 
@@ -28,18 +26,13 @@ namespace Shared.Client.Logic.IdentityProviders.Handler
             _secureStorage = secureStorage;
         }
 
+        /// <summary>
+        /// The data is signed when the sign-in contract is made; a selected certificate is enough.
+        /// </summary>
         public override bool RenewToken(Action onTokenReceived, bool switchUser = false)
         {
             SelectCertificate();
-            try
-            {
-                _provider.SignedData = _provider.CreateSignedData(_provider.SecureCertificate?.FetchCertificatePin());
-                return true;
-            }
-            catch (CryptographicException e)
-            {
-                throw new ErrorMessageException(e.Message);
-            }
+            return _provider.SecureCertificate != null;
         }
 
         public override IUserAction CreateEnterPasswordAction(string actionId, string message, RemedyProperties remedyProperties, string groupId)

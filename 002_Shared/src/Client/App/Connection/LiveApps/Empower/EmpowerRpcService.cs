@@ -658,8 +658,8 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
             }
 
             Log.Warn("Web Client attempted an API that is not allowed.");
-            // LocalRpcException is the exception StreamJsonRpc reports to the remote caller as an
-            // error response with its own code, here -10, rather than as a result object.
+            // The exception is thrown on the RPC server side, so StreamJsonRpc reports it to the
+            // remote caller as an error response with code -10 rather than as a result object.
             throw new LocalRpcException("Not allowed") { ErrorCode = -10 };
         }
 

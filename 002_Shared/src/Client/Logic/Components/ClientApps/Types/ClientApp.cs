@@ -18,11 +18,6 @@ namespace Shared.Client.Logic.Components.ClientApps.Types
         public List<ClientAppRemedy> Remedies { get; set; } = new List<ClientAppRemedy>();
 
         public bool IsBlocked() => Status == ClientAppStatus.Blocked;
-
-        public override string ToString()
-        {
-            return $"[ClientApp: Id '{Id}', DisplayName '{DisplayName}', Site '{SiteName}', Status {Status}, Remedies {Remedies.Count}]";
-        }
     }
 
     public class ClientAppData

@@ -7,8 +7,5 @@ namespace Shared.Client.Logic.Components.ControlChannel.Interfaces
     /// </summary>
     public interface IRemedyControlChannelAction : IControlChannelAction, IConsumable
     {
-        string Message { get; }
-        string ActionIdentifier { get; }
-        string GroupId { get; }
     }
 }

@@ -62,7 +62,6 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View
 
         private static LoginViewContract CreateLoginView(IViewAction viewAction)
         {
-            var error = Text(viewAction?.GetErrorMessage());
             var contract = new LoginViewContract
             {
                 LogoutMessage = Text((viewAction as IAction)?.LogoutErrorMessage)
@@ -94,12 +93,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View
                     contract.Username = external.Username;
                     contract.Provider = external.Provider;
                     contract.ExternalProcessing = external.LoginInProgress;
-                    contract.ExternalErrorMessage = error;
-                    break;
-                case SamlLoginAction saml:
-                    contract.Type = "saml";
-                    contract.ExternalProcessing = saml.LoginInProgress;
-                    contract.ExternalErrorMessage = error;
+                    contract.ExternalErrorMessage = Text(external.GetErrorMessage());
                     break;
                 case OnBoardingOtpAction otp:
                     contract.Type = otp.FIDO2 ? (otp.FIDO2PinRequired ? "mfaFido2Pin" : "mfaFido2") : otp.Push ? "mfaPush" : "mfaCode";

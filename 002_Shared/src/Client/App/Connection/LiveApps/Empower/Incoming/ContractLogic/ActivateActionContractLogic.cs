@@ -17,12 +17,6 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic
 
         protected override EmpowerJsonRpcResult Process(UserActionContract contract, IViewAction viewAction, StatusProvider statusProvider, IActionCenterSession actionCenter)
         {
-            // Without a session there is no action center to pass the request to.
-            if (actionCenter == null)
-            {
-                return EmpowerJsonRpcReturnCodes.GeneralError;
-            }
-
             actionCenter.ActivateAction(contract.Id);
             return EmpowerJsonRpcReturnCodes.GeneralSuccess;
         }

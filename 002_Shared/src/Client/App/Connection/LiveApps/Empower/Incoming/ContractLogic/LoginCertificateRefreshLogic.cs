@@ -15,8 +15,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic
 
         protected override void SetLoginActionData(CertificateLoginAction action, LoginCertificateContract contract)
         {
-            // The base class submits once this flag is set, so the action treats the submit as a
-            // refresh.
+            // The flag must be set before the submit so the action treats the submit as a refresh.
             action.Refresh = true;
         }
     }
