@@ -21,6 +21,7 @@ namespace Shared.Proxy
 
         private readonly ProxyVpnDevice _device;
         private readonly object _deployLock = new object();
+        private SiteConfig _lastSiteConfig;
         private (string Json, string P12, string Ca)? _lastDeployment;
         private (string Json, string P12, string Ca)? _pendingDeployment;
         private bool _deploying;
@@ -58,9 +59,17 @@ namespace Shared.Proxy
         /// </summary>
         public void SynchronizeSiteConfig(SiteConfig siteConfig)
         {
+            // The site status provider publishes a new object on every change, so the same object
+            // needs no conversion again.
+            if (ReferenceEquals(siteConfig, _lastSiteConfig))
+            {
+                return;
+            }
+
             var deployment = (Serializer.ToJson(SiteConfigToDeploy.ConvertToVpnDeployment(siteConfig)), siteConfig.ClientCertificateP12, siteConfig.CaCert);
             lock (_deployLock)
             {
+                _lastSiteConfig = siteConfig;
                 if (deployment.Equals(_lastDeployment))
                 {
                     return;
@@ -154,6 +163,7 @@ namespace Shared.Proxy
             lock (_deployLock)
             {
                 _undeployCount++;
+                _lastSiteConfig = null;
                 _lastDeployment = null;
                 _pendingDeployment = null;
             }
