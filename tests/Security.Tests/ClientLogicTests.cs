@@ -52,7 +52,7 @@ namespace Security.Tests
         {
             var contract = new ProviderNameObject { Name = "corp", Type = type, AuthUrl = "https://idp/auth", TokenUrl = "https://idp/token", ClientId = "client" };
             var loginData = new LoginData { IdentityProvider = IdentityProvider.CreateDefaultProviderFromContract(contract) };
-            var factory = new LoginHandlerFactory(new ProviderHandlerFactory(new Storage()), new StatusProvider(ClientType.Lite), null, new Storage(), null, null);
+            var factory = new LoginHandlerFactory(new ProviderHandlerFactory(new UiLinkTests.Storage()), new StatusProvider(ClientType.Lite), null, new UiLinkTests.Storage(), null, null);
 
             Assert.IsType(handlerType, factory.CreateFromProvider(loginData, new Session()));
         }
@@ -119,7 +119,7 @@ namespace Security.Tests
         [Fact]
         public void OidcSignInExchangesTheCallbackCodeAndALaterSignInUsesTheKeptRefreshToken()
         {
-            var storage = new Storage();
+            var storage = new UiLinkTests.Storage();
             using (var idp = new TokenEndpoint(200))
             {
                 var browser = new Browser();
@@ -147,7 +147,7 @@ namespace Security.Tests
         [Fact]
         public void RefusedRefreshTokenIsDroppedAndTheBrowserOpens()
         {
-            var storage = new Storage();
+            var storage = new UiLinkTests.Storage();
             storage.StoreOidcRefreshToken("corp", new OidcRefreshToken { RefreshToken = "old", Username = "ann" }.ToJsonString());
             using (var idp = new TokenEndpoint(400))
             {
@@ -177,7 +177,7 @@ namespace Security.Tests
                 Gateway = new JsonRpc(new NewLineDelimitedMessageHandler(gatewaySide, gatewaySide, new JsonMessageFormatter()), new LoginRefusal(loginErrorCode));
                 Gateway.StartListening();
                 var factory = new ControlChannelFactory(1, "site", "gateway", "test", new LineCommunicationFactory(clientSide), Consumer,
-                    new NoSites(), new TokenProvider(), new ClientAppSource("site"));
+                    new NetworkingTests.SiteStatusSink(), new TokenProvider(), new ClientAppSource("site"));
                 Client = factory.CreateControlChannelClient(null);
             }
 
@@ -231,23 +231,6 @@ namespace Security.Tests
             public string ReadMessage() => _reader.ReadLine() ?? throw new IOException("closed");
             public Task<string> ReadMessageAsync() => Task.Run(ReadMessage);
             public void Dispose() => _stream.Dispose();
-        }
-
-        private sealed class NoSites : ISiteStatusProvider
-        {
-            public event SiteConfigUpdated OnSiteConfigUpdated { add { } remove { } }
-            public event VpndDisconnectedDelegate OnVpndDisconnected { add { } remove { } }
-            public event VpndConnectedDelegate OnVpndConnected { add { } remove { } }
-            public SiteConfig SiteConfig => null;
-            public Sites Sites { set { } }
-            public bool TamperProofing => false;
-            public string ProxyAutoConfigUrl => null;
-            public bool ProxyAutoConfigPersist => false;
-            public void AddDisconnectedSites(DisconnectedGateway disconnectedGateway) { }
-            public void SetAllSitesDisconnected() { }
-            public List<DisconnectedGateway> PopDisconnectedSites() => new List<DisconnectedGateway>();
-            public bool WaitForPrerequisites() => false;
-            public void Dispose() { }
         }
 
         /// <summary>
@@ -307,34 +290,6 @@ namespace Security.Tests
             public IActionCenter ActionCenter { get; } = new ActionCenter(new DummyShortcutHandler());
             public SessionDetailsHandler SessionDetailsHandler { get; } = new SessionDetailsHandler();
             public ControllerDefinedClientSettings ClientSettings => null;
-        }
-
-        private sealed class Storage : ISecureStorage
-        {
-            private readonly Dictionary<string, string> _values = new Dictionary<string, string>();
-            public event System.Action OnReload;
-            private string Fetch(string key) => _values.TryGetValue(key, out var value) ? value : null;
-            public void StoreCredentials(Credentials credentials, string profileId) { }
-            public Credentials FetchCredentials(string profileId) => null;
-            public void RemoveCredentials(string profileId) { }
-            public string FetchOidcRefreshToken(string id) => Fetch("oidc " + id);
-            public void StoreOidcRefreshToken(string id, string data) => _values["oidc " + id] = data;
-            public void RemoveOidcRefreshToken(string id) => _values.Remove("oidc " + id);
-            public void StoreOnBoardingCookie(string key, string value) { }
-            public string FetchOnBoardingCookie(string key) => null;
-            public void StoreCaCertificate(string hostname, string certificate) { }
-            public string FetchCaCertificate(string hostname) => null;
-            public void StoreNextCaCertificate(string hostname, string certificate) { }
-            public string FetchNextCaCertificate(string hostname) => null;
-            public void MigrateNextCaCertificate(string hostname, string previousPrefix, string nextPrefix) { }
-            public void StoreClientCertificate(string name, string pkcs12) { }
-            public string FetchClientCertificate(string name) => null;
-            public void RemoveClientCertificate(string name) { }
-            public List<string> FetchProfileIds() => new List<string>();
-            public void StoreProfile(string id, string data) { }
-            public string LoadProfile(string id) => null;
-            public void RemoveProfile(string id) { }
-            public void Wipe() => _values.Clear();
         }
     }
 }

@@ -235,7 +235,7 @@ namespace Security.Tests
             }
         }
 
-        private class SiteStatusSink : ISiteStatusProvider
+        internal class SiteStatusSink : ISiteStatusProvider
         {
             public Sites Applied;
             public event SiteConfigUpdated OnSiteConfigUpdated { add { } remove { } }
