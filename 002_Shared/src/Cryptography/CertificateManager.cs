@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -15,6 +16,12 @@ namespace Shared.Cryptography
         private const string ClientAuthenticationOid = "1.3.6.1.5.5.7.3.2";
         private const string ClientSmartCardOid = "1.3.6.1.4.1.311.20.2.2";
         private const string CertificateTemplateOid = "1.3.6.1.4.1.311.20.2";
+
+        /// <summary>
+        /// Mono's X509 stores keep neither friendly names (the setter throws) nor private keys, so there each alias
+        /// is a PKCS#12 file of its own, protected for the current user, in a folder named after the store.
+        /// </summary>
+        private static readonly bool UseAliasFiles = Environment.OSVersion.Platform == PlatformID.Unix;
 
         /// <summary>
         /// Certificate pack used to contain all options for accessing certificate store for a specific application.
@@ -204,6 +211,15 @@ namespace Shared.Cryptography
         
         private static void StoreCertificate(string storeName, string alias, X509Certificate2 certificate)
         {
+            if (UseAliasFiles)
+            {
+                var path = AliasFile(storeName, alias);
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                var bytes = certificate.HasPrivateKey ? certificate.Export(X509ContentType.Pkcs12, "") : certificate.RawData;
+                File.WriteAllBytes(path, ProtectedData.Protect(bytes, null, DataProtectionScope.CurrentUser));
+                return;
+            }
+
             var store = new X509Store(storeName, StoreLocation.CurrentUser);
             try
             {
@@ -243,8 +259,20 @@ namespace Shared.Cryptography
             }
         }
 
+        private static string AliasFile(string storeName, string alias) =>
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "certs", storeName + ".aliases", Uri.EscapeDataString(alias));
+
         private X509Certificate2 FetchCertificate(string alias)
         {
+            if (UseAliasFiles)
+            {
+                var path = AliasFile(_certificateStoreName, alias);
+                var stored = File.Exists(path)
+                    ? new X509Certificate2(ProtectedData.Unprotect(File.ReadAllBytes(path), null, DataProtectionScope.CurrentUser), "", X509KeyStorageFlags.Exportable)
+                    : null;
+                return stored?.NotAfter > DateTime.UtcNow ? stored : null;
+            }
+
             var store = new X509Store(_certificateStoreName, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadOnly);
             var certificate = FindCert(store.Certificates, alias, DateTime.UtcNow);
@@ -266,6 +294,12 @@ namespace Shared.Cryptography
 
         private void DeleteCert(string alias)
         {
+            if (UseAliasFiles)
+            {
+                File.Delete(AliasFile(_certificateStoreName, alias));
+                return;
+            }
+
             var store = new X509Store(_certificateStoreName, StoreLocation.CurrentUser);
             // MaxAllowed is used so the store opens with write access when it is granted, which
             // Remove needs.
