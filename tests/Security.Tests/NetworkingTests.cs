@@ -39,8 +39,8 @@ namespace Security.Tests
             };
         }
 
-        // The device's constructor starts the native proxy engine, which is not on this machine; an
-        // object made without it still takes control frames and raises its events.
+        // The device's constructor starts the native proxy engine and takes over the user's proxy
+        // settings; an object made without it still takes control frames and raises its events.
         private static (ProxyVpnDevice, VpnProxySite) SiteWithoutNativeProxy(bool entitlementBasedRouting)
         {
             var device = (ProxyVpnDevice)FormatterServices.GetUninitializedObject(typeof(ProxyVpnDevice));

@@ -33,17 +33,12 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void UiPipeAnswersReadyWithTheModelAndLosingTheMainConnectionEndsTheRun()
+        public void ProxyClientServesItsUiAndProxyAndEndsWithTheMainConnectionOrWithoutDeviceId()
         {
-            // As ProxyApplication.RunLogic joins them: the UI pipe listener, App and the proxy logic.
-            var factory = LogicFactory.Proxy(new AppConfiguration(new UiLinkTests.Settings(), new UiLinkTests.Storage()), null, new NullVersionUpdateLogic());
-            var pipeName = "evsatix.ui.test" + Guid.NewGuid().ToString("N");
-            using (var app = new App(factory, new PipeServiceListenerFactory(pipeName, true, factory.EmpowerLiveAppFactory)))
+            using (var client = new ClientProcess("device-under-test"))
             {
-                var run = Task.Run(app.RunUntilExit);
-                var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut);
-                pipe.Connect(10000);
-                var ui = new UiLinkTests.UiClient(pipe);
+                client.WaitForLog("Updating per-user proxy settings to PAC Url: http://localhost:");
+                var ui = client.ConnectUi();
 
                 ui.Call("ready");
 
@@ -53,7 +48,12 @@ namespace Security.Tests
                 Assert.Equal("Lite", (string)model["appSettings"]["clientType"]);
 
                 ui.Dispose();
-                Assert.True(run.Wait(TimeSpan.FromSeconds(10)));
+                Assert.Equal(0, client.WaitForExit(20));
+            }
+
+            using (var client = new ClientProcess(null))
+            {
+                Assert.Equal(100, client.WaitForExit(30));
             }
         }
 

@@ -130,6 +130,13 @@ namespace Shared.Proxy
             // process alive after shutdown.
             _sdpProxyThread = new System.Threading.Thread(SdpProxyLoop) { IsBackground = true };
             _sdpProxyThread.Start();
+            // Mono waits at exit for background threads that are still inside native code, so the loop is stopped
+            // and left when the process ends (before the finalizer, whose log then has no console).
+            AppDomain.CurrentDomain.ProcessExit += (sender, args) =>
+            {
+                SdpProxyWrapper.sdp_proxy_stop(_proxyPtr);
+                _sdpProxyThread.Join();
+            };
         }
         ~ProxyVpnDevice()
         {
