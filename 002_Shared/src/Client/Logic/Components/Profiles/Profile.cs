@@ -90,7 +90,7 @@ namespace Shared.Client.Logic.Components.Profiles
         {
             return Name != other.Name ||
                    !ControllerUrl.Url.Equals(other.ControllerUrl.Url) ||
-                   !ControllerUrl.Spa.Equals(other.ControllerUrl.Spa) ||
+                   !Equals(ControllerUrl.Spa, other.ControllerUrl.Spa) ||
                    IdentityProvider.Name != other.IdentityProvider.Name;
         }
     }

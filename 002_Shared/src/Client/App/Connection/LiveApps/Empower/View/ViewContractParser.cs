@@ -64,7 +64,8 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View
         {
             var contract = new LoginViewContract
             {
-                LogoutMessage = Text((viewAction as IAction)?.LogoutErrorMessage)
+                LogoutMessage = Text((viewAction as IAction)?.LogoutErrorMessage),
+                ErrorMessage = Text(viewAction?.GetErrorMessage())
             };
 
             if (viewAction is AuthenticationLoginAction authentication)

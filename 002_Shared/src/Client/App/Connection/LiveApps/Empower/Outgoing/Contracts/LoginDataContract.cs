@@ -45,6 +45,12 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts
         [DataMember(Name = "externalErrorMessage", EmitDefaultValue = false)]
         public string ExternalErrorMessage;
 
+        /// <summary>
+        /// The error of the sign-in on screen (refused credentials, a wrong code...), which removeLoginError clears.
+        /// </summary>
+        [DataMember(Name = "errorMessage", EmitDefaultValue = false)]
+        public string ErrorMessage;
+
         [DataMember(Name = "logoutMessage", EmitDefaultValue = false)]
         public string LogoutMessage;
 
