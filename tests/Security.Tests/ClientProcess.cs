@@ -10,36 +10,18 @@ using Xunit;
 namespace Security.Tests
 {
     /// <summary>
-    /// The proxy client as a new user starts it: `mono StratusWindowsClient.exe client -c -f -u NAME`, with a home
-    /// folder of its own and, when given, the device ID the installer writes (HKLM\Software\Evsatix\DeviceId in
-    /// Mono's registry, moved to a folder of the test with MONO_REGISTRY_PATH).
+    /// A program of the test run whose output lines are kept, so that a test can wait for one.
     /// </summary>
-    internal sealed class ClientProcess : IDisposable
+    internal class LoggedProcess : IDisposable
     {
         private readonly Process _process;
         private readonly BlockingCollection<string> _log = new BlockingCollection<string>();
-        public readonly string Home = Path.Combine(Path.GetTempPath(), "evsatix-client-" + Guid.NewGuid().ToString("N"));
-        public readonly string PipeName = "evsatix.ui.test" + Guid.NewGuid().ToString("N");
 
-        public ClientProcess(string deviceId, string home = null)
+        public LoggedProcess(ProcessStartInfo start)
         {
-            Home = home ?? Home;
-            var registry = Path.Combine(Home, "registry");
-            if (deviceId != null)
-            {
-                var key = Directory.CreateDirectory(Path.Combine(registry, "LocalMachine", "software", "evsatix")).FullName;
-                File.WriteAllText(Path.Combine(key, "values.xml"), $"<values>\n<value name=\"DeviceId\" type=\"string\">{deviceId}</value>\n</values>\n");
-            }
-
-            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "StratusWindowsClient.exe");
-            var start = new ProcessStartInfo("mono", $"\"{exe}\" client -c -f -l debug -u {PipeName.Substring("evsatix.ui.".Length)}")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
-            };
-            start.EnvironmentVariables["HOME"] = Home;
-            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            start.RedirectStandardError = true;
             _process = Process.Start(start);
             _process.OutputDataReceived += (_, line) => { if (line.Data != null) _log.Add(line.Data); };
             _process.ErrorDataReceived += (_, line) => { if (line.Data != null) _log.Add(line.Data); };
@@ -47,7 +29,9 @@ namespace Security.Tests
             _process.BeginErrorReadLine();
         }
 
-        /// <summary>Waits for a log line that contains the text; fails after the timeout.</summary>
+        public bool HasExited => _process.HasExited;
+
+        /// <summary>Waits for an output line that contains the text, after those already waited for; fails after the timeout.</summary>
         public string WaitForLog(string text, int seconds = 30)
         {
             var until = DateTime.UtcNow.AddSeconds(seconds);
@@ -59,8 +43,60 @@ namespace Security.Tests
                 }
             }
 
-            Assert.Fail($"the client logged no line with '{text}'");
+            Assert.Fail($"no output line with '{text}'");
             return null;
+        }
+
+        public int WaitForExit(int seconds)
+        {
+            Assert.True(_process.WaitForExit(seconds * 1000), "the program did not end");
+            return _process.ExitCode;
+        }
+
+        public void Dispose()
+        {
+            if (!_process.HasExited)
+            {
+                _process.Kill();
+                _process.WaitForExit(5000);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The proxy client as a new user starts it: `mono StratusWindowsClient.exe client -c -f -u NAME`, with a home
+    /// folder of its own and, when given, the device ID the installer writes (HKLM\Software\Evsatix\DeviceId in
+    /// Mono's registry, moved to a folder of the test with MONO_REGISTRY_PATH).
+    /// </summary>
+    internal sealed class ClientProcess : LoggedProcess
+    {
+        public readonly string PipeName;
+
+        public ClientProcess(string deviceId, string home = null) : this(deviceId, home ?? NewHome(), "evsatix.ui.test" + Guid.NewGuid().ToString("N"))
+        {
+        }
+
+        private ClientProcess(string deviceId, string home, string pipeName) : base(Start(deviceId, home, pipeName))
+        {
+            PipeName = pipeName;
+        }
+
+        public static string NewHome() => Path.Combine(Path.GetTempPath(), "evsatix-client-" + Guid.NewGuid().ToString("N"));
+
+        private static ProcessStartInfo Start(string deviceId, string home, string pipeName)
+        {
+            var registry = Path.Combine(home, "registry");
+            if (deviceId != null)
+            {
+                var key = Directory.CreateDirectory(Path.Combine(registry, "LocalMachine", "software", "evsatix")).FullName;
+                File.WriteAllText(Path.Combine(key, "values.xml"), $"<values>\n<value name=\"DeviceId\" type=\"string\">{deviceId}</value>\n</values>\n");
+            }
+
+            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "StratusWindowsClient.exe");
+            var start = new ProcessStartInfo("mono", $"\"{exe}\" client -c -f -l debug -u {pipeName.Substring("evsatix.ui.".Length)}");
+            start.EnvironmentVariables["HOME"] = home;
+            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
+            return start;
         }
 
         public UiLinkTests.UiClient ConnectUi()
@@ -72,28 +108,13 @@ namespace Security.Tests
                 {
                     pipe.Connect(1000);
                 }
-                catch (Exception) when (tries < 30 && !_process.HasExited)
+                catch (Exception) when (tries < 30 && !HasExited)
                 {
                     Thread.Sleep(500);
                 }
             }
 
             return new UiLinkTests.UiClient(pipe);
-        }
-
-        public int WaitForExit(int seconds)
-        {
-            Assert.True(_process.WaitForExit(seconds * 1000), "the client did not end");
-            return _process.ExitCode;
-        }
-
-        public void Dispose()
-        {
-            if (!_process.HasExited)
-            {
-                _process.Kill();
-                _process.WaitForExit(5000);
-            }
         }
     }
 }

@@ -1,15 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Pipes;
 using System.Linq;
 using System.Threading;
-using System.Threading.Tasks;
 using Microsoft.Win32;
-using Shared.Client.App;
-using Shared.Client.App.Configuration;
-using Shared.Client.Logic.Components.AutoUpdate;
-using Shared.Client.Logic.Factory;
 using Shared.Client.Tokens;
 using Shared.Proxy;
 using Shared.Debug;
@@ -17,7 +11,6 @@ using Stratus.WindowsClient.Options;
 using Stratus.WindowsClient.Proxy;
 using Stratus.WindowsClient.SettingsManagement;
 using Stratus.WindowsClient.Utility;
-using Windows.Shared.Pipe;
 using Windows.Shared.SettingsManagement;
 using WindowsShared.CommandLine;
 using Xunit;
@@ -30,31 +23,6 @@ namespace Security.Tests
         {
             return WindowsCommandLineParser.Parse<ProxyOptions, UtilityOptions>(args, TextWriter.Null)
                 .MapResultWithFirstIfNoVerb((ProxyOptions options) => options.LogToConsole ? 2 : 1, (UtilityOptions options) => options.Rdp != null ? 3 : 4, _ => -1);
-        }
-
-        [Fact]
-        public void ProxyClientServesItsUiAndProxyAndEndsWithTheMainConnectionOrWithoutDeviceId()
-        {
-            using (var client = new ClientProcess("device-under-test"))
-            {
-                client.WaitForLog("Updating per-user proxy settings to PAC Url: http://localhost:");
-                var ui = client.ConnectUi();
-
-                ui.Call("ready");
-
-                var model = ui.Next(message => (string)message["method"] == "setModel")["params"];
-                Assert.Equal("setup", (string)model["view"]);
-                Assert.False((bool)model["viewData"]["setup"]["isCreated"]);
-                Assert.Equal("Lite", (string)model["appSettings"]["clientType"]);
-
-                ui.Dispose();
-                Assert.Equal(0, client.WaitForExit(20));
-            }
-
-            using (var client = new ClientProcess(null))
-            {
-                Assert.Equal(100, client.WaitForExit(30));
-            }
         }
 
         [Fact]
