@@ -99,6 +99,7 @@ typedef struct proxy
     proxy_error_cb error_cb;
     void *error_param;
     proxy_pac_cb pac_cb;
+    char pac_url[300];      /* announced when the PAC server is up and again for each new gateway */
     char *listen_host;
     char *pac_host;
     uint16_t port;
@@ -1236,9 +1237,11 @@ int sdp_proxy_run(void *ptr)
     p->bound_port = port;
     pthread_mutex_unlock(&p->lock);
     plog(p, LOG_INFO, "proxy on %s:%d, PAC on %s:%d", p->listen_host, port, p->pac_host, pac_port);
-    snprintf(text, sizeof text, "http://%s:%d/proxy.pac", p->pac_host, pac_port);
+    pthread_mutex_lock(&p->lock);
+    snprintf(p->pac_url, sizeof p->pac_url, "http://%s:%d/proxy.pac", p->pac_host, pac_port);
+    pthread_mutex_unlock(&p->lock);
     if (p->pac_cb)
-        p->pac_cb(text);
+        p->pac_cb(p->pac_url);
 
     pthread_attr_init(&attr);
     pthread_attr_setdetachstate(&attr, PTHREAD_CREATE_DETACHED);
@@ -1352,6 +1355,9 @@ int64_t sdp_proxy_add_gateway(void *ptr, const char *name, const char *ipv4, con
     }
     plog(p, LOG_INFO, "gateway %lld (%s) added, site addresses '%s' '%s'", (long long)gw->id, gw->name, nz(ipv4),
          nz(ipv6));
+    /* A sign-in after a logout (which restored the user's proxy settings) points them at the PAC file again. */
+    if (p->pac_cb && p->pac_url[0])
+        p->pac_cb(p->pac_url);
     return gw->id;
 }
 
