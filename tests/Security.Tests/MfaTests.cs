@@ -1,0 +1,86 @@
+using System;
+using System.Linq;
+using System.Security.Cryptography;
+using Newtonsoft.Json.Linq;
+using Shared.Client.Resources;
+using Xunit;
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// On-boarding MFA run from the program's start: the proxy client as a process, the UI program's calls on its
+    /// pipe, and the controller and gateway stand-ins as the README starts them.
+    /// </summary>
+    [Collection("Programs")]
+    public class MfaTests : IClassFixture<StandIns>
+    {
+        private readonly StandIns _standIns;
+
+        public MfaTests(StandIns standIns)
+        {
+            _standIns = standIns;
+        }
+
+        private static JToken NextModel(UiLinkTests.UiClient ui, Func<JToken, bool> wanted) =>
+            ui.Next(message => (string)message["method"] == "setModel" && wanted(message["params"]))["params"];
+
+        private static Func<JToken, bool> LoginType(string type) => model => (string)model["viewData"]["login"]?["type"] == type;
+
+        private static bool AllSitesUp(JToken model) =>
+            (string)model["view"] == "connected" && model["viewData"]["sites"].Any() && model["viewData"]["sites"].All(site => (bool)site["connected"]);
+
+        /// <summary>RFC 6238 code (HMAC-SHA1, 6 digits, 30 s) of a base32 secret, at the step `offset` steps from now.</summary>
+        private static string Totp(string secret, int offset = 0)
+        {
+            var key = new byte[secret.Length * 5 / 8];
+            for (var bit = 0; bit < key.Length * 8; bit++)
+            {
+                var value = "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567".IndexOf(secret[bit / 5]);
+                key[bit / 8] |= (byte)(((value >> (4 - bit % 5)) & 1) << (7 - bit % 8));
+            }
+
+            var counter = BitConverter.GetBytes(DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30 + offset);
+            Array.Reverse(counter);
+            var hash = new HMACSHA1(key).ComputeHash(counter);
+            var code = ((hash[hash[19] & 15] & 0x7f) << 24 | hash[(hash[19] & 15) + 1] << 16 | hash[(hash[19] & 15) + 2] << 8 | hash[(hash[19] & 15) + 3]) % 1000000;
+            return code.ToString("D6");
+        }
+
+        [Fact]
+        public void TotpEnrolmentRefusesAWrongCodeThenConnectsAndTheNextSignInOnTheDeviceNeedsNoCode()
+        {
+            var home = ClientProcess.NewHome();
+            using (var client = new ClientProcess("device-mfa", home))
+            {
+                var ui = client.ConnectUi();
+                ui.Call("ready");
+                ui.Call("setMimeUrl", _standIns.SetupUrls["local"], false);
+                ui.Call("verifyUserApproval");
+                NextModel(ui, LoginType("credentials"));
+
+                ui.Call("loginCredentials", "bob", "bob-pass", false);
+                var secret = (string)NextModel(ui, LoginType("mfaCode"))["viewData"]["mfa"]["otpSecret"];
+                var wrong = new[] { "000000", "111111", "222222", "333333" }.First(code => Enumerable.Range(-1, 3).All(step => Totp(secret, step) != code));
+                Assert.Equal(0, (int)ui.Call("loginMfaCode", wrong)["result"]);
+                Assert.Equal(DisplayMessages.InvalidOtp, (string)NextModel(ui, model => model["viewData"]["login"]?["errorMessage"] != null)["viewData"]["login"]["errorMessage"]);
+
+                ui.Call("loginMfaCode", Totp(secret));
+                NextModel(ui, AllSitesUp);
+                client.WaitForLog("A new on-boarding cookie received, storing");
+
+                ui.Dispose();
+                Assert.Equal(0, client.WaitForExit(20));
+            }
+
+            using (var client = new ClientProcess("device-mfa", home))
+            {
+                var ui = client.ConnectUi();
+                ui.Call("ready");
+                NextModel(ui, LoginType("credentials"));
+                ui.Call("loginCredentials", "bob", "bob-pass", false);
+                client.WaitForLog("On-boarding cookie available");
+                NextModel(ui, AllSitesUp);
+            }
+        }
+    }
+}
