@@ -66,30 +66,30 @@ namespace Security.Tests
     /// <summary>
     /// The proxy client as a new user starts it: `mono StratusWindowsClient.exe client -c -f -u NAME`, with a home
     /// folder of its own and, when given, the device ID the installer writes (HKLM\Software\Evsatix\DeviceId in
-    /// Mono's registry, moved to a folder of the test with MONO_REGISTRY_PATH).
+    /// Mono's registry, moved to a folder of the test with MONO_REGISTRY_PATH) with any other values of that key.
     /// </summary>
     internal sealed class ClientProcess : LoggedProcess
     {
         public readonly string PipeName;
 
-        public ClientProcess(string deviceId, string home = null) : this(deviceId, home ?? NewHome(), "evsatix.ui.test" + Guid.NewGuid().ToString("N"))
+        public ClientProcess(string deviceId, string home = null, string registryValues = "") : this(deviceId, home ?? NewHome(), "evsatix.ui.test" + Guid.NewGuid().ToString("N"), registryValues)
         {
         }
 
-        private ClientProcess(string deviceId, string home, string pipeName) : base(Start(deviceId, home, pipeName))
+        private ClientProcess(string deviceId, string home, string pipeName, string registryValues) : base(Start(deviceId, home, pipeName, registryValues))
         {
             PipeName = pipeName;
         }
 
         public static string NewHome() => Path.Combine(Path.GetTempPath(), "evsatix-client-" + Guid.NewGuid().ToString("N"));
 
-        private static ProcessStartInfo Start(string deviceId, string home, string pipeName)
+        private static ProcessStartInfo Start(string deviceId, string home, string pipeName, string registryValues)
         {
             var registry = Path.Combine(home, "registry");
             if (deviceId != null)
             {
                 var key = Directory.CreateDirectory(Path.Combine(registry, "LocalMachine", "software", "evsatix")).FullName;
-                File.WriteAllText(Path.Combine(key, "values.xml"), $"<values>\n<value name=\"DeviceId\" type=\"string\">{deviceId}</value>\n</values>\n");
+                File.WriteAllText(Path.Combine(key, "values.xml"), $"<values>\n<value name=\"DeviceId\" type=\"string\">{deviceId}</value>\n{registryValues}</values>\n");
             }
 
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "StratusWindowsClient.exe");
