@@ -15,7 +15,8 @@ namespace Security.Tests
 {
     /// <summary>
     /// Sign-ins other than user name and password, from the program's start: SAML and OIDC through the browser and the
-    /// client's callback server (the browser's part done here as curl would).
+    /// client's callback server (the browser's part done here as curl would), and the user's certificate of Mono's
+    /// personal store.
     /// </summary>
     [Collection("Programs")]
     public class ExternalSignInTests : IClassFixture<StandIns>
@@ -161,6 +162,28 @@ namespace Security.Tests
                 NextModel(ui, AllSitesUp);
                 client.WaitForLog("renewed with the refresh token");
                 Assert.Equal(2, File.ReadAllLines(opened).Length);
+            }
+        }
+
+        [Fact]
+        public void CertificateSignInSignsWithTheUsersCertificateOfThePersonalStore()
+        {
+            var home = Directory.CreateDirectory(ClientProcess.NewHome()).FullName;
+            // certmgr keeps the certificate in Mono's My store and its key in Mono's key pair store.
+            Run("certmgr", $"-add -c -p \"\" My \"{Path.Combine(_standIns.State, "user-ann.p12")}\"", home);
+            using (var client = new ClientProcess("device-job6-certificate", home))
+            {
+                var ui = client.ConnectUi();
+                ui.Call("ready");
+                ui.Call("setMimeUrl", _standIns.SetupUrls["certificate"], false);
+                ui.Call("verifyUserApproval");
+                var certificate = NextModel(ui, LoginAsked("certificate"))["viewData"]["login"]["certificateLogin"]["selectedCertificate"];
+                Assert.Equal("ann@users.localhost", (string)certificate["subjectAlternativeName"]);
+                Assert.True((bool)ui.Call("setPinCaching", false)["result"]);
+
+                Assert.Equal(0, (int)ui.Call("loginCertificate", (string)certificate["thumbprint"])["result"]);
+                NextModel(ui, AllSitesUp);
+                _standIns.Gateways.ForEach(gateway => gateway.WaitForLog("accepted: user 'ann'"));
             }
         }
     }

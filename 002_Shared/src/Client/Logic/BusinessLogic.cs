@@ -415,7 +415,7 @@ namespace Shared.Client.Logic
             // SelectedProfile is dereferenced directly, so a current session must exist.
             if (!settings.PinCaching)
             {
-                (SelectedProfile.IdentityProvider as IdentityProviders.CertificateProvider)?.SecureCertificate.RemoveCertificatePin();
+                (SelectedProfile.IdentityProvider as IdentityProviders.CertificateProvider)?.SecureCertificate?.RemoveCertificatePin();
             }
         }
 
