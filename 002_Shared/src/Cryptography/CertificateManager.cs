@@ -18,8 +18,9 @@ namespace Shared.Cryptography
         private const string CertificateTemplateOid = "1.3.6.1.4.1.311.20.2";
 
         /// <summary>
-        /// Mono's X509 stores keep neither friendly names (the setter throws) nor private keys, so there each alias
-        /// is a PKCS#12 file of its own, protected for the current user, in a folder named after the store.
+        /// Mono's X509 stores keep no friendly names (the setter throws) and drop the private key of a certificate
+        /// added to them, so there each alias is a PKCS#12 file of its own, protected for the current user, in a
+        /// folder named after the store.
         /// </summary>
         private static readonly bool UseAliasFiles = Environment.OSVersion.Platform == PlatformID.Unix;
 
