@@ -26,7 +26,7 @@ namespace Security.Tests
     /// </summary>
     public sealed class StandIns : IDisposable
     {
-        private static readonly string Root = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
+        internal static readonly string Root = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
 
         public readonly string State = Path.Combine(Path.GetTempPath(), "evsatix-stand-ins-" + Guid.NewGuid().ToString("N"));
         public readonly Dictionary<string, string> SetupUrls = new Dictionary<string, string>();
