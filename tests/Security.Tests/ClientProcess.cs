@@ -5,6 +5,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Linq;
 using System.Threading;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Security.Tests
@@ -116,5 +117,31 @@ namespace Security.Tests
 
             return new UiLinkTests.UiClient(pipe);
         }
+    }
+
+    /// <summary>
+    /// The models (setModel) the client sends the UI program.
+    /// </summary>
+    internal static class Models
+    {
+        /// <summary>
+        /// The first model the client sent since the last message read that fits; the messages before it are dropped.
+        /// </summary>
+        public static JToken Next(UiLinkTests.UiClient ui, Func<JToken, bool> wanted)
+        {
+            while (true)
+            {
+                var message = ui.Next(_ => true);
+                if ((string)message["method"] == "setModel" && wanted(message["params"]))
+                {
+                    return message["params"];
+                }
+            }
+        }
+
+        public static Func<JToken, bool> LoginAsked(string type) => model => (string)model["viewData"]["login"]?["type"] == type;
+
+        public static bool AllSitesUp(JToken model) =>
+            (string)model["view"] == "connected" && model["viewData"]["sites"].Any() && model["viewData"]["sites"].All(site => (bool)site["connected"]);
     }
 }

@@ -25,14 +25,6 @@ namespace Security.Tests
             _standIns = standIns;
         }
 
-        private static JToken NextModel(UiLinkTests.UiClient ui, Func<JToken, bool> wanted) =>
-            ui.Next(message => (string)message["method"] == "setModel" && wanted(message["params"]))["params"];
-
-        private static bool CredentialsAsked(JToken model) => (string)model["viewData"]["login"]?["type"] == "credentials";
-
-        private static bool AllSitesUp(JToken model) =>
-            (string)model["view"] == "connected" && model["viewData"]["sites"].Any() && model["viewData"]["sites"].All(site => (bool)site["connected"]);
-
         private UiLinkTests.UiClient SignedIn(ClientProcess client, bool newProfile = true)
         {
             var ui = client.ConnectUi();
@@ -43,9 +35,9 @@ namespace Security.Tests
                 ui.Call("verifyUserApproval");
             }
 
-            NextModel(ui, CredentialsAsked);
+            Models.Next(ui, Models.LoginAsked("credentials"));
             Assert.Equal(0, (int)ui.Call("loginCredentials", "ann", "ann-pass", false)["result"]);
-            NextModel(ui, AllSitesUp);
+            Models.Next(ui, Models.AllSitesUp);
             return ui;
         }
 
@@ -105,13 +97,13 @@ namespace Security.Tests
 
                 Assert.Equal("127.0.0.1-local", (string)ui.Call("setMimeUrl", local, false)["result"]["name"]);
                 ui.Call("verifyUserApproval");
-                NextModel(ui, model => (string)model["view"] == "login");
+                Models.Next(ui, model => (string)model["view"] == "login");
                 var saml = ui.Call("setMimeUrl", _standIns.SetupUrls["saml"], false)["result"];
                 Assert.Equal("saml", (string)saml["identityProvider"]);
-                NextModel(ui, model => model["appSettings"]["profiles"].Count() == 2);
+                Models.Next(ui, model => model["appSettings"]["profiles"].Count() == 2);
 
                 ui.Call("removeProfile", (string)saml["id"]);
-                Assert.Equal("local", (string)NextModel(ui, model => model["appSettings"]["profiles"].Count() == 1)["appSettings"]["profiles"][0]["idp"]);
+                Assert.Equal("local", (string)Models.Next(ui, model => model["appSettings"]["profiles"].Count() == 1)["appSettings"]["profiles"][0]["idp"]);
             }
         }
 
@@ -125,13 +117,13 @@ namespace Security.Tests
                 ui.Call("ready");
                 ui.Call("setMimeUrl", _standIns.SetupUrls["local"], false);
                 ui.Call("verifyUserApproval");
-                NextModel(ui, CredentialsAsked);
+                Models.Next(ui, Models.LoginAsked("credentials"));
 
                 ui.Call("loginCredentials", "ann", "wrong", false);
-                Assert.Equal(DisplayMessages.InvalidPassword, (string)NextModel(ui, model => model["viewData"]["login"]?["errorMessage"] != null)["viewData"]["login"]["errorMessage"]);
+                Assert.Equal(DisplayMessages.InvalidPassword, (string)Models.Next(ui, model => model["viewData"]["login"]?["errorMessage"] != null)["viewData"]["login"]["errorMessage"]);
 
                 ui.Call("loginCredentials", "ann", "ann-pass", false);
-                Assert.True((bool)NextModel(ui, AllSitesUp)["sessionDetails"]["connected"]);
+                Assert.True((bool)Models.Next(ui, Models.AllSitesUp)["sessionDetails"]["connected"]);
                 _standIns.Gateways.ForEach(gateway => gateway.WaitForLog("accepted: user 'ann'"));
 
                 ui.Dispose();

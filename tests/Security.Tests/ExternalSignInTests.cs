@@ -28,26 +28,6 @@ namespace Security.Tests
             _standIns = standIns;
         }
 
-        /// <summary>
-        /// The first model the client sent since the last one read that fits; the ones before it are dropped.
-        /// </summary>
-        private static JToken NextModel(UiLinkTests.UiClient ui, Func<JToken, bool> wanted)
-        {
-            while (true)
-            {
-                var message = ui.Next(_ => true);
-                if ((string)message["method"] == "setModel" && wanted(message["params"]))
-                {
-                    return message["params"];
-                }
-            }
-        }
-
-        private static Func<JToken, bool> LoginAsked(string type) => model => (string)model["viewData"]["login"]?["type"] == type;
-
-        private static bool AllSitesUp(JToken model) =>
-            (string)model["view"] == "connected" && model["viewData"]["sites"].Any() && model["viewData"]["sites"].All(site => (bool)site["connected"]);
-
         private static void Run(string program, string arguments, string home)
         {
             var start = new ProcessStartInfo(program, arguments) { UseShellExecute = false };
@@ -133,7 +113,7 @@ namespace Security.Tests
                 ui.Call("ready");
                 ui.Call("setMimeUrl", _standIns.SetupUrls["saml"], false);
                 ui.Call("verifyUserApproval");
-                NextModel(ui, LoginAsked("external"));
+                Models.Next(ui, Models.LoginAsked("external"));
 
                 Assert.Equal(0, (int)ui.Call("loginSaml")["result"]);
                 var saml = OpenedUrl(opened, 1);
@@ -141,12 +121,12 @@ namespace Security.Tests
                 var callback = Regex.Match(page, "action=\"([^\"]*)\"").Groups[1].Value;
                 Assert.Equal("http://localhost:29001/saml", callback);
                 new WebClient().UploadValues(callback, new System.Collections.Specialized.NameValueCollection { { "SAMLResponse", Regex.Match(page, "name=\"SAMLResponse\" value=\"([^\"]*)\"").Groups[1].Value } });
-                NextModel(ui, AllSitesUp);
+                Models.Next(ui, Models.AllSitesUp);
                 _standIns.Gateways.ForEach(gateway => gateway.WaitForLog("accepted: user 'ann'"));
 
                 ui.Call("logout");
                 Assert.Equal("oidc", (string)ui.Call("setMimeUrl", _standIns.SetupUrls["oidc"], false)["result"]["identityProvider"]);
-                NextModel(ui, model => (string)model["viewData"]["login"]?["provider"] == "oidc");
+                Models.Next(ui, model => (string)model["viewData"]["login"]?["provider"] == "oidc");
                 ui.Call("setKeepCredentials", true);
                 Assert.Equal(0, (int)ui.Call("switchUserExternal")["result"]);
                 var oidc = OpenedUrl(opened, 2);
@@ -154,12 +134,12 @@ namespace Security.Tests
                 SignInAtProvider(oidc.Substring(0, oidc.IndexOf('?')), new Dictionary<string, string>(Query(oidc)) { ["username"] = "ann", ["password"] = "ann-pass" }, out var redirect);
                 Assert.StartsWith("http://localhost:29001/oidc?code=", redirect);
                 new WebClient().DownloadString(redirect);
-                NextModel(ui, AllSitesUp);
+                Models.Next(ui, Models.AllSitesUp);
 
                 ui.Call("logout");
-                NextModel(ui, model => (string)model["viewData"]["login"]?["username"] == "ann");
+                Models.Next(ui, model => (string)model["viewData"]["login"]?["username"] == "ann");
                 ui.Call("loginSaml");
-                NextModel(ui, AllSitesUp);
+                Models.Next(ui, Models.AllSitesUp);
                 client.WaitForLog("renewed with the refresh token");
                 Assert.Equal(2, File.ReadAllLines(opened).Length);
             }
@@ -177,12 +157,12 @@ namespace Security.Tests
                 ui.Call("ready");
                 ui.Call("setMimeUrl", _standIns.SetupUrls["certificate"], false);
                 ui.Call("verifyUserApproval");
-                var certificate = NextModel(ui, LoginAsked("certificate"))["viewData"]["login"]["certificateLogin"]["selectedCertificate"];
+                var certificate = Models.Next(ui, Models.LoginAsked("certificate"))["viewData"]["login"]["certificateLogin"]["selectedCertificate"];
                 Assert.Equal("ann@users.localhost", (string)certificate["subjectAlternativeName"]);
                 Assert.True((bool)ui.Call("setPinCaching", false)["result"]);
 
                 Assert.Equal(0, (int)ui.Call("loginCertificate", (string)certificate["thumbprint"])["result"]);
-                NextModel(ui, AllSitesUp);
+                Models.Next(ui, Models.AllSitesUp);
                 _standIns.Gateways.ForEach(gateway => gateway.WaitForLog("accepted: user 'ann'"));
             }
         }

@@ -21,14 +21,6 @@ namespace Security.Tests
             _standIns = standIns;
         }
 
-        private static JToken NextModel(UiLinkTests.UiClient ui, Func<JToken, bool> wanted) =>
-            ui.Next(message => (string)message["method"] == "setModel" && wanted(message["params"]))["params"];
-
-        private static Func<JToken, bool> LoginType(string type) => model => (string)model["viewData"]["login"]?["type"] == type;
-
-        private static bool AllSitesUp(JToken model) =>
-            (string)model["view"] == "connected" && model["viewData"]["sites"].Any() && model["viewData"]["sites"].All(site => (bool)site["connected"]);
-
         /// <summary>RFC 6238 code (HMAC-SHA1, 6 digits, 30 s) of a base32 secret, at the step `offset` steps from now.</summary>
         private static string Totp(string secret, int offset = 0)
         {
@@ -56,16 +48,16 @@ namespace Security.Tests
                 ui.Call("ready");
                 ui.Call("setMimeUrl", _standIns.SetupUrls["local"], false);
                 ui.Call("verifyUserApproval");
-                NextModel(ui, LoginType("credentials"));
+                Models.Next(ui, Models.LoginAsked("credentials"));
 
                 ui.Call("loginCredentials", "bob", "bob-pass", false);
-                var secret = (string)NextModel(ui, LoginType("mfaCode"))["viewData"]["mfa"]["otpSecret"];
+                var secret = (string)Models.Next(ui, Models.LoginAsked("mfaCode"))["viewData"]["mfa"]["otpSecret"];
                 var wrong = new[] { "000000", "111111", "222222", "333333" }.First(code => Enumerable.Range(-1, 3).All(step => Totp(secret, step) != code));
                 Assert.Equal(0, (int)ui.Call("loginMfaCode", wrong)["result"]);
-                Assert.Equal(DisplayMessages.InvalidOtp, (string)NextModel(ui, model => model["viewData"]["login"]?["errorMessage"] != null)["viewData"]["login"]["errorMessage"]);
+                Assert.Equal(DisplayMessages.InvalidOtp, (string)Models.Next(ui, model => model["viewData"]["login"]?["errorMessage"] != null)["viewData"]["login"]["errorMessage"]);
 
                 ui.Call("loginMfaCode", Totp(secret));
-                NextModel(ui, AllSitesUp);
+                Models.Next(ui, Models.AllSitesUp);
                 client.WaitForLog("A new on-boarding cookie received, storing");
 
                 ui.Dispose();
@@ -76,10 +68,10 @@ namespace Security.Tests
             {
                 var ui = client.ConnectUi();
                 ui.Call("ready");
-                NextModel(ui, LoginType("credentials"));
+                Models.Next(ui, Models.LoginAsked("credentials"));
                 ui.Call("loginCredentials", "bob", "bob-pass", false);
                 client.WaitForLog("On-boarding cookie available");
-                NextModel(ui, AllSitesUp);
+                Models.Next(ui, Models.AllSitesUp);
             }
         }
     }

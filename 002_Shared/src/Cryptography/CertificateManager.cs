@@ -19,8 +19,8 @@ namespace Shared.Cryptography
 
         /// <summary>
         /// Mono's X509 stores keep no friendly names (the setter throws) and drop the private key of a certificate
-        /// added to them, so there each alias is a PKCS#12 file of its own, protected for the current user, in a
-        /// folder named after the store.
+        /// added to them, so there each alias is a file of its own (the certificate, or the PKCS#12 as given: Mono's
+        /// own export of it may lose the key), protected for the current user, in a folder named after the store.
         /// </summary>
         private static readonly bool UseAliasFiles = Environment.OSVersion.Platform == PlatformID.Unix;
 
@@ -41,6 +41,11 @@ namespace Shared.Cryptography
         
         public byte[] GetP12(string alias)
         {
+            if (UseAliasFiles)
+            {
+                return FetchAliasFile(_certificateStoreName, alias);
+            }
+
             var cert = FetchCertificate(alias);
             try
             {
@@ -177,11 +182,23 @@ namespace Shared.Cryptography
         
         public void StoreCertificate(string alias, byte[] certificate)
         {
+            if (UseAliasFiles)
+            {
+                StoreAliasFile(_certificateStoreName, alias, certificate);
+                return;
+            }
+
             StoreCertificate(alias, new X509Certificate2(certificate));
         }
 
         public void StoreP12(string alias, byte[] p12)
         {
+            if (UseAliasFiles)
+            {
+                StoreAliasFile(_certificateStoreName, alias, p12);
+                return;
+            }
+
             // PersistKeySet keeps the private key after this object is disposed, and Exportable
             // allows GetP12 to export it again.
             StoreCertificate(alias, new X509Certificate2(p12, "", X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet));
@@ -214,10 +231,7 @@ namespace Shared.Cryptography
         {
             if (UseAliasFiles)
             {
-                var path = AliasFile(storeName, alias);
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
-                var bytes = certificate.HasPrivateKey ? certificate.Export(X509ContentType.Pkcs12, "") : certificate.RawData;
-                File.WriteAllBytes(path, ProtectedData.Protect(bytes, null, DataProtectionScope.CurrentUser));
+                StoreAliasFile(storeName, alias, certificate.HasPrivateKey ? certificate.Export(X509ContentType.Pkcs12, "") : certificate.RawData);
                 return;
             }
 
@@ -263,15 +277,29 @@ namespace Shared.Cryptography
         private static string AliasFile(string storeName, string alias) =>
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "certs", storeName + ".aliases", Uri.EscapeDataString(alias));
 
+        private static void StoreAliasFile(string storeName, string alias, byte[] bytes)
+        {
+            var path = AliasFile(storeName, alias);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllBytes(path, ProtectedData.Protect(bytes, null, DataProtectionScope.CurrentUser));
+        }
+
+        /// <summary>
+        /// The stored bytes, or null when there are none or their certificate has expired.
+        /// </summary>
+        private static byte[] FetchAliasFile(string storeName, string alias)
+        {
+            var path = AliasFile(storeName, alias);
+            var bytes = File.Exists(path) ? ProtectedData.Unprotect(File.ReadAllBytes(path), null, DataProtectionScope.CurrentUser) : null;
+            return bytes != null && new X509Certificate2(bytes, "").NotAfter > DateTime.UtcNow ? bytes : null;
+        }
+
         private X509Certificate2 FetchCertificate(string alias)
         {
             if (UseAliasFiles)
             {
-                var path = AliasFile(_certificateStoreName, alias);
-                var stored = File.Exists(path)
-                    ? new X509Certificate2(ProtectedData.Unprotect(File.ReadAllBytes(path), null, DataProtectionScope.CurrentUser), "", X509KeyStorageFlags.Exportable)
-                    : null;
-                return stored?.NotAfter > DateTime.UtcNow ? stored : null;
+                var bytes = FetchAliasFile(_certificateStoreName, alias);
+                return bytes == null ? null : new X509Certificate2(bytes, "", X509KeyStorageFlags.Exportable);
             }
 
             var store = new X509Store(_certificateStoreName, StoreLocation.CurrentUser);
