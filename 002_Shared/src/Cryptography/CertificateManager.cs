@@ -19,8 +19,8 @@ namespace Shared.Cryptography
 
         /// <summary>
         /// Mono's X509 stores keep no friendly names (the setter throws) and drop the private key of a certificate
-        /// added to them, so there each alias is a file of its own (the certificate, or the PKCS#12 as given: Mono's
-        /// own export of it may lose the key), protected for the current user, in a folder named after the store.
+        /// added to them, so there each alias of this manager's store is a file of its own (the certificate, or the
+        /// PKCS#12 as given: Mono's own export of it may lose the key), protected for the current user.
         /// </summary>
         private static readonly bool UseAliasFiles = Environment.OSVersion.Platform == PlatformID.Unix;
 
@@ -43,7 +43,7 @@ namespace Shared.Cryptography
         {
             if (UseAliasFiles)
             {
-                return FetchAliasFile(_certificateStoreName, alias);
+                return FetchAliasFile(alias);
             }
 
             var cert = FetchCertificate(alias);
@@ -184,7 +184,7 @@ namespace Shared.Cryptography
         {
             if (UseAliasFiles)
             {
-                StoreAliasFile(_certificateStoreName, alias, certificate);
+                StoreAliasFile(alias, certificate);
                 return;
             }
 
@@ -195,7 +195,7 @@ namespace Shared.Cryptography
         {
             if (UseAliasFiles)
             {
-                StoreAliasFile(_certificateStoreName, alias, p12);
+                StoreAliasFile(alias, p12);
                 return;
             }
 
@@ -229,12 +229,6 @@ namespace Shared.Cryptography
         
         private static void StoreCertificate(string storeName, string alias, X509Certificate2 certificate)
         {
-            if (UseAliasFiles)
-            {
-                StoreAliasFile(storeName, alias, certificate.HasPrivateKey ? certificate.Export(X509ContentType.Pkcs12, "") : certificate.RawData);
-                return;
-            }
-
             var store = new X509Store(storeName, StoreLocation.CurrentUser);
             try
             {
@@ -274,12 +268,12 @@ namespace Shared.Cryptography
             }
         }
 
-        private static string AliasFile(string storeName, string alias) =>
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "certs", storeName + ".aliases", Uri.EscapeDataString(alias));
+        private string AliasFile(string alias) =>
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "certs", _certificateStoreName + ".aliases", Uri.EscapeDataString(alias));
 
-        private static void StoreAliasFile(string storeName, string alias, byte[] bytes)
+        private void StoreAliasFile(string alias, byte[] bytes)
         {
-            var path = AliasFile(storeName, alias);
+            var path = AliasFile(alias);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllBytes(path, ProtectedData.Protect(bytes, null, DataProtectionScope.CurrentUser));
         }
@@ -287,9 +281,9 @@ namespace Shared.Cryptography
         /// <summary>
         /// The stored bytes, or null when there are none or their certificate has expired.
         /// </summary>
-        private static byte[] FetchAliasFile(string storeName, string alias)
+        private byte[] FetchAliasFile(string alias)
         {
-            var path = AliasFile(storeName, alias);
+            var path = AliasFile(alias);
             var bytes = File.Exists(path) ? ProtectedData.Unprotect(File.ReadAllBytes(path), null, DataProtectionScope.CurrentUser) : null;
             return bytes != null && new X509Certificate2(bytes, "").NotAfter > DateTime.UtcNow ? bytes : null;
         }
@@ -298,7 +292,7 @@ namespace Shared.Cryptography
         {
             if (UseAliasFiles)
             {
-                var bytes = FetchAliasFile(_certificateStoreName, alias);
+                var bytes = FetchAliasFile(alias);
                 return bytes == null ? null : new X509Certificate2(bytes, "", X509KeyStorageFlags.Exportable);
             }
 
@@ -325,7 +319,7 @@ namespace Shared.Cryptography
         {
             if (UseAliasFiles)
             {
-                File.Delete(AliasFile(_certificateStoreName, alias));
+                File.Delete(AliasFile(alias));
                 return;
             }
 
