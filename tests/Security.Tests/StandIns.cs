@@ -112,6 +112,7 @@ namespace Security.Tests
         {
             Gateways.ForEach(gateway => gateway.Dispose());
             Controller.Dispose();
+            Directory.Delete(State, true);
         }
     }
 }
