@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.Serialization;
 using System.Text;
 using System.Threading;
@@ -159,6 +160,23 @@ namespace Security.Tests
             var (_, staticSite) = SiteWithoutNativeProxy(false);
             staticSite.HandleControlPacket(Frame(5, routes), routes.Length + 4, true);
             Assert.Empty(staticSite.DynamicRoutes);
+        }
+
+        [Fact]
+        public void SiteStatusesAreHandedOnAsTheyWereSoALaterSiteChangesNothingTheBusinessLogicReads()
+        {
+            // The business logic reads the statuses on its own thread while the device's threads report the next site.
+            var (device, _) = SiteWithoutNativeProxy(false);
+            typeof(ProxyVpnDevice).GetField("_sites", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(device, new Sites());
+            typeof(ProxyVpnDevice).GetField("_vpnDeployment", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(device, new VpnDeployment(new List<VpnSite>(), null, null, null, null, false));
+            var handed = new List<Sites>();
+            device.OnSiteStatusChanged += (sites, ip4, ip6) => handed.Add(sites);
+
+            device.SetSiteStatus("site1", "gw1", null, "127.0.0.1", VpnSiteStatus.Connected, Shared.Ssl.SslErrorCode.NO_ERROR, 2);
+            device.SetSiteStatus("site2", "gw2", null, "127.0.0.1", VpnSiteStatus.Connected, Shared.Ssl.SslErrorCode.NO_ERROR, 2);
+
+            Assert.Equal(new[] { "site1" }, handed[0].Statuses.Keys);
+            Assert.Equal(new[] { "site1", "site2" }, handed[1].Statuses.Keys);
         }
 
         [Fact]

@@ -300,7 +300,8 @@ namespace Shared.Proxy
                     _sites.Statuses[key] = value;
                 }
 
-                OnSiteStatusChanged?.Invoke(_sites, _ip4, _ip6);
+                // Listeners read what they are handed on their own thread, so each gets a copy of the statuses.
+                OnSiteStatusChanged?.Invoke(new Client.Logic.Components.Sites.Types.Sites(new Dictionary<string, SiteStatus>(_sites.Statuses)), _ip4, _ip6);
             }
         }
 
@@ -506,7 +507,7 @@ namespace Shared.Proxy
                     value.Status = "disconnected";
                     value.ErrorCode = 0;
                 }
-                OnSiteStatusChanged?.Invoke(_sites, _ip4, _ip6);
+                OnSiteStatusChanged?.Invoke(new Client.Logic.Components.Sites.Types.Sites(new Dictionary<string, SiteStatus>(_sites.Statuses)), _ip4, _ip6);
             }
         }
 
