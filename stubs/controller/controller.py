@@ -230,7 +230,13 @@ class Pki:
     def issue_user_p12(self, user):
         with tempfile.TemporaryDirectory() as work:
             key, public, cert = (os.path.join(work, n) for n in ("key.pem", "pub.pem", "cert.pem"))
-            self.openssl("genpkey", "-algorithm", "RSA", "-pkeyopt", "rsa_keygen_bits:2048", "-out", key)
+            # Mono's X509 store drops the private key of an RSA key whose private exponent has fewer than
+            # 2040 bits (about one key in fifteen): such keys are made again.
+            exponent = 0
+            while exponent.bit_length() < 2040:
+                self.openssl("genpkey", "-algorithm", "RSA", "-pkeyopt", "rsa_keygen_bits:2048", "-out", key)
+                text = self.openssl("pkey", "-in", key, "-text", "-noout").decode()
+                exponent = int(re.sub(r"[\s:]", "", text.split("privateExponent:")[1].split("prime1:")[0]), 16)
             self.openssl("pkey", "-in", key, "-pubout", "-out", public)
             with open(cert, "wb") as f:
                 f.write(self.sign(work, public, "/CN=" + user, 825, [
