@@ -120,10 +120,7 @@ namespace Security.Tests
         [Fact]
         public async Task ServiceUpdateDeletesAnUnverifiedInstallerAndMayStartAgain()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            var port = StandIns.FreePort();
             var url = $"http://127.0.0.1:{port}/setup.exe";
             using var http = new HttpListener();
             http.Prefixes.Add($"http://127.0.0.1:{port}/");

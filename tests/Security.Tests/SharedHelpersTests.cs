@@ -23,7 +23,7 @@ namespace Security.Tests
 
         private class TcpServerFactory : IServiceServerCommunicationFactory, IJsonRpcServiceOnConnectionFactory
         {
-            public int Port { get; } = FreePort();
+            public int Port { get; } = StandIns.FreePort();
 
             public ICommunicationServer Create(string workingDirectory = null, bool start = true)
             {
@@ -33,15 +33,6 @@ namespace Security.Tests
             }
 
             public object CreateService() => new EchoService();
-
-            private static int FreePort()
-            {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-                return port;
-            }
         }
 
         [Fact]
