@@ -300,8 +300,7 @@ namespace Shared.Proxy
                     _sites.Statuses[key] = value;
                 }
 
-                // Listeners read what they are handed on their own thread, so each gets a copy of the statuses.
-                OnSiteStatusChanged?.Invoke(new Client.Logic.Components.Sites.Types.Sites(new Dictionary<string, SiteStatus>(_sites.Statuses)), _ip4, _ip6);
+                SiteStatusChanged();
             }
         }
 
@@ -493,6 +492,13 @@ namespace Shared.Proxy
             Log.Info("Logout finished");
         }
 
+        /// <summary>
+        /// Listeners read what they are handed on their own thread, so each gets a copy of the statuses. Called
+        /// under the lock of _sites.
+        /// </summary>
+        private void SiteStatusChanged() =>
+            OnSiteStatusChanged?.Invoke(new Client.Logic.Components.Sites.Types.Sites(new Dictionary<string, SiteStatus>(_sites.Statuses)), _ip4, _ip6);
+
         private void MarkAllSitesDown()
         {
             lock (_sites)
@@ -507,7 +513,7 @@ namespace Shared.Proxy
                     value.Status = "disconnected";
                     value.ErrorCode = 0;
                 }
-                OnSiteStatusChanged?.Invoke(new Client.Logic.Components.Sites.Types.Sites(new Dictionary<string, SiteStatus>(_sites.Statuses)), _ip4, _ip6);
+                SiteStatusChanged();
             }
         }
 
