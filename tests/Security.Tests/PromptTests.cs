@@ -33,7 +33,7 @@ namespace Security.Tests
             ui.Call("ready");
             ui.Call("setMimeUrl", standIns.SetupUrls["local"], false);
             ui.Call("verifyUserApproval");
-            Model(ui, model => (string)model["viewData"]["login"]?["type"] == "credentials");
+            Model(ui, Models.LoginAsked("credentials"));
             ui.Call("loginCredentials", "ann", "ann-pass", false);
             Model(ui, model => (string)model["view"] == "connected");
             return ui;
