@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Security.Cryptography;
-using Newtonsoft.Json.Linq;
 using Shared.Client.Resources;
 using Xunit;
 
