@@ -22,6 +22,7 @@ namespace Stratus.WindowsClient
     /// </summary>
     internal static class Migrate
     {
+        private static bool _copyFailed;
         internal static void PreMigration(MigrateType migrateType)
         {
             Shared.Debug.Log.Debug("Starting pre-migration tasks");
@@ -175,7 +176,13 @@ namespace Stratus.WindowsClient
             }
 
             // Copy contents of latest version directory
+            _copyFailed = false;
             CopyFolder(sourceDir, destConfigFilePath);
+            if (_copyFailed)
+            {
+                Shared.Debug.Log.Warn("Client configuration was not fully copied, keeping old folder");
+                return;
+            }
 
             // Remove old folder
             Shared.Utility.Filesystem.RemoveFolder(oldEvsaTixPath);
@@ -234,6 +241,7 @@ namespace Stratus.WindowsClient
             catch (Exception exception)
             {
                 Shared.Debug.Log.Dump($"Error copying folder '{exception.Message}'");
+                _copyFailed = true;
                 return;
             }
 
@@ -248,6 +256,7 @@ namespace Stratus.WindowsClient
                 catch (Exception exception)
                 {
                     Shared.Debug.Log.Dump($"Error copying file '{exception.Message}'");
+                    _copyFailed = true;
                 }
             }
 
@@ -260,6 +269,7 @@ namespace Stratus.WindowsClient
                 catch (Exception exception)
                 {
                     Shared.Debug.Log.Dump($"Error copying folder '{exception.Message}'");
+                    _copyFailed = true;
                 }
             }
         }
