@@ -78,8 +78,8 @@ namespace Stratus.WindowsClient.Plap.Login
         }
         
         /// <summary>
-        /// Runs the two steps in order and returns false on an exception; the bool results of the
-        /// steps are not checked.
+        /// Runs the two steps in order and returns false on an exception or when the client fails
+        /// to start; the bool result of the first step is not checked.
         /// </summary>
         public async Task<bool> RunAsync() 
         {
@@ -94,7 +94,10 @@ namespace Stratus.WindowsClient.Plap.Login
             }
             try
             {         
-                await Task.Run(StartClient, _clientCancellationToken.Token);
+                if (!await Task.Run(StartClient, _clientCancellationToken.Token))
+                {
+                    return false;
+                }
             }
             catch (Exception e)
             {
