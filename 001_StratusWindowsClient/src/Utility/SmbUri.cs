@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using Shared.Utility;
 
 namespace Stratus.WindowsClient.Utility
@@ -51,7 +52,7 @@ namespace Stratus.WindowsClient.Utility
                 }
             }
 
-            if (string.IsNullOrEmpty(path))
+            if (string.IsNullOrEmpty(path) || !path.StartsWith(@"\\"))
             {
                 throw new Exception("No valid parameter");
             }
@@ -75,6 +76,11 @@ namespace Stratus.WindowsClient.Utility
             using (var netProcess = Process.Start(netUse))
             {
                 netProcess?.WaitForExit();
+            }
+
+            if (File.Exists(path))
+            {
+                throw new Exception("No valid parameter");
             }
 
             var explorer = new ProcessStartInfo("explorer.exe") { UseShellExecute = false };
