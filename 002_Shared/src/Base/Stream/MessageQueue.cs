@@ -28,6 +28,10 @@ namespace Shared.Base.Stream
                 // took the item first, the method returns default(T).
                 _takeEvent.WaitOne();
             }
+            else
+            {
+                _takeEvent.Reset();
+            }
             _queue.TryDequeue(out T item);
             return item;
         }
