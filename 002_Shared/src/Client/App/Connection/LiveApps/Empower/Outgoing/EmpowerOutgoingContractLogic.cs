@@ -82,16 +82,19 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing
 
             // A fresh model is built each time rather than mutating the shared one. AppShortcuts
             // becomes null when there is no shortcut store.
-            _appModel = new ModelData(_statusProvider)
+            lock (_modelLock)
             {
-                View = ConnectionStatusToViewParser.Parse(_statusProvider.ConnectionStatus, appSettings.Setup.Created),
-                SessionDetails = sessionDetails.SessionDetails,
-                UserActions = _statusProvider.GetPendingConsumerActions().GetUserActions(),
-                AppShortcuts = _statusProvider.AppShortcutStore?.GetShortcuts().ToList(),
-                Sites = sessionDetails.Sites,
-                SiteEntitlements = sessionDetails.SiteEntitlements
-            };
-            SendModel();
+                _appModel = new ModelData(_statusProvider)
+                {
+                    View = ConnectionStatusToViewParser.Parse(_statusProvider.ConnectionStatus, appSettings.Setup.Created),
+                    SessionDetails = sessionDetails.SessionDetails,
+                    UserActions = _statusProvider.GetPendingConsumerActions().GetUserActions(),
+                    AppShortcuts = _statusProvider.AppShortcutStore?.GetShortcuts().ToList(),
+                    Sites = sessionDetails.Sites,
+                    SiteEntitlements = sessionDetails.SiteEntitlements
+                };
+                SendModel();
+            }
         }
 
         private void SendModel()
@@ -111,7 +114,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing
             }
 
             SetModelContract appModel = CreateAppModel(viewAction, _appModel);
-            // Only the compare and send are locked, so two handlers cannot both pass the duplicate
+            // The compare and send are locked, so two handlers cannot both pass the duplicate
             // check and send the same model twice.
             lock (_modelLock)
             {
