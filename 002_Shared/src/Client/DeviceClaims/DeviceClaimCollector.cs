@@ -262,7 +262,7 @@ namespace Shared.Client.DeviceClaims
                     return;
                 }
 
-                var jsonControllerUrl = Serializer.ToObject<Dictionary<string, string>>(provisionedConfig)[ManagedAppConfigControllerUrl];
+                var jsonControllerUrl = Serializer.ToObject<Dictionary<string, string>>(provisionedConfig).TryGetValue(ManagedAppConfigControllerUrl, out var configUrl) ? configUrl : null;
                 if (!string.IsNullOrEmpty(jsonControllerUrl))
                 {
                     Log.Info("Loading managed controller url: " + jsonControllerUrl);
