@@ -197,8 +197,15 @@ namespace Shared.Client.DeviceClaims
             {
                 // After the timeout, scripts still running may add claims to the already returned
                 // token later.
-                if (!Task.WaitAll(scriptRunTasks.ToArray(), _scriptTimeout))
-                    Log.Warn($"Not all on-demand device scripts are complete after {_scriptTimeout} milliseconds.");
+                try
+                {
+                    if (!Task.WaitAll(scriptRunTasks.ToArray(), _scriptTimeout))
+                        Log.Warn($"Not all on-demand device scripts are complete after {_scriptTimeout} milliseconds.");
+                }
+                catch (AggregateException)
+                {
+                    // Failed or canceled scripts are reported by their result continuations.
+                }
 
             }
 
