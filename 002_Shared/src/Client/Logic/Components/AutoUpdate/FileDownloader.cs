@@ -16,17 +16,21 @@ namespace Shared.Client.Logic.Components.AutoUpdate
         private readonly string _downloadDestinationPath;
 
         private static readonly HttpClient Client = new HttpClient();
-        private readonly TimeSpan Timeout = TimeSpan.FromMinutes(15);
+        private static readonly TimeSpan Timeout = TimeSpan.FromMinutes(15);
         private bool _downloading;
         protected bool UsesTemporaryDirs;
 
-        public FileDownloader(string downloadDestinationPath)
+        static FileDownloader()
         {
-            _downloadDestinationPath = downloadDestinationPath;
             Client.MaxResponseContentBufferSize = 450000000;
             Client.Timeout = Timeout;
             var productInfoHeaderValue = new ProductInfoHeaderValue(new ProductHeaderValue("EvsatixClient", ApplicationVersion.Current()?.Version));
             Client.DefaultRequestHeaders.UserAgent.Add(productInfoHeaderValue);
+        }
+
+        public FileDownloader(string downloadDestinationPath)
+        {
+            _downloadDestinationPath = downloadDestinationPath;
         }
 
         public event FileDownloadCompleted? OnDownloadCompleted;
