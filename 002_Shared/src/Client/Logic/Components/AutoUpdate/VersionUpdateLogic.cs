@@ -31,7 +31,10 @@ namespace Shared.Client.Logic.Components.AutoUpdate
 
         public bool TriggerVersionUpdate(string url)
         {
-            OnTriggerUpdate(url);
+            if (!OnTriggerUpdate(url))
+            {
+                return false;
+            }
             UpdateStateChanged?.Invoke(new UpdateClientResult(UpdateClientState.Downloading));
             _fileDownloader.Download(url);
             return true;
@@ -50,6 +53,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate
                 {
                 }
 
+                UpdateStateChanged?.Invoke(new UpdateClientResult(UpdateClientState.Error));
                 return;
             }
 
@@ -58,8 +62,9 @@ namespace Shared.Client.Logic.Components.AutoUpdate
             {
                 OnDownloadComplete(filePath);
             }
-            catch (Exception)
+            catch (Exception exception)
             {
+                HandleOnDownloadError(exception);
                 return;
             }
 
