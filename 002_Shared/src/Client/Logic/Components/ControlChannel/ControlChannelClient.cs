@@ -139,10 +139,12 @@ namespace Shared.Client.Logic.Components.ControlChannel
 
             try
             {
-                // The source is disposed as soon as the invoke call returns, while the request may
-                // still be pending.
-                using var timeoutTokenSource = CommunicationHelper.GetTimeoutTokenSource();
-                return _rpc.InvokeWithParameterObjectAsync<T>(method, contract, timeoutTokenSource.Token);
+                // The source is disposed only once the request has completed, so the timeout stays
+                // active while the request is pending.
+                var timeoutTokenSource = CommunicationHelper.GetTimeoutTokenSource();
+                var requestTask = _rpc.InvokeWithParameterObjectAsync<T>(method, contract, timeoutTokenSource.Token);
+                requestTask.ContinueWith(_ => timeoutTokenSource.Dispose(), TaskScheduler.Default);
+                return requestTask;
             }
             catch (RpcException e)
             {
