@@ -5,9 +5,9 @@ using Shared.Extensions;
 namespace Shared.Client.Logic.Components.Controller.Contracts
 {
     /// <summary>
-    /// Marked as a collection contract while exposing a single "data" list member.
+    /// Marked as a data contract exposing a single "data" list member.
     /// </summary>
-    [CollectionDataContract]
+    [DataContract]
     public class ProviderNamesContract
     {
         [DataMember(Name = "data")]
@@ -62,9 +62,9 @@ namespace Shared.Client.Logic.Components.Controller.Contracts
     }
 
     /// <summary>
-    /// Has no DataContract attribute, so its DataMember names apply only if the serializer honours
-    /// them on an unmarked type.
+    /// Marked as a data contract, so its DataMember names apply when serializing.
     /// </summary>
+    [DataContract]
     public class CertificatePrioritiesContract
     {
         [DataMember(Name = "type")]
