@@ -116,7 +116,7 @@ namespace Shared.Client.Logic.Components.DeviceNetwork
                         if (bytes.All(x => x == 0) || // empty
                             ipAddressString == "::1" || // loopback
                             (bytes[0] == 254 && (bytes[1] & 192) == 128) || // link-local
-                            ipAddressString.StartsWith("2001::"))  // teredo traffic
+                            (bytes[0] == 0x20 && bytes[1] == 0x01 && bytes[2] == 0 && bytes[3] == 0))  // teredo traffic
                             continue;
                     }
                     else
