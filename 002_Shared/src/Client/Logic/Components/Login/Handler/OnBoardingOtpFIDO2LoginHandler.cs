@@ -266,6 +266,12 @@ namespace Shared.Client.Logic.Components.Login.Handler
                         fido2Task.Canceled = true;
                         _backToLoginError = new ErrorMessage(DisplayMessages.OnBoardingLoginFailed);
                     }
+                    catch (Exception e)
+                    {
+                        Log.Info($"FIDO2 on-boarding failed: {e.Message}");
+                        fido2Task.Canceled = true;
+                        _backToLoginError = new ErrorMessage(DisplayMessages.FIDO2InternalError);
+                    }
                 }
                 finally
                 {
