@@ -182,11 +182,9 @@ namespace Shared.Client.Logic.Components.Login
                         return false;
                     }
 
-                    var handler = GetHandler(loginData, loginHandlerResult.LoginState);
-                    
                     try
                     {
-                        _handler = handler;
+                        _handler = GetHandler(loginData, loginHandlerResult.LoginState);
                     }
                     catch (ErrorMessageException e)
                     {
