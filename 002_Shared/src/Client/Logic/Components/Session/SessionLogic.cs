@@ -365,8 +365,8 @@ namespace Shared.Client.Logic.Components.Session
         {
             if (!succeeded)
             {
-                // Assumes a logged-in session; before login _userActionLifeCycleLogic is null.
-                _userActionLifeCycleLogic.Consume(new UnsupportedShortcutConsumable(source));
+                // Before login _userActionLifeCycleLogic is null, so the notice is skipped then.
+                _userActionLifeCycleLogic?.Consume(new UnsupportedShortcutConsumable(source));
                 return;
             }
         }
@@ -439,8 +439,8 @@ namespace Shared.Client.Logic.Components.Session
             }
             catch (InvalidOperationException)
             {
-                _controllerLogic.Dispose();
-                _loginLogic.Dispose();
+                _controllerLogic?.Dispose();
+                _loginLogic?.Dispose();
             }
 
             // The status is pushed to the UI only when a state asked for it, which avoids a push
