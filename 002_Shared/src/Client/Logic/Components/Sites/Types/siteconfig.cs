@@ -154,26 +154,23 @@ public class SiteConfig {
     }
 
     /// <summary>
-    /// Unchecked lets the multiply-and-xor overflow wrap instead of throwing. Lists add their
-    /// reference hash, not a hash of their contents.
+    /// Unchecked lets the multiply-and-xor overflow wrap instead of throwing. Lists compared by
+    /// content add only their item count; RingfenceRules adds its reference hash.
     /// </summary>
     public override int GetHashCode() {
         unchecked {
             var hashCode = ClientCertificateP12 != null ? ClientCertificateP12.GetHashCode() : 0;
             hashCode = (hashCode * 397) ^ (CaCert != null ? CaCert.GetHashCode() : 0);
-            hashCode = (hashCode * 397) ^ (Sites != null ? Sites.GetHashCode() : 0);
+            hashCode = (hashCode * 397) ^ (Sites != null ? Sites.Count : 0);
             hashCode = (hashCode * 397) ^ (Id != null ? Id.GetHashCode() : 0);
-            hashCode = (hashCode * 397) ^ (DnsServers != null ? DnsServers.GetHashCode() : 0);
-            hashCode = (hashCode * 397) ^ (DnsSearchDomains != null ? DnsSearchDomains.GetHashCode() : 0);
-            hashCode = (hashCode * 397) ^ (Controllers != null ? Controllers.GetHashCode() : 0);
+            hashCode = (hashCode * 397) ^ (DnsServers != null ? DnsServers.Count : 0);
+            hashCode = (hashCode * 397) ^ (DnsSearchDomains != null ? DnsSearchDomains.Count : 0);
+            hashCode = (hashCode * 397) ^ (Controllers != null ? Controllers.Count : 0);
             hashCode = (hashCode * 397) ^ BlockLocalDnsRequests.GetHashCode();
             hashCode = (hashCode * 397) ^ (RingfenceRules != null ? RingfenceRules.GetHashCode() : 0);
             hashCode = (hashCode * 397) ^ VerifyFirewall.GetHashCode();
             hashCode = (hashCode * 397) ^ VerifyRoutes.GetHashCode();
             hashCode = (hashCode * 397) ^ VerifyAutoConfigUrl.GetHashCode();
-            hashCode = (hashCode * 397) ^ Background.GetHashCode();
-            hashCode = (hashCode * 397) ^ (ProxyAutoConfigUrl != null ? ProxyAutoConfigUrl.GetHashCode() : 0);
-            hashCode = (hashCode * 397) ^ ProxyAutoConfigUrlPersist.GetHashCode();
             return hashCode;
         }
     }
