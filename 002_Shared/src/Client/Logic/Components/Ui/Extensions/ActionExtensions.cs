@@ -18,7 +18,7 @@ namespace Shared.Client.Logic.Components.Ui.Extensions
 
         public static ProviderActions.Types.IViewAction FindFirstViewAction(this IEnumerable<IAction> actions)
         {
-            return actions.ToList().FindFirstLoginAction();
+            return actions.OfType<ProviderActions.Types.IViewAction>().FirstOrDefault();
         }
 
         public static List<ProviderActions.IUserAction> GetUserActions(this IEnumerable<IAction> actions)
