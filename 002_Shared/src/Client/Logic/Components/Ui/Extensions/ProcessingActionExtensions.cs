@@ -10,7 +10,7 @@ namespace Shared.Client.Logic.Components.Ui.Extensions
         {
             var locker = new object();
             var taskCompletionSource = new TaskCompletionSource<bool>();
-            var cancellationToken = new CancellationTokenSource(timeout);
+            var cancellationToken = new CancellationTokenSource(timeout == 0 ? Timeout.Infinite : timeout);
 
             processingAction.OnProcessingDone += processingDone;
             cancellationToken.Token.Register(canceled);
