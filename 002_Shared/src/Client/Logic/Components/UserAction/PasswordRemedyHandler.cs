@@ -64,7 +64,7 @@ namespace Shared.Client.Logic.Components.UserAction
                     // Fails only when the provider is known to have no token; a provider of
                     // neither type goes on to the next step and is then dropped without
                     // validation.
-                    if (samlProvider?.Token == null && oidcProvider?.HasTokens == false)
+                    if ((samlProvider != null && samlProvider.Token == null) || oidcProvider?.HasTokens == false)
                     {
                         CleanUpProviderHandler();
                         action.ErrorMessage = new(Client.Resources.DisplayMessages.InternalError);
