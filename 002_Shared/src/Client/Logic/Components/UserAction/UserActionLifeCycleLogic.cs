@@ -153,8 +153,13 @@ namespace Shared.Client.Logic.Components.UserAction
         /// </summary>
         public void FinishUserActionListener()
         {
-            _userActionEndListener?.UserActionFinished();
-            _userActionEndListener = null;
+            IUserActionEndListener listener;
+            lock (_actionCenter)
+            {
+                listener = _userActionEndListener;
+                _userActionEndListener = null;
+            }
+            listener?.UserActionFinished();
         }
 
         public void Consume(List<IConsumable> consumables, ConsumableProperties props = null)
