@@ -76,7 +76,7 @@ namespace Shared.Cryptography
                 : new X509Store(StoreName.My, StoreLocation.CurrentUser);
 
             // The store is not closed when filtering throws.
-            store.Open(OpenFlags.ReadWrite);
+            store.Open(OpenFlags.ReadOnly);
             
             // A certificate is kept only with a private key, a UPN or DNS alternative name and the
             // client authentication EKU.
@@ -235,11 +235,13 @@ namespace Shared.Cryptography
                 store.Open(OpenFlags.ReadWrite);
 
                 // Replace the certificate with the same alias
-                var certificateToReplace = FindCert(store.Certificates, alias, DateTime.UtcNow);
+                var certificateToReplace = string.IsNullOrEmpty(alias) ? null : FindCert(store.Certificates, alias, DateTime.UtcNow);
                 if (certificateToReplace != null)
                 {
-                    // Equal hash codes are treated as the same certificate and nothing is written.
-                    if (certificateToReplace.GetHashCode() == certificate.GetHashCode())
+                    // Equal hash codes are treated as the same certificate and nothing is written,
+                    // unless only the new certificate carries a private key.
+                    if (certificateToReplace.GetHashCode() == certificate.GetHashCode()
+                        && (certificateToReplace.HasPrivateKey || !certificate.HasPrivateKey))
                     {
                         return;
                     }
