@@ -76,15 +76,22 @@ namespace Shared.Communication.Packaging
                 result = _socket.BeginConnect(endPoint, null, null);
             }
 
-            // Waits up to _timeout ms; on timeout the pending connect is not cancelled here, and
-            // EndConnect below still blocks until it finishes.
+            // Waits up to _timeout ms; on timeout the socket is closed to cancel the pending connect
+            // and EndConnect is skipped.
             bool success = result.AsyncWaitHandle.WaitOne(_timeout);
             
             try
             {
                 // Connect errors are only logged; a refused connect that completes in time passes,
                 // and later calls fail on CheckConnected.
-                _socket.EndConnect(result);
+                if (success)
+                {
+                    _socket.EndConnect(result);
+                }
+                else
+                {
+                    _socket.Close();
+                }
             }
             catch (SocketException e)
             {
