@@ -73,7 +73,7 @@ namespace Shared.Service
                     }
                 };
             }
-            Log.Info($"Received requested configuration '{configurationObject}'");
+            Log.Info("Received requested configuration");
 
             var parsedConfig = configurationObject.ToObject<ConfigurationContract>();
 
