@@ -154,9 +154,13 @@ namespace Stratus.WindowsClient.Migration.Files
                 Log.Debug("Unable to migrate client configuration - invalid version directory ");
                 return;
             }
-            DirectoryExt.CopyFolder(maxDirectoryPath, fromPath);
-            // The legacy tree is deleted only after the copy, so a failed copy leaves the source
-            // in place.
+            // The legacy tree is deleted only after a full copy, so a failed copy leaves the
+            // source in place.
+            if (!DirectoryExt.CopyFolder(maxDirectoryPath, fromPath))
+            {
+                Log.Warn("Client configuration was not fully copied, keeping old folder");
+                return;
+            }
             Filesystem.RemoveFolder(appDataToMigrate);
         }
     }

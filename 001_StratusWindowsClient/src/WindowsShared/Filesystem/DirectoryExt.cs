@@ -35,9 +35,10 @@ namespace Stratus.WindowsClient.WindowsShared.Filesystem
 
         /// <summary>
         /// Copies recursively and logs each failure without stopping. An existing target file makes
-        /// File.Copy throw, so that one file is skipped rather than overwritten.
+        /// File.Copy throw, so that one file is skipped rather than overwritten. Returns false when
+        /// anything was not copied.
         /// </summary>
-        public static void CopyFolder(string sourceDir, string targetDir)
+        public static bool CopyFolder(string sourceDir, string targetDir)
         {
             try
             {
@@ -46,8 +47,10 @@ namespace Stratus.WindowsClient.WindowsShared.Filesystem
             catch (Exception e)
             {
                 Log.Dump($"Error copying folder '{e.Message}'");
-                return;
+                return false;
             }
+
+            var copied = true;
 
             // Directory.GetFiles is outside the try block, so a missing or unreadable source
             // directory throws to the caller.
@@ -60,6 +63,7 @@ namespace Stratus.WindowsClient.WindowsShared.Filesystem
                 catch (Exception e)
                 {
                     Log.Dump($"Error copying file '{e.Message}'");
+                    copied = false;
                 }
             }
 
@@ -67,13 +71,16 @@ namespace Stratus.WindowsClient.WindowsShared.Filesystem
             {
                 try
                 {
-                    CopyFolder(folder, Path.Combine(targetDir, Path.GetFileName(folder)));
+                    copied &= CopyFolder(folder, Path.Combine(targetDir, Path.GetFileName(folder)));
                 }
                 catch (Exception e)
                 {
                     Log.Dump($"Error copying folder '{e.Message}'");
+                    copied = false;
                 }
             }
+
+            return copied;
         }
     }
 }
