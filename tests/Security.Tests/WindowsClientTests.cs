@@ -101,6 +101,9 @@ namespace Security.Tests
                 Assert.True(SmbUri.Run("smb://jane:p'w d@server/share"));
                 Assert.Equal(new[] { "USE", @"\\server\share", "p'w d", "/USER:jane", "/PERSISTENT:NO" }, ArgumentsOf(folder, "net.exe"));
                 Assert.Equal(new[] { @"\\server\share" }, ArgumentsOf(folder, "explorer.exe"));
+
+                // A path that is no share is refused before net.exe or explorer.exe starts.
+                Assert.Throws<Exception>(() => SmbUri.Run("smb:server/share"));
             }
             finally
             {
