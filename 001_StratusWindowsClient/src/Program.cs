@@ -83,25 +83,25 @@ namespace Stratus.WindowsClient
 
             // This is read before the configuration is created, so that the migration hooks can
             // wrap CreateConfiguration.
-            var preMigrationHandled = application.UpgradeRequired();
+            var upgradeRequired = application.UpgradeRequired();
 
             try
             {
-                if (preMigrationHandled) application.PreMigration();
+                if (upgradeRequired) application.PreMigration();
                 var windowsConfig = application.CreateConfiguration();
-                if (preMigrationHandled) application.PostMigration();
+                if (upgradeRequired) application.PostMigration();
 
                 if (windowsConfig?.VersionUpdateLogic != null)
                 {
                     // The update check only counts as a release; in other builds res stays 0 and
                     // startup goes on.
                     var res = App.EvaluateIfRelease(() =>
-                        application.CheckUpdateAvailable(windowsConfig.VersionUpdateLogic) ? 99 : 0);
-                    if (res != 0) return res;
+                        application.CheckUpdateAvailable(windowsConfig.VersionUpdateLogic) ? ExitCodes.AutoUpdateTrigger : ExitCodes.Success);
+                    if (res != ExitCodes.Success) return res;
                 }
 
                 var requirementCode = application.CheckRequirements(windowsConfig);
-                if (requirementCode != 0) return requirementCode;
+                if (requirementCode != ExitCodes.Success) return requirementCode;
 
                 return application.Start(windowsConfig);
             }
@@ -111,7 +111,7 @@ namespace Stratus.WindowsClient
             }
 
             // This is reached only after an ApplicationException has been logged.
-            return 0;
+            return ExitCodes.Success;
         }
     }
 }

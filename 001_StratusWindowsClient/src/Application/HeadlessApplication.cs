@@ -114,7 +114,7 @@ namespace Stratus.WindowsClient.Application
         /// <summary>
         /// Always false; this application never reports an update itself.
         /// </summary>
-        public bool CheckUpdateAvailable(IVersionUpdateLogic windowsConfig) => false;
+        public bool CheckUpdateAvailable(IVersionUpdateLogic updateLogic) => false;
 
         public int Start(WindowsLogicConfiguration windowsConfig)
         {
@@ -134,7 +134,7 @@ namespace Stratus.WindowsClient.Application
 
             // Blocks while the service runs; 0 is returned as the exit code afterwards.
             WindowsService.Start(service);
-            return 0;
+            return ExitCodes.Success;
         }
     }
 }

@@ -129,7 +129,7 @@ namespace Stratus.WindowsClient.Application
             return config;
         }
 
-        public bool CheckUpdateAvailable(IVersionUpdateLogic windowsConfig) => false;
+        public bool CheckUpdateAvailable(IVersionUpdateLogic updateLogic) => false;
 
         public int Start(WindowsLogicConfiguration windowsConfig)
         {
@@ -157,7 +157,7 @@ namespace Stratus.WindowsClient.Application
             // Start service
             WindowsService.Start(new PlapWindowsService(service, userLoginContextHandler));
             // Reached after WindowsService.Start returns; 0 is the exit code.
-            return 0;
+            return ExitCodes.Success;
         }
     }
 }

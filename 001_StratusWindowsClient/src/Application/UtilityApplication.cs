@@ -73,7 +73,7 @@ namespace Stratus.WindowsClient.Application {
 
             if (!string.IsNullOrEmpty(_options.Rdp)) {
                 int retVal = StartRdp(_options.Rdp);
-                if (retVal != 0) {
+                if (retVal != ExitCodes.Success) {
                     // The pause keeps the console open so the user can read the error before the
                     // window closes.
                     Console.WriteLine("Press any key to exit...");
@@ -100,7 +100,7 @@ namespace Stratus.WindowsClient.Application {
                 // The username is read before the link is run, because SshUri.Run takes it as an
                 // argument.
                 string username = Console.ReadLine();
-                return SshUri.Run(uri, username) ? 0 : -1;
+                return SshUri.Run(uri, username) ? ExitCodes.Success : -1;
             }
             catch (Exception e) {
                 Console.WriteLine("Failed to run SSH: " + e.Message);
@@ -110,7 +110,7 @@ namespace Stratus.WindowsClient.Application {
 
         private static int StartSmb(string uri) {
             try {
-                return SmbUri.Run(uri) ? 0 : -1;
+                return SmbUri.Run(uri) ? ExitCodes.Success : -1;
             }
             catch (Exception e) {
                 Console.WriteLine("Failed to create the process: " + e.Message);
