@@ -75,8 +75,7 @@ namespace Stratus.WindowsClient.Migration.Files
                 return;
             }
 
-            // Despite its name, this is the destination folder that CopyFolder writes into.
-            var fromPath = toPath.FullName;
+            var targetPath = toPath.FullName;
             List<DirectoryInfo> directories;
             try
             {
@@ -156,7 +155,7 @@ namespace Stratus.WindowsClient.Migration.Files
             }
             // The legacy tree is deleted only after a full copy, so a failed copy leaves the
             // source in place.
-            if (!DirectoryExt.CopyFolder(maxDirectoryPath, fromPath))
+            if (!DirectoryExt.CopyFolder(maxDirectoryPath, targetPath))
             {
                 Log.Warn("Client configuration was not fully copied, keeping old folder");
                 return;

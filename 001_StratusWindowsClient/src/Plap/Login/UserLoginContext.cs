@@ -128,11 +128,11 @@ namespace Stratus.WindowsClient.Plap.Login
         {
             // Pipe name for example "evsatix.plap.ui.<guid>", the same GUID that is passed to the
             // UI.
-            var uuid = $"evsatix.plap.ui.{_uiUuid}";
-            Log.Debug($"Start listener using pipe '{uuid}'");
+            var pipeName = $"evsatix.plap.ui.{_uiUuid}";
+            Log.Debug($"Start listener using pipe '{pipeName}'");
             // A listener left from an earlier call is disposed before it is replaced.
             _serviceListener?.Dispose();
-            _serviceListener = _serviceListenerFactory.CreateServiceListener(CreateUserId(_user), uuid);
+            _serviceListener = _serviceListenerFactory.CreateServiceListener(CreateUserId(_user), pipeName);
             _serviceListener.Start();
             
             Log.Info($"Start new Ui process using path '{_uiPath}' for '{_user.Name}'");

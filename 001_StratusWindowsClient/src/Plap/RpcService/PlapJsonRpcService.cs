@@ -61,8 +61,8 @@ namespace Stratus.WindowsClient.Plap.RpcService
             // Clear current domain when a initialization is requester
             _domain = null;
             
-            var pending = _plapLoginHandler.Initialize(username, domain, _plapSessionConsumer.PlapUser, _plapSessionConsumer.UserPlapSessionIsActive);
-            return new StatusResponseContract { Status = pending.ToString() };
+            var initializeStatus = _plapLoginHandler.Initialize(username, domain, _plapSessionConsumer.PlapUser, _plapSessionConsumer.UserPlapSessionIsActive);
+            return new StatusResponseContract { Status = initializeStatus.ToString() };
         }
 
         [JsonRpcMethod("check-initialize")]
@@ -70,8 +70,8 @@ namespace Stratus.WindowsClient.Plap.RpcService
         {
             Log.Info("Received request to check if service is initialized");
             
-            var onboarded = _plapLoginHandler.IsInitialized();
-            return new StatusResponseContract {Status = onboarded.ToString()};
+            var initializeStatus = _plapLoginHandler.IsInitialized();
+            return new StatusResponseContract {Status = initializeStatus.ToString()};
         }
 
         [JsonRpcMethod("request-login")]

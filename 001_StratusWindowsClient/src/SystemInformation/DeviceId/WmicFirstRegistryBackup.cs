@@ -8,15 +8,15 @@ namespace Stratus.WindowsClient.SystemInformation.DeviceId
     /// </summary>
     public class WmicFirstRegistryBackup : IDeviceIdRetriever
     {
-        private readonly IDeviceIdRetriever _retriever;
-        private readonly IDeviceIdRetriever _retriever2;
-        private readonly IDeviceIdRetriever _retriever3;
+        private readonly IDeviceIdRetriever _wmicRetriever;
+        private readonly IDeviceIdRetriever _machineGuidRetriever;
+        private readonly IDeviceIdRetriever _registryRetriever;
 
         public WmicFirstRegistryBackup()
         {
-            _retriever = new WmicDeviceIdRetriever();
-            _retriever2 = new MachineGuidRetriever();
-            _retriever3 = new RegistryDeviceIdRetriever();
+            _wmicRetriever = new WmicDeviceIdRetriever();
+            _machineGuidRetriever = new MachineGuidRetriever();
+            _registryRetriever = new RegistryDeviceIdRetriever();
         }
 
         public Option<string> RetrieveDeviceId()
@@ -24,9 +24,9 @@ namespace Stratus.WindowsClient.SystemInformation.DeviceId
             // Order sets priority: each later retriever runs only if every earlier one returned
             // none, so the registry value is used last and never consulted when the management
             // tool succeeds.
-            return _retriever.RetrieveDeviceId()
-                .Else(_retriever2.RetrieveDeviceId)
-                .Else(_retriever3.RetrieveDeviceId); 
+            return _wmicRetriever.RetrieveDeviceId()
+                .Else(_machineGuidRetriever.RetrieveDeviceId)
+                .Else(_registryRetriever.RetrieveDeviceId); 
         }
     }
 }

@@ -54,15 +54,15 @@ namespace Windows.Shared.SettingsManagement
         public object Read(string keyName)
         {
             var regKey = RegistryKey.OpenBaseKey(_registryHive, _registryView);
-            var optionRegKey = regKey.OpenSubKey(_subKey);
-            if (optionRegKey == null)
+            var targetRegKey = regKey.OpenSubKey(_subKey);
+            if (targetRegKey == null)
             {
                 return null;
             }
 
             try
             {
-                return optionRegKey.GetValue(keyName)?.ToString();
+                return targetRegKey.GetValue(keyName)?.ToString();
             }
             catch (Exception)
             {
@@ -111,8 +111,8 @@ namespace Windows.Shared.SettingsManagement
                 var regKey = RegistryKey.OpenBaseKey(_registryHive, _registryView);
                 // Creating the subkey here means that removing a value can leave an empty subkey
                 // behind. Deleting a value that does not exist throws and returns false.
-                var optionRegKey = regKey.CreateSubKey(_subKey);
-                optionRegKey?.DeleteValue(keyName);
+                var targetRegKey = regKey.CreateSubKey(_subKey);
+                targetRegKey?.DeleteValue(keyName);
                 return true;
             }
             catch (Exception)
@@ -130,8 +130,8 @@ namespace Windows.Shared.SettingsManagement
             try
             {
                 var regKey = RegistryKey.OpenBaseKey(_registryHive, _registryView);
-                var optionRegKey = regKey.OpenSubKey(_subKey);
-                if (optionRegKey != null)
+                var targetRegKey = regKey.OpenSubKey(_subKey);
+                if (targetRegKey != null)
                 {
                     regKey.DeleteSubKeyTree(_subKey);
                 }
@@ -152,9 +152,9 @@ namespace Windows.Shared.SettingsManagement
             try
             {
                 var regKey = RegistryKey.OpenBaseKey(_registryHive, _registryView);
-                var optionRegKey = regKey.OpenSubKey(_subKey);
-                if (optionRegKey != null)
-                    return optionRegKey.SubKeyCount;
+                var targetRegKey = regKey.OpenSubKey(_subKey);
+                if (targetRegKey != null)
+                    return targetRegKey.SubKeyCount;
                 return 0;
             }
             catch (Exception)
@@ -168,8 +168,8 @@ namespace Windows.Shared.SettingsManagement
             try
             {
                 var regKey = RegistryKey.OpenBaseKey(_registryHive, _registryView);
-                var optionRegKey = regKey.OpenSubKey(_subKey);
-                return optionRegKey?.ValueCount ?? 0;
+                var targetRegKey = regKey.OpenSubKey(_subKey);
+                return targetRegKey?.ValueCount ?? 0;
             }
             catch (Exception)
             {
