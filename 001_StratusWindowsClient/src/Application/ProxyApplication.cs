@@ -82,7 +82,7 @@ namespace Stratus.WindowsClient.Application {
         public WindowsLogicConfiguration CreateConfiguration() {
             // The certificate store and keychain share the "Evsatix" prefix with the full client,
             // so both modes see the same stored credentials.
-            SecureStorage manager = new SecureStorage(new CertificateManager("Evsatix"), new Keychain("Evsatix:"));
+            SecureStorage secureStorage = new SecureStorage(new CertificateManager("Evsatix"), new Keychain("Evsatix:"));
 
             RegistryFirstRetriever deviceIdRetriever = new RegistryFirstRetriever();
 
@@ -99,7 +99,7 @@ namespace Stratus.WindowsClient.Application {
 
             // _settingsManager is created in SetupLog, so SetupLog must run before this method or
             // the configuration gets a null settings manager.
-            AppConfiguration configuration = new AppConfiguration(_settingsManager, manager) {
+            AppConfiguration configuration = new AppConfiguration(_settingsManager, secureStorage) {
                 NetworkAdapterFilter = new WindowsAdapterFilter(),
                 ShortcutHandler = new AlwaysAcceptShortcutHandler(),
                 SystemInformationProvider = new SystemInformationProvider(deviceIdRetriever),
@@ -111,14 +111,14 @@ namespace Stratus.WindowsClient.Application {
 
             // The external authentication handler gets false here, whereas the full client passes
             // IsMultiUser().
-            LogicFactory logicFactory = LogicFactory.Proxy(configuration, new ProxyVpnDriver(device), versionUpdateLogic, new ProviderHandlerFactory(manager, new WindowsExternalAuthenticationHandler(false)));
+            LogicFactory logicFactory = LogicFactory.Proxy(configuration, new ProxyVpnDriver(device), versionUpdateLogic, new ProviderHandlerFactory(secureStorage, new WindowsExternalAuthenticationHandler(false)));
 
             return new WindowsLogicConfiguration {
                 DeviceIdRetriever = deviceIdRetriever,
                 VersionUpdateLogic = versionUpdateLogic,
                 AppConfiguration = configuration,
                 LogicFactory = logicFactory,
-                SecureStorage = manager
+                SecureStorage = secureStorage
             };
         }
 
@@ -193,8 +193,7 @@ namespace Stratus.WindowsClient.Application {
                     throw new ApplicationException();
                 }
 
-                string message = "ApplicationVersion: " + windowsConfig.AppConfiguration.SystemInformationProvider.GetClientVersion();
-                Log.Debug(message);
+                Log.Debug("ApplicationVersion: " + windowsConfig.AppConfiguration.SystemInformationProvider.GetClientVersion());
                 if (Log.IsDebugEnabled) {
                     try {
                         string path = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal).FilePath;
@@ -223,7 +222,7 @@ namespace Stratus.WindowsClient.Application {
 
         private static string GetUiPipeName(string pipeArgs) {
             // An empty or missing argument gives "evsatix.ui.global"; "x" gives "evsatix.ui.x".
-            return string.IsNullOrEmpty(pipeArgs) ? $"evsatix.ui.{"global"}" : $"evsatix.ui.{pipeArgs}";
+            return string.IsNullOrEmpty(pipeArgs) ? "evsatix.ui.global" : $"evsatix.ui.{pipeArgs}";
         }
     }
 }

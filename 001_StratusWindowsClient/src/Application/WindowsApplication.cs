@@ -151,7 +151,7 @@ namespace Stratus.WindowsClient.Application
 
         public WindowsLogicConfiguration CreateConfiguration() {
             Log.Debug("Create configuration");
-            SecureStorage manager = new SecureStorage(new CertificateManager("Evsatix"), new Keychain("Evsatix:"));
+            SecureStorage secureStorage = new SecureStorage(new CertificateManager("Evsatix"), new Keychain("Evsatix:"));
 
             RegistryFirstRetriever deviceIdRetriever = new RegistryFirstRetriever();
             IVersionUpdateLogic versionUpdateLogic;
@@ -176,8 +176,8 @@ namespace Stratus.WindowsClient.Application
 
             // The driver pipe "evsatixdriver" uses the connection timeout from settings;
             // _settingsManager must already be set by SetupLog.
-            PipeClientFactory iDriverCommunication = new PipeClientFactory("evsatixdriver", _settingsManager.TimeoutSettings.ConnectionTimeout);
-            AppConfiguration configuration = new AppConfiguration(_settingsManager, manager) {
+            PipeClientFactory driverCommunication = new PipeClientFactory("evsatixdriver", _settingsManager.TimeoutSettings.ConnectionTimeout);
+            AppConfiguration configuration = new AppConfiguration(_settingsManager, secureStorage) {
                     NetworkAdapterFilter = new WindowsAdapterFilter(),
                     ShortcutHandler = new AlwaysAcceptShortcutHandler(),
                     SystemInformationProvider  = new SystemInformationProvider(deviceIdRetriever),
@@ -189,14 +189,14 @@ namespace Stratus.WindowsClient.Application
 
             // The multi-user flag is passed on so external authentication can behave differently
             // on shared machines.
-            LogicFactory logicFactory = LogicFactory.WindowsFull(configuration, iDriverCommunication, versionUpdateLogic, new ProviderHandlerFactory(manager, new WindowsExternalAuthenticationHandler(configuration.SystemInformationProvider.IsMultiUser())), ClientType.Full);
+            LogicFactory logicFactory = LogicFactory.WindowsFull(configuration, driverCommunication, versionUpdateLogic, new ProviderHandlerFactory(secureStorage, new WindowsExternalAuthenticationHandler(configuration.SystemInformationProvider.IsMultiUser())), ClientType.Full);
 
             return new WindowsLogicConfiguration {
                 DeviceIdRetriever = deviceIdRetriever,
                 VersionUpdateLogic = versionUpdateLogic,
                 AppConfiguration = configuration,
                 LogicFactory = logicFactory,
-                SecureStorage = manager
+                SecureStorage = secureStorage
             };
         }
 
@@ -263,7 +263,7 @@ namespace Stratus.WindowsClient.Application
         }
 
         private static string GetUiPipeName(string pipeArgs) {
-            return string.IsNullOrEmpty(pipeArgs) ? $"evsatix.ui.{"global"}" : $"evsatix.ui.{pipeArgs}";
+            return string.IsNullOrEmpty(pipeArgs) ? "evsatix.ui.global" : $"evsatix.ui.{pipeArgs}";
         }
     }
 }

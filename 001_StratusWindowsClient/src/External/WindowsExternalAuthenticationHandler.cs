@@ -21,18 +21,18 @@ namespace Stratus.WindowsClient.External
     /// </summary>
     public class WindowsExternalAuthenticationHandler : ExternalAuthenticationHandler
     {
-        private readonly bool _isMultUser;
+        private readonly bool _isMultiUser;
 
-        public WindowsExternalAuthenticationHandler(bool isMultUser)
+        public WindowsExternalAuthenticationHandler(bool isMultiUser)
         {
-            _isMultUser = isMultUser;
+            _isMultiUser = isMultiUser;
         }
 
         protected override HttpServer CreateHttpServer(ExternalProviderService service)
         {
             // In multi-user mode, port 0 lets the OS pick a free port, so two sessions cannot
             // collide. Otherwise the fixed port 29001 is used.
-            int port = _isMultUser ? 0 : 29001;
+            int port = _isMultiUser ? 0 : 29001;
             return RestServerFactory.CreateWwwFormRestServer(port, service);
         }
 

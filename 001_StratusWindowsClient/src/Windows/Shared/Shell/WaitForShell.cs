@@ -21,11 +21,10 @@ namespace Windows.Shared.Shell
             IntPtr windowTray = IntPtr.Zero;
             while (windowTray == IntPtr.Zero && (timeElapsed <= maxTimeout))
             {
-                IntPtr windowTrayTest = FindWindow("Shell_TrayWnd", null);
-                windowTray = windowTrayTest;
+                windowTray = FindWindow("Shell_TrayWnd", null);
                 // The count assumes each pass takes 100 ms and ignores how long the lookup itself
                 // takes, so the real wait can run longer than maxTimeout.
-                timeElapsed = timeElapsed += 100;
+                timeElapsed += 100;
                 Thread.Sleep(100);
             }
 
