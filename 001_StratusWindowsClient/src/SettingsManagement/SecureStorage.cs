@@ -91,8 +91,7 @@ namespace Stratus.WindowsClient.SettingsManagement
 
         public string FetchOnBoardingCookie(string key)
         {
-            var data = _keychain.GetCustomValue(key.ToLower());
-            return data; 
+            return _keychain.GetCustomValue(key.ToLower());
         }
 
         /// <summary>
@@ -126,7 +125,7 @@ namespace Stratus.WindowsClient.SettingsManagement
 
             // The PIN is passed to the key provider as UTF-16 bytes through the "SmartCardPin"
             // property before signing.
-            var cngProperty = new CngProperty("SmartCardPin", pin.ToByteArray(Encoding.Unicode), CngPropertyOptions.None);
+            var cngProperty = new CngProperty(CngInterop.KeyPropSmartCardPin, pin.ToByteArray(Encoding.Unicode), CngPropertyOptions.None);
             cng.Key.SetProperty(cngProperty);
             // Uses SHA-512 with PKCS#1 padding, the same as the non-CNG path below.
             return cng.SignData(dataToSign, HashAlgorithmName.SHA512, RSASignaturePadding.Pkcs1);
@@ -173,7 +172,7 @@ namespace Stratus.WindowsClient.SettingsManagement
         {
             //  https://docs.microsoft.com/en-us/windows/win32/seccng/key-storage-property-identifiers
             //  https://docs.microsoft.com/en-us/windows/win32/api/ncrypt/ns-ncrypt-bcrypt_ui_policy
-            var uiPolicyBytes = cng.Key.GetProperty("UI Policy", CngPropertyOptions.None).GetValue();
+            var uiPolicyBytes = cng.Key.GetProperty(CngInterop.KeyPropUiPolicy, CngPropertyOptions.None).GetValue();
             // The byte array is pinned so the GC cannot move it while the structure is read from
             // its address.
             var pinnedArray = GCHandle.Alloc(uiPolicyBytes, GCHandleType.Pinned);
@@ -300,17 +299,17 @@ namespace Stratus.WindowsClient.SettingsManagement
         public virtual SecureString FetchCertificatePin(string thumbprint)
         {
             // Check legacy location
-            var legacyEncryptedCredentials = Keychain.GetCertificatePin(string.Empty);
-            if (!string.IsNullOrEmpty(legacyEncryptedCredentials))
+            var encryptedPin = Keychain.GetCertificatePin(string.Empty);
+            if (!string.IsNullOrEmpty(encryptedPin))
             {
                 Log.Info("Found legacy certificate PIN. Migrating it.");
-                Keychain.StoreCertificatePin(thumbprint, legacyEncryptedCredentials); 
+                Keychain.StoreCertificatePin(thumbprint, encryptedPin); 
                 Keychain.RemoveCertificatePin(string.Empty);
             }
             else
             {
-                legacyEncryptedCredentials = Keychain.GetCertificatePin(thumbprint);
-                if (string.IsNullOrEmpty(legacyEncryptedCredentials))
+                encryptedPin = Keychain.GetCertificatePin(thumbprint);
+                if (string.IsNullOrEmpty(encryptedPin))
                 {
                     return null;
                 }
@@ -318,7 +317,7 @@ namespace Stratus.WindowsClient.SettingsManagement
             
             // PINs are encrypted with the thumbprint as entropy, so a PIN stored for one
             // certificate cannot be decrypted under another.
-            return Decrypt(legacyEncryptedCredentials, GetPinEntropy(thumbprint)).ToSecureString();
+            return Decrypt(encryptedPin, GetPinEntropy(thumbprint)).ToSecureString();
         }
 
         public virtual void StoreCertificatePin(string thumbprint, SecureString pin)
@@ -330,8 +329,8 @@ namespace Stratus.WindowsClient.SettingsManagement
                 return;
             }
             
-            var encryptedCredentials = Encrypt(pinString, GetPinEntropy(thumbprint));
-            Keychain.StoreCertificatePin(thumbprint, encryptedCredentials); 
+            var encryptedPin = Encrypt(pinString, GetPinEntropy(thumbprint));
+            Keychain.StoreCertificatePin(thumbprint, encryptedPin); 
         }
 
         private byte[] GetPinEntropy(string id)
@@ -356,8 +355,8 @@ namespace Stratus.WindowsClient.SettingsManagement
 
         public virtual bool HasCredentials(string profileId)
         {
-            var legacyCredentials = FetchCredentials(profileId);
-            return legacyCredentials != null && !legacyCredentials.IsNullOrEmpty();
+            var credentials = FetchCredentials(profileId);
+            return credentials != null && !credentials.IsNullOrEmpty();
         }
 
         public virtual Credentials FetchCredentials(string profileId)

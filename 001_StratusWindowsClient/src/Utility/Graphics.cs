@@ -11,10 +11,10 @@ namespace Stratus.WindowsClient.Utility
         /// Decodes a base64 image of any format the decoder accepts and returns it re-encoded as
         /// base64 BMP. Invalid base64 throws FormatException.
         /// </summary>
-        public static  string ConvertToBitmap(string jpeg)
+        public static  string ConvertToBitmap(string base64Image)
         {
             Bitmap bitmap;            
-            using (var stream = new MemoryStream(Convert.FromBase64String(jpeg)))
+            using (var stream = new MemoryStream(Convert.FromBase64String(base64Image)))
             {
                 var image = Image.FromStream(stream);
                 // The image is copied into a new Bitmap while the stream is still open, because
@@ -24,8 +24,7 @@ namespace Stratus.WindowsClient.Utility
 
             var bitmapStream = new MemoryStream();
             bitmap.Save(bitmapStream, System.Drawing.Imaging.ImageFormat.Bmp);
-            var data = bitmapStream.ToArray();
-            return Convert.ToBase64String(data);
+            return Convert.ToBase64String(bitmapStream.ToArray());
         }
     }
 }
