@@ -16,13 +16,13 @@ namespace Shared.FIDO2
         /// Takes the request string and returns the library's response string; the error is written
         /// to `errorCode`.
         /// </summary>
-        [DllImport("shimfido2", EntryPoint = "shim_fido2_register")]
+        [DllImport(DLLNAME, EntryPoint = "shim_fido2_register")]
         public static extern string shim_fido2_register(string request, out Fido2Error errorCode);
 
         /// <summary>
         /// Same pattern as registration.
         /// </summary>
-        [DllImport("shimfido2", EntryPoint = "shim_fido2_authenticate")]
+        [DllImport(DLLNAME, EntryPoint = "shim_fido2_authenticate")]
         public static extern string shim_fido2_authenticate(string request, out Fido2Error errorCode);
     }
 

@@ -293,11 +293,9 @@ namespace Shared.Proxy
             {
                 // One site status update may expand to several named entries, and each one
                 // overwrites the entry with the same key.
-                foreach (KeyValuePair<string, SiteStatus> nameNsiteStaus in SiteConfigToDeploy.ConvertToSiteStatus(site, gatewayId, gatewayHost, gatewayIp, status, error, protocolVersion))
+                foreach (KeyValuePair<string, SiteStatus> nameAndStatus in SiteConfigToDeploy.ConvertToSiteStatus(site, gatewayId, gatewayHost, gatewayIp, status, error, protocolVersion))
                 {
-                    string key = nameNsiteStaus.Key;
-                    SiteStatus value = nameNsiteStaus.Value;
-                    _sites.Statuses[key] = value;
+                    _sites.Statuses[nameAndStatus.Key] = nameAndStatus.Value;
                 }
 
                 SiteStatusChanged();
@@ -505,9 +503,9 @@ namespace Shared.Proxy
             {
                 // Entries are kept but marked disconnected, so listeners see every site go down
                 // before the statuses are cleared.
-                foreach (KeyValuePair<string, SiteStatus> nameNsiteStaus in _sites.Statuses)
+                foreach (KeyValuePair<string, SiteStatus> nameAndStatus in _sites.Statuses)
                 {
-                    var value = nameNsiteStaus.Value;
+                    var value = nameAndStatus.Value;
                     value.Host = null;
                     value.Ip = null;
                     value.Status = "disconnected";
@@ -769,38 +767,38 @@ namespace Shared.Proxy
                     }
 
                     Log.Info("Registering routes for '" + site.Name + "'");
-                    foreach (string routeIp4 in site.Routes)
+                    foreach (string route in site.Routes)
                     {
-                        string[] tokens = routeIp4.Split('/');
+                        string[] tokens = route.Split('/');
                         // A route is added only when the site has an address of the same family: a
                         // ':' in the address part marks IPv6.
                         if ((tokens[0].IndexOf(':') == -1 && site.Ip4 != null) ||
                             (tokens[0].IndexOf(':') != -1 && site.Ip6 != null))
                         {
-                            AddSiteRoute(site.ProxySiteId, routeIp4);
-                            Log.Debug("Site '" + site.Name + "' Static route: " + routeIp4);
+                            AddSiteRoute(site.ProxySiteId, route);
+                            Log.Debug("Site '" + site.Name + "' Static route: " + route);
                         }
                     }
 
-                    foreach (string routeIp4 in site.ExcludedRoutes)
+                    foreach (string route in site.ExcludedRoutes)
                     {
-                        string[] tokens = routeIp4.Split('/');
+                        string[] tokens = route.Split('/');
                         if ((tokens[0].IndexOf(':') == -1 && site.Ip4 != null) ||
                             (tokens[0].IndexOf(':') != -1 && site.Ip6 != null))
                         {
-                            AddSiteExcludedRoute(site.ProxySiteId, routeIp4);
-                            Log.Debug("Site '" + site.Name + "' Excluded route: " + routeIp4);
+                            AddSiteExcludedRoute(site.ProxySiteId, route);
+                            Log.Debug("Site '" + site.Name + "' Excluded route: " + route);
                         }
                     }
 
-                    foreach (string routeIp4 in site.DynamicRoutes)
+                    foreach (string route in site.DynamicRoutes)
                     {
-                        string[] tokens = routeIp4.Split('/');
+                        string[] tokens = route.Split('/');
                         if ((tokens[0].IndexOf(':') == -1 && site.Ip4 != null) ||
                             (tokens[0].IndexOf(':') != -1 && site.Ip6 != null))
                         {
-                            AddSiteRoute(site.ProxySiteId, routeIp4);
-                            Log.Debug("Site '" + site.Name + "' Dynamic route: " + routeIp4);
+                            AddSiteRoute(site.ProxySiteId, route);
+                            Log.Debug("Site '" + site.Name + "' Dynamic route: " + route);
                         }
                     }
                     break;
@@ -819,44 +817,44 @@ namespace Shared.Proxy
             }
         }
 
-        public void AddSiteRoute(long siteId, string routeIp4)
+        public void AddSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
                 // Routes must be in "address/prefix" form; a value with no '/' throws an index
                 // error at tokens[1].
-                string[] tokens = routeIp4.Split('/');
-                Log.Debug($"Adding route {routeIp4} through site {siteId}");
+                string[] tokens = route.Split('/');
+                Log.Debug($"Adding route {route} through site {siteId}");
                 SdpProxyWrapper.sdp_proxy_add_route(_proxyPtr, tokens[0], tokens[1], siteId);
             }
         }
 
-        public void AddSiteExcludedRoute(long siteId, string routeIp4)
+        public void AddSiteExcludedRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                string[] tokens = routeIp4.Split('/');
-                Log.Debug($"Adding Excluded route {routeIp4} through site {siteId}");
+                string[] tokens = route.Split('/');
+                Log.Debug($"Adding Excluded route {route} through site {siteId}");
                 SdpProxyWrapper.sdp_proxy_add_excluded_route(_proxyPtr, tokens[0], tokens[1], siteId);
             }
         }
 
-        public void RemoveSiteRoute(long siteId, string routeIp4)
+        public void RemoveSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                string[] tokens = routeIp4.Split('/');
-                Log.Debug($"Removing route {routeIp4} from site {siteId}");
+                string[] tokens = route.Split('/');
+                Log.Debug($"Removing route {route} from site {siteId}");
                 SdpProxyWrapper.sdp_proxy_del_route(_proxyPtr, tokens[0], tokens[1], siteId);
             }
         }
 
-        public void RemoveSiteExcludedRoute(long siteId, string routeIp4)
+        public void RemoveSiteExcludedRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                string[] tokens = routeIp4.Split('/');
-                Log.Debug($"Removing Excluded route {routeIp4} from site {siteId}");
+                string[] tokens = route.Split('/');
+                Log.Debug($"Removing Excluded route {route} from site {siteId}");
                 SdpProxyWrapper.sdp_proxy_del_excluded_route(_proxyPtr, tokens[0], tokens[1], siteId);
             }
         }

@@ -441,7 +441,7 @@ namespace Shared.Proxy
         {
             // Every control packet has at least the 4-byte header: type, subtype and a 16-bit
             // length.
-            if (len < 4)
+            if (len < CTRL_MSG_HDR_SIZE)
             {
                 return;
             }
@@ -453,7 +453,7 @@ namespace Shared.Proxy
                 // With checkHeader, the big-endian length in bytes 2..3 must equal len - 4
                 // exactly, or the packet is ignored.
                 UInt16 hlen = (UInt16)((packet[2] * 256) + packet[3]);
-                if ((int)hlen + 4 != len)
+                if ((int)hlen + CTRL_MSG_HDR_SIZE != len)
                 {
                     Log.Info(_debugName.CreateCallerLog("Invalid control packet."));
                     return;
@@ -463,12 +463,12 @@ namespace Shared.Proxy
             }
             else
             {
-                datalen = len - 4;
+                datalen = len - CTRL_MSG_HDR_SIZE;
             }
 
-            Byte msg_type = packet[1];
+            Byte subtype = packet[1];
 
-            switch (msg_type)
+            switch (subtype)
             {
                 case VpnSubTypeReady:
                 {
@@ -711,7 +711,7 @@ namespace Shared.Proxy
                     }
 
                     // Bytes 6..9 hold the count of bytes still to follow, big-endian.
-                    UInt32 fragLength = GetUInt32(packet, CTRL_MSG_HDR_SIZE + 2);
+                    UInt32 restLength = GetUInt32(packet, CTRL_MSG_HDR_SIZE + 2);
 
                     UInt32 dataLength = (UInt32)(len - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE);
 
@@ -720,7 +720,7 @@ namespace Shared.Proxy
                         // The first fragment announces the bytes still to come, so total = rest +
                         // this chunk. Capping total plus the 5 header bytes at int.MaxValue keeps
                         // the later int casts and array sizes from overflowing.
-                        if ((ulong)fragLength + dataLength > (ulong)(int.MaxValue - CTRL_MSG_HDR_SIZE - CTRL_COMPRESSION_HDR_SIZE))
+                        if ((ulong)restLength + dataLength > (ulong)(int.MaxValue - CTRL_MSG_HDR_SIZE - CTRL_COMPRESSION_HDR_SIZE))
                         {
                             Log.Debug(_debugName.CreateCallerLog("Invalid fragment length"));
                             fragmentPacketPos = 0;
@@ -730,7 +730,7 @@ namespace Shared.Proxy
 
                         fragmentSubtype = packet[CTRL_MSG_HDR_SIZE];
                         fragmentCompression = packet[CTRL_MSG_HDR_SIZE + 1];
-                        fragmentTotalLength = fragLength + dataLength;
+                        fragmentTotalLength = restLength + dataLength;
                         // Only the first chunk is allocated up front, and the buffer grows as
                         // fragments arrive. This means a large announced total does not reserve
                         // memory before the data shows up.
@@ -738,7 +738,7 @@ namespace Shared.Proxy
                     }
                     else if (   packet[CTRL_MSG_HDR_SIZE] != fragmentSubtype
                              || packet[CTRL_MSG_HDR_SIZE + 1] != fragmentCompression
-                             || (ulong)(fragmentTotalLength - fragmentPacketPos) != (ulong)fragLength + dataLength)
+                             || (ulong)(fragmentTotalLength - fragmentPacketPos) != (ulong)restLength + dataLength)
                     {
                         /* Something does not match...  Out of order fragment? */
                         Log.Debug(_debugName.CreateCallerLog("Out of order fragment"));
@@ -871,10 +871,10 @@ namespace Shared.Proxy
 
         void UpdateDynamicRoutes(List<string> routes, bool excluded)
         {
-            List<string> which = excluded ? _dynamicExcludedRoutes : _dynamicRoutes;
+            List<string> currentRoutes = excluded ? _dynamicExcludedRoutes : _dynamicRoutes;
 
             // Routes missing from the new list are withdrawn from the device.
-            foreach (string route in which)
+            foreach (string route in currentRoutes)
             {
                 if (!routes.Exists((string x) => x.Equals(route)))
                 {
@@ -894,7 +894,7 @@ namespace Shared.Proxy
             {
                 // New routes are added unless already present, or unless they are one of the
                 // site's static Routes.
-                if (!which.Exists((string x) => x.Equals(route)) && !Routes.Exists((string x) => x.Equals(route)))
+                if (!currentRoutes.Exists((string x) => x.Equals(route)) && !Routes.Exists((string x) => x.Equals(route)))
                 {
                     Log.Debug(_debugName.CreateCallerLog("Route '" + route + "' was added, updating in " + nameof(ProxyVpnDevice)));
                     if (excluded)
@@ -1023,8 +1023,8 @@ namespace Shared.Proxy
                 // not the 4-byte header.
                 msgbuf[2] = (byte)(inlen / 256);
                 msgbuf[3] = (byte)(inlen % 256);
-                int bytesWritten = _tunnelCtx != IntPtr.Zero ? SslWrapper.shim_write(_tunnelCtx, msgbuf, inlen + 4) : -1;
-                status = bytesWritten == (inlen + 4) ? true : false;
+                int bytesWritten = _tunnelCtx != IntPtr.Zero ? SslWrapper.shim_write(_tunnelCtx, msgbuf, inlen + CTRL_MSG_HDR_SIZE) : -1;
+                status = bytesWritten == (inlen + CTRL_MSG_HDR_SIZE) ? true : false;
             }
 
             return status;

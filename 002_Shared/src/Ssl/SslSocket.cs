@@ -54,42 +54,42 @@ namespace Shared.Ssl
                 throw new InvalidOperationException("There is already existing handle.");
             }
 
-            string unescapedIp = "";
-            string validationHostname = _url.Host;
+            string hostname = "";
+            string ip = _url.Host;
             // An explicit address wins over DNS lookup; a null result from both means the name
             // could not be resolved.
-            string logName = ipAddress ?? UrlLookup.Lookup(_url)?.Host;
-            if (logName == null)
+            string resolvedAddress = ipAddress ?? UrlLookup.Lookup(_url)?.Host;
+            if (resolvedAddress == null)
             {
                 throw new DnsNotResolvedException("Failed to resolve hostname.");
             }
             // IPv6 literals are bracketed so the log and comparison match the bracketed form that
             // Uri.Host uses for IPv6.
-            if (logName.Contains(":"))
+            if (resolvedAddress.Contains(":"))
             {
-                logName = "[" + logName + "]";
+                resolvedAddress = "[" + resolvedAddress + "]";
             }
             // When connecting to an address other than the URL host, a plain DNS name from the URL
             // is passed separately and validation targets the address actually used.
-            if (logName != _url.Host)
+            if (resolvedAddress != _url.Host)
             {
                 if (!_url.Host.Contains(":") && !IPAddress.TryParse(_url.Host, out _))
                 {
-                    unescapedIp = _url.Host;
+                    hostname = _url.Host;
                 }
 
-                validationHostname = logName;
+                ip = resolvedAddress;
             }
             // Brackets are stripped again because the native side expects a bare address for
             // validation.
-            validationHostname = validationHostname.Replace("[", "").Replace("]", "");
-            Log.Info("Trying to connect '" + unescapedIp + "/" + validationHostname + "' with SPA key name '" + _spa?.Name + "'.");
+            ip = ip.Replace("[", "").Replace("]", "");
+            Log.Info("Trying to connect '" + hostname + "/" + ip + "' with SPA key name '" + _spa?.Name + "'.");
 
             // Without a SPA config no authorization packet is sent; otherwise mode "udp-tcp" is
             // requested.
             string spaMode = _spa == null ? "none" : "udp-tcp";
 
-            _czHandle = SslWrapper.shim_connect(_url.Host, unescapedIp, validationHostname, _url.Port, _timeout, false, false, null, _validationCertificate, spaMode, _spa?.Name, _spa?.Key, _overrideSrcIp, null, out var error);
+            _czHandle = SslWrapper.shim_connect(_url.Host, hostname, ip, _url.Port, _timeout, false, false, null, _validationCertificate, spaMode, _spa?.Name, _spa?.Key, _overrideSrcIp, null, out var error);
 
             if (_czHandle == IntPtr.Zero)
             {

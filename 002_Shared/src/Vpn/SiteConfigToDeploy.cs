@@ -12,14 +12,14 @@ namespace Shared.Vpn
 	{
 		public static VpnDeployment ConvertToVpnDeployment(SiteConfig siteConfig)
 		{
-			var vpnSites = siteConfig.Sites.Select(ConvertToAndroidSite).ToList();
+			var vpnSites = siteConfig.Sites.Select(ConvertToVpnSite).ToList();
 			var dnsServers = siteConfig.DnsServers;
 			// Search domains ending in ".default" are dropped here; the branch below may replace
 			// the whole list.
 			var dnsSearchDomains = siteConfig.DnsSearchDomains.Where(d => !d.EndsWith(".default")).ToList();
-			var policyforDnsServers = siteConfig.PolicyDnsDomains.FirstOrDefault(d => d.EndsWith(".default"));
+			var defaultDnsPolicyDomain = siteConfig.PolicyDnsDomains.FirstOrDefault(d => d.EndsWith(".default"));
 			// split dns entries between .default and others
-			if (policyforDnsServers != null)
+			if (defaultDnsPolicyDomain != null)
 			{
 				dnsServers = new List<string>();
 				dnsSearchDomains = siteConfig.PolicyDnsDomains;
@@ -29,9 +29,9 @@ namespace Shared.Vpn
 				siteConfig.ProxyAutoConfigUrl, siteConfig.ProxyAutoConfigUrlPersist);
 		}
 
-		private static VpnSite ConvertToAndroidSite(Site site)
+		private static VpnSite ConvertToVpnSite(Site site)
 		{
-			var gateways = site.Gateways.Select(ConvertToAndroidGateway).ToList();
+			var gateways = site.Gateways.Select(ConvertToVpnGateway).ToList();
 			return new VpnSite(site.Id, site.AllocatedIpv4, site.AllocatedIpv6, site.Routes, gateways,
 				site.ExcludedRoutes, site.SpaConfigWithMode, site.EntitlementBasedRouting);
 		}
@@ -39,7 +39,7 @@ namespace Shared.Vpn
 		/// <summary>
 		/// Returns null when the address can't form an absolute URI.
 		/// </summary>
-		private static VpnGateway? ConvertToAndroidGateway(Gateway gateway)
+		private static VpnGateway? ConvertToVpnGateway(Gateway gateway)
 		{
 			var url = $"http://{gateway.Address}";
 			if (!Uri.IsWellFormedUriString(url, UriKind.Absolute))
