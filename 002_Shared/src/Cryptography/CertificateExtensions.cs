@@ -48,10 +48,10 @@ namespace Shared.Cryptography
 
         public static string GetSha2ThumbprintLower(this string base64EncodedDer)
         {
-            var thumbprint = new X509Certificate2(Convert.FromBase64String(base64EncodedDer));
-            var str = thumbprint.GetSha2Thumbprint();
+            var certificate = new X509Certificate2(Convert.FromBase64String(base64EncodedDer));
+            var thumbprint = certificate.GetSha2Thumbprint();
             // Removes the dashes and lowercases, so 32 bytes give 64 lowercase hex characters.
-            return str.Replace("-", "").ToLower();
+            return thumbprint.Replace("-", "").ToLower();
         }
         
         /// <summary>

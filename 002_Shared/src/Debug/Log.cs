@@ -79,11 +79,8 @@ namespace Shared.Debug
 
             // Matches a JSON string value including escaped quotes, so "password":"a\"b" is
             // replaced whole rather than cut at the escaped quote.
-            outputString = new Regex("\"password\":\\s*\"[^\"\\\\]*(?:\\\\.[^\"\\\\]*)*\"", RegexOptions.IgnoreCase | RegexOptions.Compiled)
+            return new Regex("\"password\":\\s*\"[^\"\\\\]*(?:\\\\.[^\"\\\\]*)*\"", RegexOptions.IgnoreCase | RegexOptions.Compiled)
                 .Replace(outputString, "\"password\":\"******\"");
-
-
-            return outputString;
         }
 
         private static void OutputLog(LogLevel level, string message,

@@ -68,8 +68,7 @@ namespace Shared.Debug
 
         public static string PrintOs()
         {
-            var platform = DetectOs();
-            return platform.Description();
+            return DetectOs().Description();
         }
     }
 }

@@ -115,8 +115,7 @@ namespace Shared.Service
             Log.Info($"Received requested status '{contract}'");
 
             // A missing status request is passed on as null.
-            var deserializedContract = contract?.ToObject<StatusContract>();
-            return GetStatusImpl(deserializedContract);
+            return GetStatusImpl(contract?.ToObject<StatusContract>());
         }
 
         /// <summary>

@@ -15,7 +15,7 @@ namespace Shared.Service
     /// This class will set up the UnixDomainSocket or TCP communication methods available to the device/OS,
     /// and connect it with the JsonRpc instance that subclasses define as the RPC interface.
     ///    To do this, create an IJsonRpcServiceOnConnectionFactory.cs and specify the
-    ///     ICommunicationServerFactory for the platform in this class.
+    ///     IServiceServerCommunicationFactory for the platform in this class.
     /// </summary>
     public class ServiceListener : IDisposable
     {
@@ -38,9 +38,8 @@ namespace Shared.Service
 
         public void Start()
         {
-            // The true argument presumably matches SocketListener's quitOnConnectionLost, but the
-            // factory is not shown.
-            _communicationServer = _communicationServerFactory.Create(_workingDirectory, true);
+            // The factory starts the server before handing it back.
+            _communicationServer = _communicationServerFactory.Create(_workingDirectory, start: true);
             _communicationServer.OnConnectionOpen += OnConnectionOpen;
         }
 

@@ -263,10 +263,9 @@ namespace Shared.Service
 
         private static List<string> GetErrors(ILoginAction loginAction)
         {
-            var loginActionErrors = loginAction.GetErrorMessages();
             // Returns null when the action reports no error messages. Callers treat null the same
             // as an empty list.
-            return loginActionErrors?
+            return loginAction.GetErrorMessages()?
                 .Where(ErrorMessage.HasError)
                 .Select(error => error.Message).ToList();
         }

@@ -41,7 +41,7 @@ namespace Shared.Base.Stream
             {
                 _textBuffer += Decode(_communication.Read());
             }
-            return CommandFromBuffer();
+            return MessageFromBuffer();
         }
 
         public async Task<string> ReadMessageAsync()
@@ -50,7 +50,7 @@ namespace Shared.Base.Stream
             {
                 _textBuffer += Decode(await _communication.ReadAsync());
             }
-            return CommandFromBuffer();
+            return MessageFromBuffer();
         }
 
         private string Decode(byte[] buffer)
@@ -60,7 +60,7 @@ namespace Shared.Base.Stream
             return new string(chars);
         }
 
-        private string CommandFromBuffer()
+        private string MessageFromBuffer()
         {
             var idx = _textBuffer.IndexOf('\n');
             var message = _textBuffer.Substring(0, idx);

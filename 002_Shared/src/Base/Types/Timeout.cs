@@ -57,8 +57,7 @@ namespace Shared.Base.Types
                 return false;
             }
 
-            var currentTimeout = _normalTimeout + _addedTime;
-            return InternalHasTimedOut(newTime, currentTimeout);
+            return InternalHasTimedOut(newTime, CurrentTimeout);
         }
 
         private bool InternalHasTimedOut(Time newTime, TimePassed timeout)
@@ -124,8 +123,7 @@ namespace Shared.Base.Types
             var timedOut = base.HasTimedOut(newTime);
             if (timedOut && CurrentTimeout <= _threshold)
             {
-                TimePassed addedTime = CurrentTimeout.Min(_threshold - CurrentTimeout);
-                AddTimeoutBuffer(addedTime);
+                AddTimeoutBuffer(CurrentTimeout.Min(_threshold - CurrentTimeout));
             }
             return timedOut;
         }

@@ -219,8 +219,7 @@ namespace Shared.Communication.Packaging
                     throw ConnectionLost($"octetsRead '{octetsRead}' is 0.");
                 }
 
-                var result = receivedBuffer.Slice(0, octetsRead);
-                return result.ToArray();
+                return receivedBuffer.Slice(0, octetsRead).ToArray();
             }
             catch (SocketException e)
             {

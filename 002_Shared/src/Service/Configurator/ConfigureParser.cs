@@ -60,10 +60,10 @@ namespace Shared.Service.Configurator
         /// </summary>
         public GenericContract RemoveConfig()
         {
-            var url = _setup.SelectedProfile?.ControllerUrl?.Url.Host;
+            var host = _setup.SelectedProfile?.ControllerUrl?.Url.Host;
             _configuratorManager.RemoveProfiles();
             _configuratorManager.RemoveControllerUrl();
-            _configuratorManager.RemoveCaCert(url);
+            _configuratorManager.RemoveCaCert(host);
             _configuratorManager.RemoveCredentials();
             _configuratorManager.RemoveAuthenticationCertificateName();
 
@@ -100,7 +100,7 @@ namespace Shared.Service.Configurator
 
         public ConfigurationInformationContract GetControllerUrlResponse()
         {
-            var credentialsContract =
+            var controllerUrlContract =
                 new ConfigurationInformationContract()
                 {
                     Identifier = ProfileIdentifier,
@@ -110,21 +110,21 @@ namespace Shared.Service.Configurator
 
             // The selected profile is checked first. The URL from the configurator manager is the
             // fallback when no profile is active yet.
-            var url = _setup.SelectedProfile?.ControllerUrl?.Url.Host;
-            if (string.IsNullOrEmpty(url))
+            var host = _setup.SelectedProfile?.ControllerUrl?.Url.Host;
+            if (string.IsNullOrEmpty(host))
             {
-                url = _configuratorManager.ControllerUrl?.Host;
-                if (string.IsNullOrEmpty(url))
+                host = _configuratorManager.ControllerUrl?.Host;
+                if (string.IsNullOrEmpty(host))
                 {
-                    return credentialsContract;
+                    return controllerUrlContract;
                 }
             }
 
-            credentialsContract.Configured = true;
-            credentialsContract.Response = "Controller URL is set to '" + url + "'";
-            credentialsContract.Value = url;
+            controllerUrlContract.Configured = true;
+            controllerUrlContract.Response = "Controller URL is set to '" + host + "'";
+            controllerUrlContract.Value = host;
 
-            return credentialsContract;
+            return controllerUrlContract;
         }
 
         public ConfigurationInformationContract GetProviderResponse()
