@@ -31,7 +31,7 @@ namespace Shared.Client.DeviceClaims
         public static string ManagedAppConfigMainKey = "ag_config";
         public static string ManagedAppConfigControllerUrl = "ag_url";
 
-        private static readonly List<string> MigrateKeys = new List<string> {"reason"};
+        private static readonly List<string> MigrateKeys = new List<string> {UntrustedClaimsToken.ReasonClaim};
 
         public static bool IsService(this ClientType clientType)
         {
@@ -54,23 +54,17 @@ namespace Shared.Client.DeviceClaims
                 }
             }
 
-            var isAdmin = systemInformationProvider.IsAdmin();
-            claims.Add(NameAdminClaim, isAdmin);
+            claims.Add(NameAdminClaim, systemInformationProvider.IsAdmin());
 
-            var clientVersion = systemInformationProvider.GetClientVersion();
-            claims.Add(NameClientVersion, clientVersion);
+            claims.Add(NameClientVersion, systemInformationProvider.GetClientVersion());
 
-            var os = systemInformationProvider.OsInformation;
-            claims.Add(NameOs, os);
+            claims.Add(NameOs, systemInformationProvider.OsInformation);
 
-            var locale = systemInformationProvider.GetLocale();
-            claims.Add(NameLocale, locale);
+            claims.Add(NameLocale, systemInformationProvider.GetLocale());
 
-            var firewallEnabled = systemInformationProvider.IsFirewallEnabled();
-            claims.Add(NameFirewallEnabled, firewallEnabled);
+            claims.Add(NameFirewallEnabled, systemInformationProvider.IsFirewallEnabled());
 
-            var macAddresses = systemInformationProvider.MacAddresses;
-            claims.Add(NameMacAddresses, macAddresses);
+            claims.Add(NameMacAddresses, systemInformationProvider.MacAddresses);
 
             claims.Add(NameMultiUser, systemInformationProvider.IsMultiUser());
 
@@ -129,8 +123,8 @@ namespace Shared.Client.DeviceClaims
         public static UntrustedClaimsToken RenewAndMigrateClaims(this ISystemInformationProvider systemInformationProvider, UntrustedClaimsToken oldToken, ClientType clientType, bool isService)
         {
             var result = new UntrustedClaimsToken();
-            var oldClaim = GetSystemClaims(systemInformationProvider, clientType, isService);
-            result.AddClaims(oldClaim);
+            var systemClaims = GetSystemClaims(systemInformationProvider, clientType, isService);
+            result.AddClaims(systemClaims);
             foreach (var key in MigrateKeys)
             {
                 if (oldToken.Plain.ContainsKey(key))

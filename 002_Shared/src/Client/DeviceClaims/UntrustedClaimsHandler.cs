@@ -178,8 +178,7 @@ namespace Shared.Client.DeviceClaims
                     }
 
                     // Do not wait for result. Just start this and continue.
-                    var runDeviceScriptTasks = RunDeviceScript(untrustedClaimsToken, _scriptTimeout, onDemandClaim, scriptTasks, scriptName);
-                    scriptRunTasks.AddRange(runDeviceScriptTasks);
+                    scriptRunTasks.AddRange(RunDeviceScript(untrustedClaimsToken, _scriptTimeout, onDemandClaim, scriptTasks, scriptName));
                     continue;
                 }
 
@@ -256,9 +255,7 @@ namespace Shared.Client.DeviceClaims
             // The download runs on the thread pool; saving waits on it through the handler.
             var downloadTask = Task.Run(() => downloadFunction(scriptsToDownload.Keys));
             // write downloaded file
-            var saveTask = _deviceScriptHandler.SaveScriptsAsync(downloadTask);
-
-            return saveTask;
+            return _deviceScriptHandler.SaveScriptsAsync(downloadTask);
         }
 
         /// <summary>

@@ -76,8 +76,7 @@ namespace Shared.Client.Tokens
         /// </summary>
         public static byte[] GetUtcTime()
         {
-            var currentUtcTime = DateTime.UtcNow;
-            return Encoding.UTF8.GetBytes(currentUtcTime.ToString("o"));
+            return Encoding.UTF8.GetBytes(DateTime.UtcNow.ToString("o"));
         }
 
         /// <summary>

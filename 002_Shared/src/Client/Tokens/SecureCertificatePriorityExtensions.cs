@@ -14,12 +14,12 @@ namespace Shared.Client.Tokens
         /// rule, and the rest keep their input order. Matches are flagged with HasPriority, which
         /// changes the inputs.
         /// </summary>
-        public static List<SecureCertificate> SortCertificates(this List<SecureCertificate> certificates, List<CertificatePrioritiesContract> certificateTemplates)
+        public static List<SecureCertificate> SortCertificates(this List<SecureCertificate> certificates, List<CertificatePrioritiesContract> certificatePriorities)
         {
             var priorityList = new List<SecureCertificate>();
             var sortedCertificates = new List<SecureCertificate>();
             
-            certificateTemplates.ForEach(certificatePriority =>
+            certificatePriorities.ForEach(certificatePriority =>
             {
                 // A certificate that matches more than one rule is added more than once.
                 priorityList.AddRange(certificates.FindAll(certificate =>
@@ -34,7 +34,7 @@ namespace Shared.Client.Tokens
             sortedCertificates.AddRange(certificates.FindAll(certificate =>
                 !priorityList.Exists(priorityCertificate => priorityCertificate.Id == certificate.Id)));
 
-            return sortedCertificates.ToList();
+            return sortedCertificates;
         }
         
         /// <summary>

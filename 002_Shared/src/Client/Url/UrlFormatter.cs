@@ -100,8 +100,7 @@ namespace Shared.Client.Url
             try
             {
                 var bytes = ParseBase64Url(configJsonBase64);
-                var str = Encoding.UTF8.GetString(bytes);
-                var config = Json.Serializer.ToObject<UrlConfigContract>(str);
+                var config = Json.Serializer.ToObject<UrlConfigContract>(Encoding.UTF8.GetString(bytes));
                 
                 Log.Info($"URL config parsed. SPA key name: {config.Spa?.Name}");
                 return config;

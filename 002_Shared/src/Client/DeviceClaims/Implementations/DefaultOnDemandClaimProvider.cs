@@ -41,10 +41,10 @@ namespace Shared.Client.DeviceClaims.Implementations
 
         public long FileSize(string filePath)
         {
-            var resolvedFilePath = ResolvedFileInfo(filePath);
-            if (resolvedFilePath.Exists)
+            var fileInfo = ResolvedFileInfo(filePath);
+            if (fileInfo.Exists)
             {
-                return resolvedFilePath.Length;
+                return fileInfo.Length;
             }
 
             return -1;

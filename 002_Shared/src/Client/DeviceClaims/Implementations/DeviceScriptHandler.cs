@@ -132,7 +132,7 @@ namespace Shared.Client.DeviceClaims.Implementations
         /// </summary>
         private static bool CalculateHashAndCompare(FileStream fileStream, string scriptChecksum)
         {
-            using (var crc = SHA256.Create())
+            using (var sha256 = SHA256.Create())
             {
                 // Parses the hex checksum two characters at a time, so "0aff" gives bytes 0x0A,
                 // 0xFF; an odd-length string makes Substring throw.
@@ -143,7 +143,7 @@ namespace Shared.Client.DeviceClaims.Implementations
 
                 // Hashes from the stream's current position; the stream is freshly opened here, so
                 // the whole file is hashed.
-                return crc.ComputeHash(fileStream).SequenceEqual(scriptChecksumHash);
+                return sha256.ComputeHash(fileStream).SequenceEqual(scriptChecksumHash);
             }
         }
 
