@@ -13,8 +13,8 @@ namespace Shared.Client.App
     public class App : ApplicationContext
     {
         /// <inheritdoc />
-        /// <param name="logicConfig">The Client pipeline module instance</param>
-        public App(Logic.Factory.LogicFactory logicConfig, Service.IServiceListenerFactory serviceListenerFactory) : base(logicConfig)
+        /// <param name="logicFactory">The Client pipeline module instance</param>
+        public App(Logic.Factory.LogicFactory logicFactory, Service.IServiceListenerFactory serviceListenerFactory) : base(logicFactory)
         {
             _serviceListenerFactory = serviceListenerFactory;
         }

@@ -133,9 +133,9 @@ namespace Shared.Client.Logic
 
             // Sessions are disposed before Shutdown so that Shutdown only stops the loop and
             // releases the current session's process.
-            foreach (var profileLogic in _sessionLogics)
+            foreach (var sessionLogic in _sessionLogics)
             {
-                profileLogic.Dispose();
+                sessionLogic.Dispose();
             }
             Shutdown();
             _setupLogic.Dispose();
@@ -561,14 +561,14 @@ namespace Shared.Client.Logic
         {
             // ToList takes a snapshot, so the UI never enumerates the live list while the loop
             // changes it.
-            get => _sessionLogics.Select(profileLogic =>
+            get => _sessionLogics.Select(sessionLogic =>
             {
-                var profile = profileLogic.Profile;
+                var profile = sessionLogic.Profile;
                 return new ProfileMetaDataContract
                 {
                     Id = profile.ExtractedId,
                     Name = profile.Name,
-                    State = GetSessionState(profileLogic),
+                    State = GetSessionState(sessionLogic),
                     Server = profile.ControllerUrl.Url.ToString(),
                     Idp = profile.IdentityProvider.Name
                 };
@@ -622,7 +622,7 @@ namespace Shared.Client.Logic
         private bool TryFetchFromProfile(Components.Profiles.Profile profile, out SessionLogic sessionLogic)
         {
             // A null profile matches only a session whose profile has a null ExtractedId.
-            sessionLogic = _sessionLogics.Find(otherProfileLogic => otherProfileLogic.Profile.ExtractedId == profile?.ExtractedId);
+            sessionLogic = _sessionLogics.Find(candidate => candidate.Profile.ExtractedId == profile?.ExtractedId);
             return sessionLogic != null;
         }
 

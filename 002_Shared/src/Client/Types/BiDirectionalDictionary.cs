@@ -11,12 +11,12 @@ namespace Shared.Client.Types
     public class BiDirectionalDictionary<TObject> : IDisposable
     {
         private readonly Dictionary<string, TObject> _idToTObject;
-        private readonly Dictionary<TObject, string> _tObjectoId;
+        private readonly Dictionary<TObject, string> _tObjectToId;
 
         public BiDirectionalDictionary()
         {
             _idToTObject = new Dictionary<string, TObject>();
-            _tObjectoId = new Dictionary<TObject, string>();
+            _tObjectToId = new Dictionary<TObject, string>();
         }
 
         public void Dispose()
@@ -27,7 +27,7 @@ namespace Shared.Client.Types
         public void Clear()
         {
             _idToTObject.Clear();
-            _tObjectoId.Clear();
+            _tObjectToId.Clear();
         }
 
         public bool GetObjectFromId(string id, out TObject tobject)
@@ -45,9 +45,9 @@ namespace Shared.Client.Types
         public bool GetIdFromObject(TObject tobject, out string id)
         {
             id = null;
-            if (_tObjectoId.ContainsKey(tobject))
+            if (_tObjectToId.ContainsKey(tobject))
             {
-                id = _tObjectoId[tobject];
+                id = _tObjectToId[tobject];
                 return true;
             }
 
@@ -71,17 +71,17 @@ namespace Shared.Client.Types
                 }
                 
                 _idToTObject.Add(id, tobject);
-                _tObjectoId.Add(tobject, id);
+                _tObjectToId.Add(tobject, id);
             }
         }
 
         public void DeleteObject(TObject tobject)
         {
-            if (_tObjectoId.ContainsKey(tobject))
+            if (_tObjectToId.ContainsKey(tobject))
             {
-                var id = _tObjectoId[tobject];
+                var id = _tObjectToId[tobject];
                 _idToTObject.Remove(id);
-                _tObjectoId.Remove(tobject);
+                _tObjectToId.Remove(tobject);
             }
         }
 
@@ -94,7 +94,7 @@ namespace Shared.Client.Types
             {
                 var tobject = _idToTObject[id];
                 _idToTObject.Remove(id);
-                _tObjectoId.Remove(tobject);
+                _tObjectToId.Remove(tobject);
             }
         }
 
@@ -106,9 +106,9 @@ namespace Shared.Client.Types
         {
             var oldObject = _idToTObject[id];
             _idToTObject.Remove(id);
-            _tObjectoId.Remove(oldObject);
+            _tObjectToId.Remove(oldObject);
             _idToTObject.Add(id,tobject);
-            _tObjectoId.Add(tobject, id);
+            _tObjectToId.Add(tobject, id);
         }
 
         public bool IdExists(string id)
@@ -118,7 +118,7 @@ namespace Shared.Client.Types
 
         public bool ObjectExists(TObject tobject)
         {
-            return _tObjectoId.ContainsKey(tobject);
+            return _tObjectToId.ContainsKey(tobject);
         }
 
         /// <summary>
@@ -126,7 +126,7 @@ namespace Shared.Client.Types
         /// </summary>
         public List<TObject> ToList()
         {
-            return _tObjectoId.Keys.ToList();
+            return _tObjectToId.Keys.ToList();
         }
     }
 }

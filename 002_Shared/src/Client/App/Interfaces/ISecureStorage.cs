@@ -8,7 +8,7 @@ namespace Shared.Client.App.Interfaces
     /// Secure storage interface, this sandboxes the access to various platforms like
     /// <list type="number">
     ///   <item>
-    ///     <description>Linux - GnomeKeystore</description>
+    ///     <description>Linux - GNOME Keyring</description>
     ///   </item>
     /// </list>
     /// </summary>

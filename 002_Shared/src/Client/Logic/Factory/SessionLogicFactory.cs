@@ -68,10 +68,10 @@ namespace Shared.Client.Logic.Factory
             var controllerApi = new ControllerApi(SecureStorage, certificateProvider, tokenProvider, _untrustedClaimsHandler, DeviceInfo, TimeoutSettings.ConnectionTimeout, TimeoutSettings.DeviceClaimsUpdateInterval);
             var controllerLoginApi = new ControllerLoginApi(controllerApi, certificateProvider, SecureStorage, tokenProvider);
             var loginLogicFactory = new LoginLogicFactory(new LoginHandlerFactory(_providerHandlerFactory, _statusProvider, SettingsManager, SecureStorage, controllerLoginApi, _appConfig.FIDO2Communication));
-            var connectedOfficeLogicFactory = new ConnectedLogicFactory(tokenProvider, certificateProvider,controllerApi,  _untrustedClaimsHandler, actionCenter, _statusProvider, _appConfig, _vpnDriver, _providerHandlerFactory, sessionDetailsHandler, _appConfig.SettingsManager.IsService, _isAlwaysOnClient, _appConfig.SettingsManager.IsWeb);
+            var connectedLogicFactory = new ConnectedLogicFactory(tokenProvider, certificateProvider,controllerApi,  _untrustedClaimsHandler, actionCenter, _statusProvider, _appConfig, _vpnDriver, _providerHandlerFactory, sessionDetailsHandler, _appConfig.SettingsManager.IsService, _isAlwaysOnClient, _appConfig.SettingsManager.IsWeb);
 
             // SSO behaviour turns on only for the Sso client type.
-            return new SessionLogic(actionCenter, profile, tokenProvider, loginLogicFactory, connectedOfficeLogicFactory, _appConfig, _versionUpdateLogic, _statusProvider, sessionDetailsHandler, certificateProvider, shouldAutoLogin, _clientType == ClientType.Sso);
+            return new SessionLogic(actionCenter, profile, tokenProvider, loginLogicFactory, connectedLogicFactory, _appConfig, _versionUpdateLogic, _statusProvider, sessionDetailsHandler, certificateProvider, shouldAutoLogin, _clientType == ClientType.Sso);
         }
     }
 }

@@ -162,8 +162,7 @@ public class CertificateProvider : IdentityProvider, Interfaces.IRememberMe
 
     public override ProviderHandler CreateHandler(ProviderHandlerFactory factory, AppSettings appSettings, bool isRemedy)
     {
-        var handler  = factory.CreateCertificateHandler(this);
-        return handler;
+        return factory.CreateCertificateHandler(this);
     }
 
     public override ILoginHandler CreateLoginHandler(ISessionSettingsProvider sessionSettingsProvider,

@@ -11,11 +11,11 @@ namespace Shared.Client.Logic.IdentityProviders
     {
         public byte[] Serialize(IdentityProvider provider)
         {
-            var b = new BinaryFormatter();
-            var m = new MemoryStream();
-            b.Serialize(m, provider);
-            m.Close();
-            return m.ToArray();
+            var formatter = new BinaryFormatter();
+            var stream = new MemoryStream();
+            formatter.Serialize(stream, provider);
+            stream.Close();
+            return stream.ToArray();
         }
 
         private sealed class DeserializationBinder : SerializationBinder
@@ -35,12 +35,12 @@ namespace Shared.Client.Logic.IdentityProviders
 
             try
             {
-                var b = new BinaryFormatter();
-                var m = new MemoryStream(provider);
-                b.Binder = new DeserializationBinder();
-                var o = b.Deserialize(m);
-                m.Close();
-                return (IdentityProvider?)o;
+                var formatter = new BinaryFormatter();
+                var stream = new MemoryStream(provider);
+                formatter.Binder = new DeserializationBinder();
+                var deserialized = formatter.Deserialize(stream);
+                stream.Close();
+                return (IdentityProvider?)deserialized;
             }
             catch (Exception ex)
             {

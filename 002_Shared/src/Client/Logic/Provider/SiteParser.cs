@@ -23,8 +23,7 @@ namespace Shared.Client.Logic.Provider
 
             // The protocol name is lowercased, e.g. an enum value Udp becomes "udp".
             var gateways = entitlementToken.SiteInfo.Gateways.Select(gatewayInfo => { return new Components.Gateway.Types.Gateway(gatewayInfo.Name, gatewayInfo.Host, gatewayInfo.VpnProtocol.ToString().ToLower(), gatewayInfo.Weight); }).ToList();
-            var site = new Site(name, shortName, allocatedIpv4, allocatedIpv6, gateways, entitlementToken.SiteInfo.EntitlementBasedRouting, routes, excludedRoutes, spaConfigWithMode);
-            return site;
+            return new Site(name, shortName, allocatedIpv4, allocatedIpv6, gateways, entitlementToken.SiteInfo.EntitlementBasedRouting, routes, excludedRoutes, spaConfigWithMode);
         }
     }
 }

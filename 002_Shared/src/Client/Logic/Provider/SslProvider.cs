@@ -10,8 +10,8 @@ internal class SslProvider: ISslProvider
     {
         // The shim returns both keys as one comma-separated string; the second part is passed
         // first to RsaKeyPair, the first part second.
-        var rsa = SslWrapper.shim_rsa_keygen(4096).Split(',');
-        return new RsaKeyPair(rsa[1], rsa[0]);
+        var keys = SslWrapper.shim_rsa_keygen(4096).Split(',');
+        return new RsaKeyPair(keys[1], keys[0]);
     }
     public string CreateCertificate(RsaKeyPair rsaKeyPair, string signedClientCertificate)
     {

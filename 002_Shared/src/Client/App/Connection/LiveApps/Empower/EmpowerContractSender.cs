@@ -31,14 +31,14 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
             SendContract("storedSettings", storedSettingsContract);
         }
 
-        public void SendWeblink(WeblinkContract clientActionDataContract)
+        public void SendWeblink(WeblinkContract weblinkContract)
         {
-            SendContract("webLink", clientActionDataContract);
+            SendContract("webLink", weblinkContract);
         }
 
-        public void SendSamlLink(WeblinkContract clientActionDataContract)
+        public void SendSamlLink(WeblinkContract weblinkContract)
         {
-            SendContract("samlLink", clientActionDataContract);
+            SendContract("samlLink", weblinkContract);
         }
 
         /// <summary>
@@ -51,11 +51,11 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
             {
                 // The token source is disposed as soon as the notification has been started, since
                 // the returned task is not awaited here.
-                using (var cuts = CommunicationHelper.GetTimeoutTokenSource())
+                using (var timeoutTokenSource = CommunicationHelper.GetTimeoutTokenSource())
                 {
                     _jsonRpc
                         .NotifyWithParameterObjectAsync(method, contract)
-                        .WithCancellation(cuts.Token);
+                        .WithCancellation(timeoutTokenSource.Token);
                 }
             }
             catch (Exception err) when (

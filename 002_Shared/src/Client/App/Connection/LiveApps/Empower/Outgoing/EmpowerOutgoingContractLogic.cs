@@ -65,20 +65,18 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing
 
         private void HandleWeblink(string url)
         {
-            WeblinkContract weblinkContract = new WeblinkContract {Url = url};
-            _contractSender.SendWeblink(weblinkContract);
+            _contractSender.SendWeblink(new WeblinkContract {Url = url});
         }
 
         private void HandleSamlLink(string url)
         {
-            WeblinkContract weblinkContract = new WeblinkContract {Url = url};
-            _contractSender.SendSamlLink(weblinkContract);
+            _contractSender.SendSamlLink(new WeblinkContract {Url = url});
         }
 
         private void HandleSendState()
         {
             AppSettings appSettings = _statusProvider.AppSettings;
-            SessionDetailsHandler sessionDetails = _statusProvider.SessionDetailsHandler;
+            SessionDetailsHandler sessionDetailsHandler = _statusProvider.SessionDetailsHandler;
 
             // A fresh model is built each time rather than mutating the shared one. AppShortcuts
             // becomes null when there is no shortcut store.
@@ -87,11 +85,11 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing
                 _appModel = new ModelData(_statusProvider)
                 {
                     View = ConnectionStatusToViewParser.Parse(_statusProvider.ConnectionStatus, appSettings.Setup.Created),
-                    SessionDetails = sessionDetails.SessionDetails,
+                    SessionDetails = sessionDetailsHandler.SessionDetails,
                     UserActions = _statusProvider.GetPendingConsumerActions().GetUserActions(),
                     AppShortcuts = _statusProvider.AppShortcutStore?.GetShortcuts().ToList(),
-                    Sites = sessionDetails.Sites,
-                    SiteEntitlements = sessionDetails.SiteEntitlements
+                    Sites = sessionDetailsHandler.Sites,
+                    SiteEntitlements = sessionDetailsHandler.SiteEntitlements
                 };
                 SendModel();
             }
@@ -113,19 +111,19 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing
                 return;
             }
 
-            SetModelContract appModel = CreateAppModel(viewAction, _appModel);
+            SetModelContract setModelContract = CreateAppModel(viewAction, _appModel);
             // The compare and send are locked, so two handlers cannot both pass the duplicate
             // check and send the same model twice.
             lock (_modelLock)
             {
-                if (CompareJson(appModel, _lastSetModelContract))
+                if (CompareJson(setModelContract, _lastSetModelContract))
                 {
                     // Duplicate detected. Ignore it
                     return;
                 }
 
-                _lastSetModelContract = appModel;
-                _contractSender.SendSetModel(appModel);
+                _lastSetModelContract = setModelContract;
+                _contractSender.SendSetModel(setModelContract);
             }
         }
 

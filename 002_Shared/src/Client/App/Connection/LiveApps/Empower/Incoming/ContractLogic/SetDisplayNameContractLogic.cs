@@ -27,7 +27,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic
             {
                 // Only ErrorMessageException is caught here, and its message is passed on to the
                 // companion app; any other exception propagates.
-                return EmpowerJsonRpcResult.CreateError(-10, ex.Message);
+                return EmpowerJsonRpcResult.CreateError(EmpowerJsonRpcReturnCodes.CustomMessageErrorCode, ex.Message);
             }
         }
     }
