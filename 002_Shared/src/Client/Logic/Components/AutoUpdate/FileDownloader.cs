@@ -77,8 +77,8 @@ namespace Shared.Client.Logic.Components.AutoUpdate
                 {
                     await using (var bs = new BufferedStream(fs))
                     {
-                        using var sha512 = new SHA256Managed();
-                        var hash = sha512.ComputeHash(bs);
+                        using var sha256 = new SHA256Managed();
+                        var hash = sha256.ComputeHash(bs);
 
                         var stringBuilder = new StringBuilder(2 * hash.Length);
                         foreach (var b in hash)
@@ -158,10 +158,10 @@ namespace Shared.Client.Logic.Components.AutoUpdate
                 return;
             }
 
-            dirPath = Path.Combine(dirPath, filename);
+            var filePath = Path.Combine(dirPath, filename);
 
-            Log.Info("Starting package download to '" + dirPath + "' from '" + url + "'.");
-            DownloadFile(url, dirPath);
+            Log.Info("Starting package download to '" + filePath + "' from '" + url + "'.");
+            DownloadFile(url, filePath);
         }
     }
 }

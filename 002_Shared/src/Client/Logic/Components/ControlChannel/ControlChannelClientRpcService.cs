@@ -164,7 +164,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
 
             AppsContract appsContract = new AppsContract
             {
-                Apps = ((JToken)apps).ToObject<Dictionary<string, AppContract>>()
+                Apps = apps.ToObject<Dictionary<string, AppContract>>()
             };
             
             _receiver.HandleAppUpdate(appsContract);

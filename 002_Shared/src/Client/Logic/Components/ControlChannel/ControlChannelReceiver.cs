@@ -81,7 +81,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
         /// The removal message names no token. The id of the claims token currently held is used,
         /// and a time left of 0 is passed for it.
         /// </summary>
-        public void HandleSessionRemoved(SessionRemoved reason)
+        public void HandleSessionRemoved(SessionRemoved sessionRemoved)
         {
             var tokenId = _tokenProvider.ClaimsToken.Info.TokenId;
             Log.Info("Session removed for [" + tokenId + "] is received by '" + _debugName + "'. Will update the token if not logging out.");

@@ -239,8 +239,8 @@ namespace Shared.Client.Logic.Components.Controller
 
         private bool RetrieveVpnCertificate(ControllerUrl controllerUrl)
         {
-            var distinguisedName = _tokenProvider.ClaimsToken.Info.DistinguishedName;
-            var vpnCertStorageName = ControllerCertificate.CreateCertificateStorageName(controllerUrl, distinguisedName);
+            var distinguishedName = _tokenProvider.ClaimsToken.Info.DistinguishedName;
+            var vpnCertStorageName = ControllerCertificate.CreateCertificateStorageName(controllerUrl, distinguishedName);
             return _certificateProvider.RetrieveVpnCertificate(
                 CoreApi, _tokenProvider.ClaimsToken, _secureStorage, vpnCertStorageName);
         }
@@ -428,7 +428,7 @@ namespace Shared.Client.Logic.Components.Controller
             }
             catch (HttpException ex) when (!(ex is HttpPreconditionFailedException))
             {
-                string detailErrorMesssage = null;
+                string detailErrorMessage = null;
                 if (ex.StatusCode == (int)HttpStatusCode.Unauthorized)
                 {
                     var error = Serializer.ToObject<AuthenticationErrorContract>(ex.Body);
@@ -441,7 +441,7 @@ namespace Shared.Client.Logic.Components.Controller
                         identityProvider.DiscardToken();
                         throw new OnBoardingLoginException();
                     }
-                    detailErrorMesssage = error.Message;
+                    detailErrorMessage = error.Message;
                 }
                 // A RADIUS challenge carries server-side state. A 401 or 500 invalidates that
                 // state, so the challenge has to be requested again instead of retrying the same
@@ -451,14 +451,14 @@ namespace Shared.Client.Logic.Components.Controller
                     if (ex.StatusCode == (int)HttpStatusCode.Unauthorized ||
                         ex.StatusCode == (int)HttpStatusCode.InternalServerError)
                     {
-                        throw new RadiusReinitializeException(ex, detailErrorMesssage);
+                        throw new RadiusReinitializeException(ex, detailErrorMessage);
                     }
                 }
                 Log.Warn("Request to controller during on-boarding OTP authentication has been rejected." +
                          $" Reason: (HTTP {ex.StatusCode}) {ex.Message}");
                 bool invalidInput = HttpResponseCode.IsHttpErrorInvalidInput(ex.StatusCode);
                 throw new ErrorMessageException(
-                    ControllerOtp.GetOtpErrorMessage(seed is PushOtp, seed is FIDO2Otp, invalidInput), detailErrorMesssage);
+                    ControllerOtp.GetOtpErrorMessage(seed is PushOtp, seed is FIDO2Otp, invalidInput), detailErrorMessage);
             }
             catch (ArgumentException e)
             {
@@ -525,11 +525,11 @@ namespace Shared.Client.Logic.Components.Controller
             }
             catch (HttpException e)
             {
-                string detailErrorMesssage = null;
+                string detailErrorMessage = null;
                 if (e.StatusCode == (int)HttpStatusCode.Unauthorized)
                 {
                     RestErrorContract error = Serializer.ToObject<RestErrorContract>(e.Body);
-                    detailErrorMesssage = error.Message;
+                    detailErrorMessage = error.Message;
                 }
                 // Only RADIUS flows carry state, so only they can be reinitialised after a 401 or
                 // 500.
@@ -538,13 +538,13 @@ namespace Shared.Client.Logic.Components.Controller
                     if (e.StatusCode == (int)HttpStatusCode.Unauthorized ||
                         e.StatusCode == (int)HttpStatusCode.InternalServerError)
                     {
-                        throw new RadiusReinitializeException(e, detailErrorMesssage);
+                        throw new RadiusReinitializeException(e, detailErrorMessage);
                     }
                 }
                 Log.Error($"Request to controller during OTP authentication has been rejected. Reason: (HTTP {e.StatusCode}) {e.Message}");
                 bool invalidInput = HttpResponseCode.IsHttpErrorInvalidInput(e.StatusCode);
                 throw new ErrorMessageException(
-                    ControllerOtp.GetOtpErrorMessage(info.Push, info.FIDO2, invalidInput), detailErrorMesssage);
+                    ControllerOtp.GetOtpErrorMessage(info.Push, info.FIDO2, invalidInput), detailErrorMessage);
             }
         }
 

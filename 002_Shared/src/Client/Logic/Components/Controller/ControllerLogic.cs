@@ -3,6 +3,7 @@ using System.IO;
 using System.Security.Cryptography;
 using Shared.Base.Types;
 using Shared.Client.Logic.Components.Controller.Contracts.Error;
+using Shared.Client.Logic.Components.Controller.Factory;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Types;
@@ -206,7 +207,7 @@ namespace Shared.Client.Logic.Components.Controller
             if (ShouldInitialize())
             {
                 Log.Info("Initializing controller client.");
-                _controllerApi.ReinitializeFetcher(_controllerUrl, 4);
+                _controllerApi.ReinitializeFetcher(_controllerUrl, ControllerFetcherFactory.SupportedApi);
                 return;
             }
 
@@ -267,9 +268,7 @@ namespace Shared.Client.Logic.Components.Controller
                 {
                     // HTTP 412 carries a second-factor challenge in its body. A body that does not
                     // parse throws FormatException, which Process catches and logs.
-                    var onBoardingRestErrorContract = Serializer
-                        .ToObject<OnBoardingRestErrorContract>(ex.Body);
-                    HandleLoginMfa(onBoardingRestErrorContract);
+                    HandleLoginMfa(Serializer.ToObject<OnBoardingRestErrorContract>(ex.Body));
                 }
                 catch (ArgumentException ex)
                 {

@@ -222,16 +222,16 @@ namespace Shared.Client.Logic.Components.Controller
             try
             {
                 // Fetch providers from api call
-                var providernameObject = _controllerApi.FetchIdentityProviderByName(identityProviderName);
+                var providerNameObject = _controllerApi.FetchIdentityProviderByName(identityProviderName);
 
                 // A missing provider name is a user-facing error, not an HTTP failure.
-                if (providernameObject == null)
+                if (providerNameObject == null)
                 {
                     Log.Info($"Identity Provider {identityProviderName} could not be found.");
                     throw new ErrorMessageException(DisplayMessages.InvalidIdentityProvider);
                 }
 
-                return IdentityProvider.CreateDefaultProviderFromContract(providernameObject);
+                return IdentityProvider.CreateDefaultProviderFromContract(providerNameObject);
             }
             catch (HttpException e)
             {

@@ -5,13 +5,13 @@ namespace Shared.Client.Logic.Components.Controller
     public static class ControllerOtp
     {
         /// <summary>
-        /// Non-global failures show an internal error; push and FIDO2 failures show an
-        /// additional-authentication message; all others show an invalid-code message.
+        /// Failures that are not invalid input show an internal error; push and FIDO2 failures
+        /// show an additional-authentication message; all others show an invalid-code message.
         /// </summary>
-        public static string GetOtpErrorMessage(bool isPush, bool isFIDO2, bool isGlobal)
+        public static string GetOtpErrorMessage(bool isPush, bool isFIDO2, bool isInvalidInput)
         {
             var message = DisplayMessages.InvalidOtp;
-            if (!isGlobal)
+            if (!isInvalidInput)
             {
                 message = DisplayMessages.InternalError;
             }

@@ -166,9 +166,9 @@ namespace Shared.Client.Logic.Components.Login
             var lastProcessed = false;
             while (!lastProcessed)
             {
-                var autoLogin = _handler.AutoLogin(out var loginHandlerResult, _autoLogin,_isPlap);
+                var autoLoginAttempted = _handler.AutoLogin(out var loginHandlerResult, _autoLogin,_isPlap);
 
-                if (autoLogin)
+                if (autoLoginAttempted)
                 {
                     if (loginHandlerResult.LoginState == LoginState.LoggingIn)
                     {

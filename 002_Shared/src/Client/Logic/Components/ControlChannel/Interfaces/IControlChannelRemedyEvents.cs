@@ -14,10 +14,7 @@ namespace Shared.Client.Logic.Components.ControlChannel.Interfaces
         void HandleEnterPassword(RemedyEnterPassword enterPassword);
         void HandleTokenRevocation(TokenRevocation tokenRevocation);
         void HandleTokenRenewal(TokenRenewal tokenRenewal);
-        /// <summary>
-        /// The parameter is named `reason`, but its type is SessionRemoved.
-        /// </summary>
-        void HandleSessionRemoved(SessionRemoved reason);
+        void HandleSessionRemoved(SessionRemoved sessionRemoved);
         /// <summary>
         /// Receives an updated app list rather than a remedy.
         /// </summary>

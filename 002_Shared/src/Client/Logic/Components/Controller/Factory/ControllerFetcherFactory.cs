@@ -27,7 +27,7 @@ public class ControllerFetcherFactory
 
         // Only version 4 is accepted; any other value logs a warning and throws
         // ApiVersionIncompatibleException with no inner exception.
-        if (apiVersion == 4)
+        if (apiVersion == SupportedApi)
         {
             return new ControllerFetcher(fetcher);
         }

@@ -9,10 +9,9 @@ public static class HeaderFactory
     /// </summary>
     public static HttpAcceptHeader CreateAcceptHeaderWithApiVersion(int version)
     {
-        string acceptString = CreateAcceptHeaderStringWithApiVersion(version);
         return new HttpAcceptHeader
         {
-            Accept = acceptString
+            Accept = CreateAcceptHeaderStringWithApiVersion(version)
         };
     }
 

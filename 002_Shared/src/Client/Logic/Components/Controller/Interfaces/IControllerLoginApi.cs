@@ -32,6 +32,6 @@ namespace Shared.Client.Logic.Components.Controller.Interfaces
         /// Clears the login state.
         /// </summary>
         void CleanUp();
-        ProviderNameObject GetProviderDetails(string certificateProviderName);
+        ProviderNameObject GetProviderDetails(string providerName);
     }
 }

@@ -39,15 +39,15 @@ namespace Shared.Client.Logic.Components.Gateway.Factory
     /// </summary>
     public IGatewayLogic? CreateGatewayLogic(string siteId, string gatewayName, string debugName, ClientAppSource clientAppSource)
     {
-      EntitlementToken? l_token = _tokenProvider.AuthorizationData?.Tokens.Find(token => token.SiteInfo.Name == siteId);
-      if (l_token?.SiteInfo.Gateways.Find(gateway => gateway.Name == gatewayName) == null)
+      EntitlementToken? entitlementToken = _tokenProvider.AuthorizationData?.Tokens.Find(token => token.SiteInfo.Name == siteId);
+      if (entitlementToken?.SiteInfo.Gateways.Find(gateway => gateway.Name == gatewayName) == null)
       {
         return null;
       }
 
       // The channel is built with the API version from the site's entitlement token.
       ControlChannelFactory controlChannelFactory = new ControlChannelFactory(
-        l_token.SiteInfo.ApiVersion,
+        entitlementToken.SiteInfo.ApiVersion,
         siteId,
         gatewayName,
         debugName,

@@ -75,8 +75,8 @@ namespace Shared.Client.Logic.Components.Login.Handler
             }
             // In stored mode the typed password is ignored and the saved one for this profile is
             // used; it may be null.
-            var storedPassword = action.UseStoredCredentials ? _secureStorage.FetchCredentials(_settingsManager.Profile)?.Password : password;
-            var credentials = new Credentials(username, storedPassword);
+            var loginPassword = action.UseStoredCredentials ? _secureStorage.FetchCredentials(_settingsManager.Profile)?.Password : password;
+            var credentials = new Credentials(username, loginPassword);
             _provider.Credentials = credentials;
 
             try

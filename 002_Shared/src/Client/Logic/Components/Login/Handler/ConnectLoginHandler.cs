@@ -77,8 +77,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
         {
             Initialize(LoginData);
 
-            var providerName = LoginData.IdentityProvider.Name;
-            return LoginApi.GetProviderDetails(providerName);
+            return LoginApi.GetProviderDetails(LoginData.IdentityProvider.Name);
         }
 
         private void Initialize(LoginData loginData)

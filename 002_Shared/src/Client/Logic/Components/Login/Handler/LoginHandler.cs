@@ -107,8 +107,8 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
             // Subscribed on each StartAsync and removed in Finish; calling it twice without Finish
             // would subscribe twice.
-            _consumerLoginAction.OnUserInput += HandleInputLoginLoginAction;
-            _consumerLoginAction.OnCancel += HandleCancelLoginLoginAction;
+            _consumerLoginAction.OnUserInput += HandleLoginActionInput;
+            _consumerLoginAction.OnCancel += HandleLoginActionCancel;
 
             RequestNewInput(_consumerLoginAction);
             _consumerLoginAction.LogoutErrorMessage = null;
@@ -137,7 +137,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
             return _taskSource.Task;
         }
 
-        private void HandleInputLoginLoginAction()
+        private void HandleLoginActionInput()
         {
             if (_consumerLoginAction.GoToSetup)
             {
@@ -164,7 +164,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
             _taskSource.TrySetResult(new LoginHandlerResult(LoginState.NeedsProcessing, null));
         }
         
-        private void HandleCancelLoginLoginAction()
+        private void HandleLoginActionCancel()
         {
             Log.Debug($"Process cancel for action");
             RequestNewInput(_consumerLoginAction, true);
@@ -189,8 +189,8 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
             // Events are removed before cleanup so late user input cannot reach a finished
             // handler.
-            _consumerLoginAction.OnUserInput -= HandleInputLoginLoginAction;
-            _consumerLoginAction.OnCancel -= HandleCancelLoginLoginAction;
+            _consumerLoginAction.OnUserInput -= HandleLoginActionInput;
+            _consumerLoginAction.OnCancel -= HandleLoginActionCancel;
 
             CleanUp(_consumerLoginAction);
 

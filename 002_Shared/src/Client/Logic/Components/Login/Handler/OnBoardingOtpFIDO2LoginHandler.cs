@@ -98,11 +98,11 @@ namespace Shared.Client.Logic.Components.Login.Handler
                     try
                     {
                         string response = null;
-                        var fido2Challenge = (FIDO2Otp)LoginData.OnBoardingOtpSeed;
+                        var fido2Seed = (FIDO2Otp)LoginData.OnBoardingOtpSeed;
                         var lastError = Fido2ErrorCode.NoError;
                         while (!fido2Task.Canceled)
                         {
-                            var fidoChallenge = fido2Challenge.Challenge;
+                            var fidoChallenge = fido2Seed.Challenge;
 
                             // PIN is required but not yet entered. Probing the key here detects a
                             // denial, which drops the PIN prompt. Any other result waits 500 ms
@@ -110,7 +110,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
                             if (action.FIDO2PinRequired && action.Fido2Pin == null)
                             {
                                 var authResult =
-                                    await this.AuthenticateOrRegisterAsync(fido2Challenge.IsRegistrationFlow, fidoChallenge);
+                                    await this.AuthenticateOrRegisterAsync(fido2Seed.IsRegistrationFlow, fidoChallenge);
                                 if (authResult.ErrorCode.error_code == Fido2ErrorCode.FidoErrOperationDenied)
                                 {
                                     lastError = authResult.ErrorCode.error_code;
@@ -128,7 +128,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
                             // non-JSON challenge makes JObject.Parse throw.
                             if (action.Fido2Pin != null)
                             {
-                                var challengeJson = JObject.Parse(fido2Challenge.Challenge);
+                                var challengeJson = JObject.Parse(fido2Seed.Challenge);
                                 challengeJson["pin"] = action.Fido2Pin;
                                 fidoChallenge = challengeJson.ToString();
                             }
@@ -154,7 +154,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
                                 // authenticate
                                 var fido2Result =
-                                    await this.AuthenticateOrRegisterAsync(fido2Challenge.IsRegistrationFlow, fidoChallenge);
+                                    await this.AuthenticateOrRegisterAsync(fido2Seed.IsRegistrationFlow, fidoChallenge);
                                 cancellationSource.Cancel();
                                 response = fido2Result.Result;
                                 result = fido2Result.ErrorCode;

@@ -66,7 +66,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
         {
             // The push screen has nothing to show for the RADIUS placeholder, so it is removed
             // instead of filled.
-            action.Message = LoginData.OnBoardingOtpMessage?.Replace("%RADIUS_MESSAGE%", string.Empty) ??
+            action.Message = LoginData.OnBoardingOtpMessage?.Replace(RadiusChallenge.RadiusMessagePlaceholder, string.Empty) ??
                              DisplayMessages.DefaultOnBoardingOtpPushMessage;
             action.Push = true;
             action.WaitingPush = true;
