@@ -50,7 +50,7 @@ namespace Shared.Client.Logic.Components.Setup
             // Paces retries in service and web modes: the wait grows from 1 to 30, and the timer
             // starts inactive.
             _headlessRetryTimeout =
-                new TimeoutIncreasing((TimePassed)1d, (TimePassed)30d, Timeout.Behavior.Inactive);
+                new TimeoutIncreasing(1, 30, Timeout.Behavior.Inactive);
 
         }
 
@@ -217,13 +217,13 @@ namespace Shared.Client.Logic.Components.Setup
                     // initialized, so no state from the old controller carries over.
                     _controllerLoginApi.CleanUp();
                     _controllerLoginApi.InitializeController(controllerUrl, urlConfig.CaFingerprint,
-                        urlConfig.IdentityProviderName, out var identityProvider, out var identityProviderData);
+                        urlConfig.IdentityProviderName, out var identityProvider, out var newCertificate);
 
                     // A name from the URL config wins. Otherwise the name is the host plus the
                     // provider, for example "ctl.example.com-Azure".
                     var name = urlConfig.ProfileName ?? controllerUri.Host + "-" + identityProvider.Name;
 
-                    var profile = _currentSetup.StoreProfile(name, controllerUrl, identityProvider, identityProviderData);
+                    var profile = _currentSetup.StoreProfile(name, controllerUrl, identityProvider, newCertificate);
                     // A successful creation restarts the headless backoff from its shortest wait.
                     _headlessRetryTimeout.Reset();
                     return profile;

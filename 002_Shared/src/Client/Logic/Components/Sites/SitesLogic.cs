@@ -95,20 +95,20 @@ namespace Shared.Client.Logic.Components.Sites
         {
             var siteIds = sites.Statuses.Keys.ToList();
 
-            foreach (var siteLogic in FindDeletedSiteLogics(siteIds).ToList())
+            foreach (var deletedSiteId in FindDeletedSiteLogics(siteIds).ToList())
             {
-                if (_siteLogics.ContainsKey(siteLogic))
+                if (_siteLogics.ContainsKey(deletedSiteId))
                 {
 
-                    Log.Info($"Removing Site '{siteLogic}' as it doesn't exist anymore.");
-                    RemoveSiteLogic(siteLogic);
+                    Log.Info($"Removing Site '{deletedSiteId}' as it doesn't exist anymore.");
+                    RemoveSiteLogic(deletedSiteId);
                 }
             }
             
-            foreach (var newSite in FindNewSites(siteIds).ToList())
+            foreach (var newSiteId in FindNewSites(siteIds).ToList())
             {
-                Log.Debug($"Add sitelogic with id '{newSite}'");
-                _siteLogics[newSite] = CreateSiteLogic(newSite);
+                Log.Debug($"Add sitelogic with id '{newSiteId}'");
+                _siteLogics[newSiteId] = CreateSiteLogic(newSiteId);
             }
         }
 

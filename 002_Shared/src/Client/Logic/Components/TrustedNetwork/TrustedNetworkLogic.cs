@@ -57,14 +57,14 @@ namespace Shared.Client.Logic.Components.TrustedNetwork
 			_checkTrustedNetworkTimeout.ActivateTimeout(currentTime, Shared.Base.Types.Timeout.Behavior.Normal);
 			// Null when there is no authorization data yet; the checker then gets a null suffix.
 			string trustedNetworkCheckDnsSuffix = _tokenProvider.AuthorizationData?.TrustedNetworkCheckDnsSuffix;
-			Log.Debug("Checking DNS Suffix '" + trustedNetworkCheckDnsSuffix + "'.", "/home/evsatix/fedora/BUILD/src/client/Shared/Client/Logic/Components/TrustedNetwork/TrustedNetworkLogic.cs");
+			Log.Debug("Checking DNS Suffix '" + trustedNetworkCheckDnsSuffix + "'.");
 			// Findings are logged only while not suspended, so a suspended client that keeps
 			// seeing the trusted network every 30 seconds does not repeat the log.
 			if (_trustedNetworkChecker.IsDnsSuffixSet(trustedNetworkCheckDnsSuffix, !_suspended))
 			{
 				if (!_suspended)
 				{
-					Log.Info("Running on a trusted network. Suspending.", "/home/evsatix/fedora/BUILD/src/client/Shared/Client/Logic/Components/TrustedNetwork/TrustedNetworkLogic.cs");
+					Log.Info("Running on a trusted network. Suspending.");
 					// Handlers run before the flag is set, so while they run this logic still
 					// reads as not suspended.
 					this.OnSuspend?.Invoke(byPolicy: true);
@@ -73,7 +73,7 @@ namespace Shared.Client.Logic.Components.TrustedNetwork
 			}
 			else if (_suspended)
 			{
-				Log.Info("Running on an untrusted network. Resuming.", "/home/evsatix/fedora/BUILD/src/client/Shared/Client/Logic/Components/TrustedNetwork/TrustedNetworkLogic.cs");
+				Log.Info("Running on an untrusted network. Resuming.");
 				this.OnResume?.Invoke();
 				_suspended = false;
 			}

@@ -64,8 +64,8 @@ namespace Shared.Client.Logic.Components.Ui
         public void Launch(string uri, string source)
         {
             Log.Info($"Launching App with URL '{uri}'");
-            var handleUrl = _shortcutHandler.HandleUrl(uri);
-            OnAppShortcutLaunched?.Invoke(uri, source, handleUrl);
+            var succeeded = _shortcutHandler.HandleUrl(uri);
+            OnAppShortcutLaunched?.Invoke(uri, source, succeeded);
         }
 
         public void AppTriggered(string id)

@@ -110,12 +110,12 @@ namespace Shared.Client.Logic.Components.UserAction
             ValidateEnterPassword(credentialsAction, enterPasswordInfo);
         }
 
-        private void HandleEnterPasswordCertificateResult(EnterPasswordCertificateAction certificationAction)
+        private void HandleEnterPasswordCertificateResult(EnterPasswordCertificateAction certificateAction)
         {
             try
             {
-                EnterPasswordInfo enterPasswordInfo = EnterPasswordInfo.Certificate(certificationAction.RemedyProperties, certificationAction.CreateSignedDataFunction.Invoke(certificationAction.Pin));
-                ValidateEnterPassword(certificationAction, enterPasswordInfo);
+                EnterPasswordInfo enterPasswordInfo = EnterPasswordInfo.Certificate(certificateAction.RemedyProperties, certificateAction.CreateSignedDataFunction.Invoke(certificateAction.Pin));
+                ValidateEnterPassword(certificateAction, enterPasswordInfo);
             }
             catch (CryptographicCachedPinException ex)
             {
@@ -124,8 +124,8 @@ namespace Shared.Client.Logic.Components.UserAction
             }
             catch (CryptographicException ex)
             {
-                certificationAction.ErrorMessage = new(ex.Message);
-                Logic.RequestNewInput(certificationAction, false);
+                certificateAction.ErrorMessage = new(ex.Message);
+                Logic.RequestNewInput(certificateAction, false);
             }
         }
 
@@ -146,19 +146,19 @@ namespace Shared.Client.Logic.Components.UserAction
         {
             // The checks are separate ifs rather than else-ifs; an action matching more than one
             // type is handled by each of them.
-            if (action is EnterPasswordCredentialsAction a1)
+            if (action is EnterPasswordCredentialsAction credentialsAction)
             {
-                HandleEnterPasswordCredentialResult(a1);
+                HandleEnterPasswordCredentialResult(credentialsAction);
             }
 
-            if (action is EnterPasswordExternalAction a2)
+            if (action is EnterPasswordExternalAction externalAction)
             {
-                HandleEnterPasswordExternalResult(a2);
+                HandleEnterPasswordExternalResult(externalAction);
             }
 
-            if (action is EnterPasswordCertificateAction a3)
+            if (action is EnterPasswordCertificateAction certificateAction)
             {
-                HandleEnterPasswordCertificateResult(a3);
+                HandleEnterPasswordCertificateResult(certificateAction);
             }
         }
     }

@@ -15,10 +15,10 @@ namespace Shared.Client.Logic.Components.UserAction
         {
         }
 
-        public override void Consume(IConsumable blueprint, ConsumableProperties props)
+        public override void Consume(IConsumable consumable, ConsumableProperties props)
         {
             // Other consumables are ignored, so this handler can safely receive any of them.
-            if (blueprint is not PasswordWarningConsumable passwordWarning)
+            if (consumable is not PasswordWarningConsumable passwordWarning)
             {
                 return;
             }

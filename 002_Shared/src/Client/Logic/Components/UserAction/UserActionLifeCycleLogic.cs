@@ -73,9 +73,9 @@ namespace Shared.Client.Logic.Components.UserAction
             _renewTokenHandler = new RenewTokenHandler(this);
             var mfaRenewalHandler = new MfaRenewalHandler(this);
             var updateClientHandler = new UpdateClientHandler(this);
-            var passWordWarningRemedyHandler = new PasswordWarningRemedyHandler(this);
+            var passwordWarningRemedyHandler = new PasswordWarningRemedyHandler(this);
             var motdHandler = new MOTDHandler(this);
-            var ignoreUnsupportedShortcutHandler = new UnsupportedShortcutHandler(this);
+            var unsupportedShortcutHandler = new UnsupportedShortcutHandler(this);
 
             // Every consumable and every processed action goes through all handlers in this order.
             _handlers = new List<UserActionLifeCycleHandler>
@@ -87,9 +87,9 @@ namespace Shared.Client.Logic.Components.UserAction
                 _renewTokenHandler,
                 mfaRenewalHandler,
                 updateClientHandler,
-                passWordWarningRemedyHandler,
+                passwordWarningRemedyHandler,
                 motdHandler,
-                ignoreUnsupportedShortcutHandler
+                unsupportedShortcutHandler
             };
         }
 
@@ -121,9 +121,9 @@ namespace Shared.Client.Logic.Components.UserAction
         public void CreateMultipleUserInteractions(IEnumerable<IConsumable> userActionConsumables, IUserActionEndListener userActionListener,
             ConsumableProperties props)
         {
-            foreach (var action in userActionConsumables)
+            foreach (var consumable in userActionConsumables)
             {
-                Consume(action, props);
+                Consume(consumable, props);
 
                 // When multiple remedy actions needs to be consumed, only fullscreen one
                 if (props.ShowFullscreen)

@@ -205,8 +205,8 @@ namespace Shared.Client.Logic.Components.VpnDriver
         {
             Log.Warn(_debugName.CreateCallerLog($"Error: '{code}'. Message: {message}"));
 
-            var certificateExpiredErrors = new HashSet<VpnDriverError> { VpnDriverError.BadCertificate, VpnDriverError.CertificateExpired, VpnDriverError.CertificateRevoked };
-            if (certificateExpiredErrors.Contains(code)
+            var certificateErrors = new HashSet<VpnDriverError> { VpnDriverError.BadCertificate, VpnDriverError.CertificateExpired, VpnDriverError.CertificateRevoked };
+            if (certificateErrors.Contains(code)
                 && _certificateProvider.CertificationForceUpdate != CertificationForceUpdate.NextCaCert)
             {
                 Log.Info(_debugName.CreateCallerLog($"Rejected the VPN certificate with '{message}'. Will renew it."));

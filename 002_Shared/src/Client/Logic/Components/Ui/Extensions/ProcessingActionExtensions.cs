@@ -10,10 +10,10 @@ namespace Shared.Client.Logic.Components.Ui.Extensions
         {
             var locker = new object();
             var taskCompletionSource = new TaskCompletionSource<bool>();
-            var cancellationToken = new CancellationTokenSource(timeout == 0 ? Timeout.Infinite : timeout);
+            var cancellationTokenSource = new CancellationTokenSource(timeout == 0 ? Timeout.Infinite : timeout);
 
             processingAction.OnProcessingDone += processingDone;
-            cancellationToken.Token.Register(canceled);
+            cancellationTokenSource.Token.Register(canceled);
 
             return taskCompletionSource.Task;
 
@@ -27,7 +27,7 @@ namespace Shared.Client.Logic.Components.Ui.Extensions
                     if (processingAction.Processing)
                         return;
 
-                    cancellationToken.Dispose();
+                    cancellationTokenSource.Dispose();
                     removeCallback();
 
                     taskCompletionSource.TrySetResult(true);
@@ -44,7 +44,7 @@ namespace Shared.Client.Logic.Components.Ui.Extensions
                 lock (locker)
                 {
                     taskCompletionSource.TrySetResult(false);
-                    cancellationToken.Dispose();
+                    cancellationTokenSource.Dispose();
                     removeCallback();
                 }
             }
