@@ -73,7 +73,7 @@ class TokenError(Exception):
         self.code = code
 
 
-def b64url(text):
+def b64url_decode(text):
     return base64.urlsafe_b64decode(text + "=" * (-len(text) % 4))
 
 
@@ -84,13 +84,13 @@ def read_jwt(token):
     parts = token.split(".")
     if len(parts) != 3:
         raise ValueError("not a JWT")
-    header = json.loads(b64url(parts[0]))
+    header = json.loads(b64url_decode(parts[0]))
     if not isinstance(header, dict):
         raise ValueError("header is not an object")
-    payload = b64url(parts[1])
+    payload = b64url_decode(parts[1])
     if header.get("zip") == "DEF":
         payload = zlib.decompress(payload, -15)
-    return header, payload, (parts[0] + "." + parts[1]).encode("ascii"), b64url(parts[2])
+    return header, payload, (parts[0] + "." + parts[1]).encode("ascii"), b64url_decode(parts[2])
 
 
 def read_claims(payload):

@@ -1307,7 +1307,7 @@ void sdp_proxy_stop(void *ptr)
 }
 
 /* Registers a tunnel (shim handle) and starts its reader: the gateway id (1, 2, ...), or -1. */
-int64_t sdp_proxy_add_gateway(void *ptr, const char *name, const char *ipv4, const char *ipv6, void *handler,
+int64_t sdp_proxy_add_gateway(void *ptr, const char *name, const char *ipv4, const char *ipv6, void *tunnel,
                               vpn_ctrl_cb ctrl_cb, void *ctrlparam, vpn_close_cb close_cb, void *closeparam)
 {
     proxy *p = ptr;
@@ -1316,7 +1316,7 @@ int64_t sdp_proxy_add_gateway(void *ptr, const char *name, const char *ipv4, con
     pthread_t thread;
     int ok;
 
-    if (!gw || !handler)
+    if (!gw || !tunnel)
     {
         free(gw);
         plog(p, LOG_ERROR, "add_gateway %s: no tunnel", nz(name));
@@ -1324,7 +1324,7 @@ int64_t sdp_proxy_add_gateway(void *ptr, const char *name, const char *ipv4, con
     }
     gw->p = p;
     gw->name = strdup(nz(name));
-    gw->tun = handler;
+    gw->tun = tunnel;
     gw->ctrl_cb = ctrl_cb;
     gw->ctrl_param = ctrlparam;
     gw->close_cb = close_cb;
@@ -1378,7 +1378,7 @@ static void routes_drop_locked(proxy *p, int64_t id)
     }
 }
 
-/* Unlinks gateways (gw_id, or all when -1), stops them, closes their streams and drops their routes; returns once no
+/* Unlinks gateways (id, or all when -1), stops them, closes their streams and drops their routes; returns once no
    thread uses their tunnels, which the client closes afterwards. */
 static void gateways_stop(proxy *p, int64_t id)
 {

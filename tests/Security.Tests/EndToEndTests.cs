@@ -12,7 +12,7 @@ using Xunit;
 namespace Security.Tests
 {
     /// <summary>
-    /// Jobs run from the program's start: the proxy client as a process, the UI program's calls on its pipe, and the
+    /// Tests run from the program's start: the proxy client as a process, the UI program's calls on its pipe, and the
     /// controller and gateway stand-ins as the README starts them.
     /// </summary>
     [Collection("Programs")]
@@ -84,7 +84,7 @@ namespace Security.Tests
         [Fact]
         public void SetupUrlsAddProfilesWhoseCaMatchesTheFingerprintAndOthersAreRefused()
         {
-            using (var client = new ClientProcess("device-job3"))
+            using (var client = new ClientProcess("device-setup-urls"))
             {
                 var ui = client.ConnectUi();
                 ui.Call("ready");
@@ -111,7 +111,7 @@ namespace Security.Tests
         public void SignInConnectsEverySiteAndAfterARestartUsesTheStoredVpnCertificate()
         {
             var home = ClientProcess.NewHome();
-            using (var client = new ClientProcess("device-job4", home))
+            using (var client = new ClientProcess("device-sign-in", home))
             {
                 var ui = client.ConnectUi();
                 ui.Call("ready");
@@ -130,7 +130,7 @@ namespace Security.Tests
                 Assert.Equal(0, client.WaitForExit(20));
             }
 
-            using (var client = new ClientProcess("device-job4", home))
+            using (var client = new ClientProcess("device-sign-in", home))
             {
                 SignedIn(client, newProfile: false);
                 client.WaitForLog("VPN certificate found in secure storage");
@@ -142,7 +142,7 @@ namespace Security.Tests
         {
             var routed = StandIns.WebServer("127.0.0.2", "site A");
             var other = StandIns.WebServer("127.0.0.1", "direct");
-            using (var client = new ClientProcess("device-job5"))
+            using (var client = new ClientProcess("device-routing"))
             {
                 var line = client.WaitForLog("proxy on localhost:");
                 var ports = line.Substring(line.IndexOf("proxy on")).Split(':', ',').Where(part => part.All(char.IsDigit)).ToArray();

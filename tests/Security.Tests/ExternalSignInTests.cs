@@ -104,7 +104,7 @@ namespace Security.Tests
         {
             var home = ClientProcess.NewHome();
             var opened = Path.Combine(home, "opened");
-            using (var client = ClientWithBrowser("device-job6-external", home, opened))
+            using (var client = ClientWithBrowser("device-external", home, opened))
             {
                 // The OIDC code exchange checks the system's trust store: the host trusts the identity provider's CA.
                 Run("cert-sync", $"--user \"{Path.Combine(_standIns.State, "ca.pem")}\"", home);
@@ -150,7 +150,7 @@ namespace Security.Tests
             var home = Directory.CreateDirectory(ClientProcess.NewHome()).FullName;
             // certmgr keeps the certificate in Mono's My store and its key in Mono's key pair store.
             Run("certmgr", $"-add -c -p \"\" My \"{Path.Combine(_standIns.State, "user-ann.p12")}\"", home);
-            using (var client = new ClientProcess("device-job6-certificate", home))
+            using (var client = new ClientProcess("device-certificate", home))
             {
                 var ui = client.ConnectUi();
                 ui.Call("ready");

@@ -127,12 +127,12 @@ namespace Security.Tests
             var (device, site) = SiteWithoutNativeProxy(false);
             var channel = new VpnDriverTextCommunicationFactory(new ProxyVpnDriver(device)).CreateTextMessageCommunication("site1");
             var text = "{\"jsonrpc\":\"2.0\",\"method\":\"reason\",\"params\":{\"text\":\"" + new string('x', 40) + "\"}}";
-            var json = Encoding.UTF8.GetBytes(text);
+            var bytes = Encoding.UTF8.GetBytes(text);
             var first = 30;
 
             // [subtype 7][compression 0][bytes still to follow, u32 BE][data]
-            site.HandleControlPacket(Frame(8, Bytes(new byte[] { 7, 0, 0, 0, 0, (byte)(json.Length - first) }, json.Take(first).ToArray())), first + 10, true);
-            site.HandleControlPacket(Frame(8, Bytes(new byte[] { 7, 0, 0, 0, 0, 0 }, json.Skip(first).ToArray())), json.Length - first + 10, true);
+            site.HandleControlPacket(Frame(8, Bytes(new byte[] { 7, 0, 0, 0, 0, (byte)(bytes.Length - first) }, bytes.Take(first).ToArray())), first + 10, true);
+            site.HandleControlPacket(Frame(8, Bytes(new byte[] { 7, 0, 0, 0, 0, 0 }, bytes.Skip(first).ToArray())), bytes.Length - first + 10, true);
 
             var read = channel.ReadMessageAsync();
             Assert.True(read.Wait(5000));

@@ -93,11 +93,11 @@ namespace Security.Tests
                     using (var client = listener.AcceptTcpClient())
                     using (var stream = client.GetStream())
                     {
-                        var read = new byte[4096];
+                        var buffer = new byte[4096];
                         var request = "";
-                        while (!request.Contains("\r\n\r\n") && stream.Read(read, 0, read.Length) is var count && count > 0)
+                        while (!request.Contains("\r\n\r\n") && stream.Read(buffer, 0, buffer.Length) is var count && count > 0)
                         {
-                            request += Encoding.ASCII.GetString(read, 0, count);
+                            request += Encoding.ASCII.GetString(buffer, 0, count);
                         }
 
                         var answer = Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Length: {text.Length}\r\nConnection: close\r\n\r\n{text}");

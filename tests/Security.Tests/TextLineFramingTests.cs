@@ -27,10 +27,10 @@ namespace Security.Tests
         [Fact]
         public void SplitsChunksIntoLinesAndKeepsTheRestForTheNextRead()
         {
-            var text = new TextLineStreamToMessageCommunication(new ChunkCommunication("{\"a\":1}\n{\"b\"", ":2}\n"));
+            var lines = new TextLineStreamToMessageCommunication(new ChunkCommunication("{\"a\":1}\n{\"b\"", ":2}\n"));
 
-            Assert.Equal("{\"a\":1}", text.ReadMessage());
-            Assert.Equal("{\"b\":2}", text.ReadMessage());
+            Assert.Equal("{\"a\":1}", lines.ReadMessage());
+            Assert.Equal("{\"b\":2}", lines.ReadMessage());
         }
     }
 }

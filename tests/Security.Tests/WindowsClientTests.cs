@@ -63,7 +63,7 @@ namespace Security.Tests
         /// </summary>
         private static string FakeTools(params string[] names)
         {
-            var folder = Path.Combine(Path.GetTempPath(), "h9-tools-" + Guid.NewGuid().ToString("N"));
+            var folder = Path.Combine(Path.GetTempPath(), "evsatix-tools-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             foreach (var name in names)
             {
