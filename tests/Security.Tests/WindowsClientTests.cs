@@ -1,12 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using Shared.Client.Tokens;
 using Shared.Proxy;
 using Shared.Debug;
+using Stratus.WindowsClient.Migration;
 using Stratus.WindowsClient.Options;
 using Stratus.WindowsClient.Proxy;
 using Stratus.WindowsClient.SettingsManagement;
@@ -186,6 +189,39 @@ namespace Security.Tests
             {
                 proxyAutoConfig.SetOsProxyConfig(original);
             }
+        }
+
+        private sealed class RecordingMigration : MigrationTemplate
+        {
+            public readonly List<string> Ran = new List<string>();
+
+            public RecordingMigration() : base(1)
+            {
+            }
+
+            private Task[] Record(string step)
+            {
+                Ran.Add(step);
+                return new Task[0];
+            }
+
+            public override IEnumerable<Task> PreMigrationApplication() => Record("pre application");
+            public override IEnumerable<Task> PreMigrationSystem() => Record("pre system");
+            public override IEnumerable<Task> PostMigrationApplication() => Record("post application");
+            public override IEnumerable<Task> PostMigrationSystem() => Record("post system");
+        }
+
+        [Fact]
+        public void MigrationsRunTheStepsOfTheirMigrateType()
+        {
+            var migration = new RecordingMigration();
+
+            migration.PreMigration(MigrateType.Application);
+            migration.PostMigration(MigrateType.Application);
+            migration.PreMigration(MigrateType.System);
+            migration.PostMigration(MigrateType.System);
+
+            Assert.Equal(new[] { "pre application", "post application", "pre system", "post system" }, migration.Ran);
         }
 
         [Fact]

@@ -77,13 +77,13 @@ namespace Stratus.WindowsClient.Migration
             {
                 currentStore.Open(OpenFlags.ReadWrite);
                 var certificates = currentStore.Certificates;
-                currentStore.RemoveRange(certificates);
-                currentStore.Close();
-                RegistryManager.RemoveRegSubkey(registryQuery);
-
                 newStore.Open(OpenFlags.ReadWrite);
                 newStore.AddRange(certificates);
                 newStore.Close();
+
+                currentStore.RemoveRange(certificates);
+                currentStore.Close();
+                RegistryManager.RemoveRegSubkey(registryQuery);
             }
             catch (Exception e)
             {

@@ -25,10 +25,10 @@ namespace Stratus.WindowsClient.Migration
             switch (migrateType)
             {
                 case MigrateType.Application:
-                    tasks.AddRange(PreMigrationSystem());
+                    tasks.AddRange(PreMigrationApplication());
                     break;
                 case MigrateType.System:
-                    tasks.AddRange(PreMigrationApplication());
+                    tasks.AddRange(PreMigrationSystem());
                     break;
             }
 
@@ -45,10 +45,10 @@ namespace Stratus.WindowsClient.Migration
             switch (migrateType)
             {
                 case MigrateType.Application:
-                    tasks.AddRange(PostMigrationSystem());
+                    tasks.AddRange(PostMigrationApplication());
                     break;
                 case MigrateType.System:
-                    tasks.AddRange(PostMigrationApplication());
+                    tasks.AddRange(PostMigrationSystem());
                     break;
             }
 
