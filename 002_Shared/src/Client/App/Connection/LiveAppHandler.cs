@@ -104,15 +104,15 @@ namespace Shared.Client.App.Connection
 
         private void StartConnectionWorker(EmpowerLiveApp liveApp)
         {
-            liveApp.Start();
-
-            // Subscribed after Start, so a disconnect raised before this line does not reach
-            // TearDownLiveApp.
+            // Subscribed before Start, so a disconnect raised as soon as listening starts still
+            // reaches TearDownLiveApp.
             liveApp.OnDisconnect += () =>
             {
                 Log.Info("UI connection has disconnected.");
                 TearDownLiveApp(liveApp);
             };
+
+            liveApp.Start();
         }
 
         private void TearDownLiveApp(EmpowerLiveApp liveApp)
@@ -134,12 +134,6 @@ namespace Shared.Client.App.Connection
             }
 
             Log.Debug($"Removing main connection");
-            lock (_connections)
-            {
-                // Reopened before Dispose, so a new connection may become main while the old one
-                // is still being disposed.
-                _mainConnectionAvailable = true;
-            }
 
             if (_quitOnConnectionLost)
             {
@@ -150,6 +144,13 @@ namespace Shared.Client.App.Connection
             }
 
             liveApp.Dispose();
+
+            lock (_connections)
+            {
+                // Reopened only after Dispose, so a new connection cannot become main while the
+                // old one is still being disposed.
+                _mainConnectionAvailable = true;
+            }
         }
     }
 
