@@ -31,13 +31,14 @@ namespace Security.Tests
     /// </summary>
     public class UiLinkTests : IDisposable
     {
+        private readonly Storage _storage = new Storage();
         private readonly Listener _listener;
         private readonly App _app;
         private readonly Task _run;
 
         public UiLinkTests()
         {
-            var factory = LogicFactory.Proxy(new AppConfiguration(new Settings(), new Storage()), null, new NullVersionUpdateLogic());
+            var factory = LogicFactory.Proxy(new AppConfiguration(new Settings(), _storage), null, new NullVersionUpdateLogic());
             _listener = new Listener(factory.EmpowerLiveAppFactory);
             _app = new App(factory, _listener);
             _run = Task.Run(_app.RunUntilExit);
@@ -240,6 +241,7 @@ namespace Security.Tests
             public string LoadProfile(string id) => Fetch("profile " + id);
             public void RemoveProfile(string id) => _values.Remove("profile " + id);
             public void Wipe() => _values.Clear();
+            public void Reload() => OnReload?.Invoke();
         }
 
         [Fact]
@@ -256,6 +258,12 @@ namespace Security.Tests
                 Assert.Equal("127.0.0.1-local", (string)profile["name"]);
                 ui.Next(message => (string)message["method"] == "setModel" && (string)message["params"]["appSettings"]["selectedProfile"] == (string)profile["id"]);
                 Assert.Equal("127.0.0.1-local", (string)ui.Call("validateUrl", setupUrl)["result"]["name"]);
+
+                // A storage that reloads (as after a restored settings blob) keeps what it holds.
+                var stored = _storage.FetchProfileIds();
+                _storage.Reload();
+                Assert.NotEmpty(stored);
+                Assert.Equal(stored, _storage.FetchProfileIds());
             }
         }
 

@@ -609,9 +609,8 @@ namespace Shared.Client.Logic
                 }
                 _sessionLogics.Remove(fetchedSessionLogic);
                 var sessionLogic = CreateSessionLogic(profile);
-                // This assumes a current session exists whenever an existing profile needs an
-                // update.
-                if (CurrentSessionLogic.Profile.ExtractedId == profile.ExtractedId)
+                // With no current session there is nothing to repoint.
+                if (CurrentSessionLogic?.Profile.ExtractedId == profile.ExtractedId)
                 {
                     CurrentSessionLogic = sessionLogic;
                 }
@@ -702,9 +701,9 @@ namespace Shared.Client.Logic
                 sessionLogic.Dispose();
             }
             _sessionLogics.Clear();
-            // All sessions are dropped and storage is wiped; ReInitialize is expected to rebuild
-            // the sessions through SetProfiles, and the first one becomes current.
-            _secureStorage.Wipe();
+            // All sessions are dropped, while the reloaded storage is kept; ReInitialize is
+            // expected to rebuild the sessions through SetProfiles, and the first one becomes
+            // current.
             _setupLogic.ReInitialize();
             CurrentSessionLogic = _sessionLogics.FirstOrDefault();
             _settingsManager.Profile = CurrentSessionLogic?.ProfileId;
