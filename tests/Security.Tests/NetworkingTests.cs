@@ -41,10 +41,12 @@ namespace Security.Tests
         }
 
         // The device's constructor starts the native proxy engine and takes over the user's proxy
-        // settings; an object made without it still takes control frames and raises its events.
+        // settings; an object made without it (given only its empty site map) still takes control
+        // frames and raises its events.
         private static (ProxyVpnDevice, VpnProxySite) SiteWithoutNativeProxy(bool entitlementBasedRouting)
         {
             var device = (ProxyVpnDevice)FormatterServices.GetUninitializedObject(typeof(ProxyVpnDevice));
+            typeof(ProxyVpnDevice).GetField("_vpnProxySites", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(device, new Dictionary<string, VpnProxySite>());
             var site = new VpnSite("site1", "10.0.0.2", null, new List<string> { "10.9.0.0/16" }, new List<VpnGateway>(),
                 new List<string>(), null, entitlementBasedRouting);
             return (device, new VpnProxySite(site, device));
@@ -191,6 +193,8 @@ namespace Security.Tests
             var channel = new VpnDriverTextCommunicationFactory(driver).CreateTextMessageCommunication("site1");
             channel.SendMessage("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"login\",\"params\":{}}\n");
             Assert.Throws<IOException>(() => channel.ReadMessage());
+            channel.Dispose();
+            Assert.Null(typeof(ProxyVpnDriver).GetField(nameof(ProxyVpnDriver.OnControlChannelMessageReceived), BindingFlags.NonPublic | BindingFlags.Instance).GetValue(driver));
 
             driver.Dispose();
             driver.Dispose();

@@ -324,9 +324,14 @@ namespace Shared.Proxy
             }
 
             // _redeploying is set before Redeploy so that close callbacks from gateways torn down
-            // by the reset do not trigger reconnects.
+            // by the reset do not trigger reconnects. A running Restart is waited for, so only one
+            // Redeploy runs at a time.
             lock (_redeployLock)
             {
+                while (_redeploying)
+                {
+                    Monitor.Wait(_redeployLock);
+                }
                 _redeploying = true;
             }
 
@@ -345,6 +350,7 @@ namespace Shared.Proxy
                 lock (_redeployLock)
                 {
                     _redeploying = false;
+                    Monitor.PulseAll(_redeployLock);
                 }
             }
         }
@@ -358,10 +364,10 @@ namespace Shared.Proxy
 
             bool sent = false;
 
-            lock (_vpnDeployment.Sites)
+            lock (_vpnProxySites)
             {
                 // The indexer throws if the site id has not been registered by a successful
-                // connect.
+                // connect, or after Logout.
                 var site = _vpnProxySites[contract.SiteId];
                 Log.Debug("SendToServer / " + site.Name + " : " + dbg);
                 sent = site.SendTo(Serializer.ToJson(contract.Message), true);
@@ -414,6 +420,7 @@ namespace Shared.Proxy
                     lock (_redeployLock)
                     {
                         _redeploying = false;
+                        Monitor.PulseAll(_redeployLock);
                     }
                 }
             }).Start();
@@ -469,6 +476,10 @@ namespace Shared.Proxy
                 lock (_sites)
                 {
                     _sites.Statuses.Clear();
+                }
+
+                lock (_vpnProxySites)
+                {
                     _vpnProxySites.Clear();
                 }
 
@@ -545,11 +556,19 @@ namespace Shared.Proxy
             _keepConnecting = true;
 
             // The native proxy is reset only when gateways are registered, and the map is cleared
-            // with it so ids from the old native state are not reused.
+            // with it so ids from the old native state are not reused. The reset leaves the old
+            // sites' tunnels to the C#, so they are closed here.
             if (_vpnProxySites.Count > 0)
             {
                 SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
-                _vpnProxySites.Clear();
+                lock (_vpnProxySites)
+                {
+                    foreach (VpnProxySite oldSite in _vpnProxySites.Values)
+                    {
+                        oldSite.CloseTunnel(false);
+                    }
+                    _vpnProxySites.Clear();
+                }
             }
 
             foreach (VpnSite site in _vpnDeployment.Sites)

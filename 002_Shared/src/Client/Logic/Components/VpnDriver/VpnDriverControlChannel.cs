@@ -161,11 +161,16 @@ namespace Shared.Client.Logic.Components.VpnDriver
         }
 
         /// <summary>
-        /// Cancel first so pending readers wake with IOException; completing the writer then makes
-        /// any later TryWrite fail, which FilterIncomingMessage ignores.
+        /// The driver outlives its channels, so the handlers are detached first. Cancel then wakes
+        /// pending readers with IOException; completing the writer makes any later TryWrite fail,
+        /// which FilterIncomingMessage ignores.
         /// </summary>
         public void Dispose()
         {
+            _vpnDriverCommunication.OnControlChannelMessageReceived -= FilterIncomingMessage;
+            _vpnDriverCommunication.OnControlChannelErrorReceived -= Disconnect;
+            _vpnDriverCommunication.OnConnectionChanged -= ConnectionChanged;
+
             try
             {
                 _cancellationTokenSource.Cancel();
