@@ -7,15 +7,15 @@ namespace Shared.Openssl
     internal static class SslErrorCodeExtension
     {
         /// <summary>
-        /// Expired and unverifiable certificates share one localized message; a hostname mismatch
+        /// Client and CA certificate errors share one localized message; a hostname mismatch
         /// is a subtype of CertificateInvalidException.
         /// </summary>
         public static Exception ToException(this SslErrorCode errorCode)
         {
             switch (errorCode)
             {
-                case SslErrorCode.ERR_CERTIFICATE_EXPIRED:
-                case SslErrorCode.ERR_CERTIFICATE_VERIFY_FAILED:
+                case SslErrorCode.ERR_CONNECT_CLIENT_CERT_ERROR:
+                case SslErrorCode.ERR_CONNECT_CA_CERT_ERROR:
                     return new CertificateInvalidException(I18NHelper.Localize("Exception.InvalidCert"));
                 case SslErrorCode.ERR_CONNECT_NAME_ERROR:
                     return new CertificateHostnameNotMatchedException();

@@ -114,7 +114,7 @@ namespace Shared.Client.Logic.Profile
                 {
                     return Profile.CreateFromJson(x);
                 }
-                catch (NotSupportedException)
+                catch (Exception e) when (e is ArgumentNullException or FormatException or Url.UrlException or NotSupportedException)
                 {
                     return null;
                 }
